@@ -1,0 +1,11 @@
+using UnityEngine;
+using UnityEngine.Serialization;
+
+public sealed class MinecraftStartupLogos : ScriptableObject
+{
+    /// <summary>
+    /// Keeps data that was serialized under the old field name c4 for the first field only.
+    /// </summary>
+    [FormerlySerializedAs("c4")] public Texture2D studio, mojang, decompile, loadingArtwork;
+    public Shader loadingWordmarkShader;
+}
