@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 
 /// <summary>Dynamic Resources playback for the game's official 26.3 ogg assets.</summary>
@@ -170,7 +171,7 @@ public sealed class MinecraftAudio : MonoBehaviour
             if (asset != null)
             {
                 var catalog = JsonUtility.FromJson<BlockSoundCatalog>(asset.text);
-                foreach (var type in catalog.types) blockTypes[type.id] = type;
+                foreach (var soundType in catalog.types) blockTypes[soundType.id] = soundType;
                 foreach (var block in catalog.blocks) blockSounds[block.id] = block.type;
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using SchoolMinecraft;
 using UnityEngine;
 
 // Applies the 26.3 banner, wall banner, and base-item formulas around

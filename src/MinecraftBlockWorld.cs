@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -1638,7 +1639,7 @@ public sealed class MinecraftBlockWorld : MonoBehaviour
         if (manager == null || !manager.isMinecraftMode || stats == null || stats.frozenTicks <= 0
             || stats.IsDead || manager.minecraftCamera == null) return;
         MinecraftCamera minecraft = manager.minecraftCamera.GetComponent<MinecraftCamera>();
-        if (minecraft == null || minecraft.currentPerspective != CameraPerspective.Head) return;
+        if (minecraft == null || minecraft.currentPerspective != MinecraftCamera.CameraPerspective.FirstPerson) return;
         if (frostOverlay == null) frostOverlay =
             Resources.Load<Texture2D>("MinecraftUI/powder_snow_outline");
         if (frostOverlay == null) return;

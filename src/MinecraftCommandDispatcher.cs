@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using SchoolMinecraft;
 using UnityEngine;
 
 // One command parser and dispatcher for players and command blocks. Selectors,
@@ -2770,7 +2771,7 @@ public sealed class MinecraftCommandDispatcher
     MinecraftCommandResult Fill(MinecraftCommandReader reader)
     {
         var fill = ReadFill(reader);
-        var minimum = Vector3Int.Min(fill.from, fill.to), maximum = Vector3Int.Max(fill.from, fill.to);
+        Vector3Int minimum = Vector3Int.Min(fill.from, fill.to), maximum = Vector3Int.Max(fill.from, fill.to);
         // The region must lie within y -64..319 and x, z -30,000,000..29,999,999.
         if (minimum.y < -64 || maximum.y >= 320 || minimum.x < -30000000 || maximum.x >= 30000000 ||
             minimum.z < -30000000 || maximum.z >= 30000000)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using System.Globalization;
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed class MinecraftContainers : MonoBehaviour
@@ -799,7 +800,7 @@ public sealed class MinecraftContainers : MonoBehaviour
             // A powered chain of up to three shelves swaps with the hotbar. The last shelf always
             // maps to hotbar slots 6 to 8 and earlier shelves to the groups before it. With two
             // shelves, the first uses 3 to 5.
-            for (int i = 0; i < chain.Count; i++) { var part = chain[i]; for (int j = 0; j < 3; j++) { int playerSlot = 9 - (chain.Count - i) * 3 + j; var playerItem = inventory.GetSlot(playerSlot).Clone(), shelfItem = part.items[j]; if (playerItem.IsEmpty && shelfItem.IsEmpty) continue; part.items[j] = playerItem; inventory.SetSlotFromCommand(playerSlot, shelfItem); changed = true; } ShelfContentsChanged(part, -1); }
+            for (int i = 0; i < chain.Count; i++) { var part = chain[i]; for (int j = 0; j < 3; j++) { int playerSlot = 9 - (chain.Count - i) * 3 + j; MinecraftItemStack playerItem = inventory.GetSlot(playerSlot).Clone(), shelfItem = part.items[j]; if (playerItem.IsEmpty && shelfItem.IsEmpty) continue; part.items[j] = playerItem; inventory.SetSlotFromCommand(playerSlot, shelfItem); changed = true; } ShelfContentsChanged(part, -1); }
             if (!changed) return false; ShelfSound(data, "block.shelf.multi_swap");
         }
         else { if (current.IsEmpty && held.IsEmpty) return false; data.items[hit] = held.Clone(); inventory.SetSlotFromCommand(slot, manager.isCreative && current.IsEmpty ? held : current); ShelfSound(data, current.IsEmpty ? "block.shelf.place_item" : held.IsEmpty ? "block.shelf.take_item" : "block.shelf.single_swap"); ShelfContentsChanged(data, hit); }

@@ -48,6 +48,11 @@ public static class MinecraftDamageTypes
     }
 
     /// <summary>
+    /// Every damage type id, loading the catalog as Get does.
+    /// </summary>
+    public static IEnumerable<string> Ids { get { Get("generic"); return entries.Keys; } }
+
+    /// <summary>
     /// Unmapped kinds fall back to the generic damage type.
     /// </summary>
     public static string ForKind(MinecraftPlayerStats.DamageKind kind)

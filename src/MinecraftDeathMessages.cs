@@ -75,6 +75,14 @@ public static class MinecraftDeathLanguage
         }
         string pattern;
         if (!values.TryGetValue(key, out pattern)) pattern = key;
+        return Substitute(pattern, args);
+    }
+
+    /// <summary>
+    /// The substitution of Text, shared with MinecraftCommandLanguage.
+    /// </summary>
+    internal static string Substitute(string pattern, string[] args)
+    {
         for (int i = 0; i < args.Length; i++) pattern = pattern.Replace("%" + (i + 1) + "$s", args[i] ?? "");
         int sequential = 0;
         while (pattern.Contains("%s") && sequential < args.Length)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed class MinecraftDecorations : MonoBehaviour
@@ -44,7 +45,7 @@ public sealed class MinecraftDecorations : MonoBehaviour
     static string Value(Dictionary<string, string> state, string key, string fallback) => MinecraftBlockConnections.Value(state, key, fallback);
     static string Name(Vector3Int d) => d.x > 0 ? "east" : d.x < 0 ? "west" : d.z > 0 ? "south" : d.z < 0 ? "north" : d.y > 0 ? "up" : "down";
 
-    public static bool Support(MinecraftBlockWorld world, Vector3Int cell, Vector3Int toward, bool center)
+    public static bool Support(MinecraftBlockWorld world, Vector3Int cell, Vector3Int toward, bool center = false)
     {
         MinecraftPlacedBlock block = world.BlockAt(cell + toward); Vector3Int faceFromBlock = -toward;
         // A placed neighbour decides support from its own shape; the raycasts below run only when

@@ -36,7 +36,7 @@ public sealed class MinecraftDroppedItemVisuals : IDisposable
         // The stack's damage shifts the seed, so stacks that differ only in damage scatter their
         // copies differently.
         seed = (entry?.seed ?? 187) + stack.damage;
-        MinecraftBlockData data = MinecraftBlockCatalog.Get(stack.id);
+        MinecraftBlockDefinition data = MinecraftBlockCatalog.Get(stack.id);
         schoolTile = data?.blockClass=="SchoolTile";
         if(schoolTile){
             // A SchoolTile item is only built once its custom material has a texture; until then

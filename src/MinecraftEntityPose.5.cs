@@ -280,8 +280,8 @@ public sealed partial class MinecraftEntityPose : MonoBehaviour
         {
             hatsLoaded = true;
             TextAsset catalog = Resources.Load<TextAsset>("MinecraftEntities/villager-appearance");
-            if (catalog != null) foreach (VillagerHat hat in JsonUtility.FromJson<VillagerHats>(catalog.text).hats)
-                villagerHats[hat.texture] = hat.hat;
+            if (catalog != null) foreach (VillagerHat entry in JsonUtility.FromJson<VillagerHats>(catalog.text).hats)
+                villagerHats[entry.texture] = entry.hat;
             clearVillagerTexture = new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "Empty villager layer" };
             clearVillagerTexture.SetPixel(0, 0, Color.clear);
             clearVillagerTexture.Apply();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed partial class MinecraftEntityWorld:MonoBehaviour
@@ -306,7 +307,7 @@ public sealed partial class MinecraftEntityWorld:MonoBehaviour
 				if(state!="awake"&&!protector.health.PersistenceRequired||Vector3.Distance(origin,protector.health.FeetPosition)>34*motor.unitsPerBlock||protector.creakingStuck>4)
 				{FinishCreakingTeardown(protector);heart.protector=null;}
 			}
-			else if(state=="awake"&&stats.difficulty!=MinecraftItems.Difficulty.Peaceful&&MinecraftCommandRules.GetBool("spawn_mobs")&&!manager.isSpectator&&(transform.position-origin).sqrMagnitude<1024*motor.unitsPerBlock*motor.unitsPerBlock)
+			else if(state=="awake"&&stats.difficulty!=MinecraftPlayerStats.Difficulty.Peaceful&&MinecraftCommandRules.GetBool("spawn_mobs")&&!manager.isSpectator&&(transform.position-origin).sqrMagnitude<1024*motor.unitsPerBlock*motor.unitsPerBlock)
 				SpawnCreakingProtector(cell,heart);
 		}
 	}

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed partial class MinecraftEntityWorld : MonoBehaviour

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -10,7 +11,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
     public void SplitCubeOnRemoval(Actor a) {
         // The cubeSplit flag makes this run at most once per actor. Size 1 cubes never split, and
         // peaceful difficulty spawns no children.
-        if (a == null || a.cubeSplit || !IsCubeMob(a.definition.id) || !a.health.IsDead || a.CubeSize <= 1 || stats.difficulty == MinecraftDifficulty.Peaceful) return;
+        if (a == null || a.cubeSplit || !IsCubeMob(a.definition.id) || !a.health.IsDead || a.CubeSize <= 1 || stats.difficulty == MinecraftPlayerStats.Difficulty.Peaceful) return;
         a.cubeSplit = true;
         float size = a.definition.width * 0.5f;
         // Range(2, 5) gives 2 to 4 children. Integer halving means size 4 gives children of 2, and
@@ -171,7 +172,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
         foreach (var d in new[]{Vector3Int.up,Vector3Int.down,Vector3Int.right,Vector3Int.left,Vector3Int.forward,Vector3Int.back}) {
             // Scans all six axes, so a pattern stacked sideways or upside down also matches. The
             // body extends away from the head along -d.
-            var lower = blocks.BlockAt(head.cell - d), upper = blocks.BlockAt(head.cell - d * 2);
+            MinecraftPlacedBlock lower = blocks.BlockAt(head.cell - d), upper = blocks.BlockAt(head.cell - d * 2);
             if (lower == null || upper == null || lower.blockId != "minecraft:snow_block" || upper.blockId != "minecraft:snow_block") continue;
             buildingSnowGolem = true;
             // Copies of cell, id and state are taken before any block is removed, because the
@@ -268,7 +269,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
     /// and the difficulty is not peaceful.
     /// </summary>
     public GameObject SpawnPearlEndermite(Vector3 originalPlayerFeet, Quaternion originalPlayerRotation) {
-        if(!active||stats.difficulty==MinecraftDifficulty.Peaceful||!MinecraftCommandRules.GetBool("spawn_mobs"))return null;
+        if(!active||stats.difficulty==MinecraftPlayerStats.Difficulty.Peaceful||!MinecraftCommandRules.GetBool("spawn_mobs"))return null;
         try{
             // Summon failure raised as MinecraftCommandException becomes a null return.
             var created=Summon("minecraft:endermite",originalPlayerFeet,false,"temperate");created.transform.rotation=originalPlayerRotation;

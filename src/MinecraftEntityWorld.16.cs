@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 using TMPro;
 using UnityEngine.Rendering;

@@ -407,7 +407,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         finally { happyCollisionExcluded = previous; }
     }
 
-    bool HappyClearPath(Actor a, Vector3 from, Vector3 to, bool careful)
+    bool HappyClearPath(Actor a, Vector3 from, Vector3 to, bool careful = false)
     {
         if (motor.World == null) return false;
         DBox start = HappyBounds(a, from); DVec move = motor.ToBlocks(to - from);

@@ -307,6 +307,15 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
             a.happyGoggles.localRotation = Quaternion.Euler(a.HappyHasPassengers ? 0 : -45.000103f, 0, 0);
         }
     }
+    /// <summary>
+    /// One path-search cell: cost so far (g), estimated total (f) and the cell it came from.
+    /// </summary>
+    private sealed class GhastlingNode
+    {
+        public Vector3Int cell;
+        public float g, f;
+        public GhastlingNode parent;
+    }
     Vector3 GhastlingPathTarget(Actor a, Vector3 destination)
     {
         Vector3 position = a.health.FeetPosition;

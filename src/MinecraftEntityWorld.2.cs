@@ -1,4 +1,5 @@
 using System;
+using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -436,7 +437,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
     /// Tries 10 random cells within ±range blocks, snaps each to the NavMesh within 2 blocks, and
     /// keeps the first safe one. If all fail it returns the feet, which means staying put.
     /// </summary>
-    Vector3 RandomDestination(Actor a, int range)
+    Vector3 RandomDestination(Actor a, int range = 10)
     {
         Vector3 feet = a.health.FeetPosition;
         float upb = motor.unitsPerBlock;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed partial class MinecraftEntityWorld : MonoBehaviour
@@ -551,6 +552,15 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
     // Collects the school's flat floor and ceiling quads once, leaving out
     // placed blocks, entrances and backfaces, then rebuilds their world
     // bounds on every call.
+    /// <summary>
+    /// A school floor or ceiling quad: its collider, its mesh bounds and "floor" or "ceiling".
+    /// </summary>
+    private sealed class NaturalSchoolSurface
+    {
+        public MeshCollider collider;
+        public Bounds local;
+        public string kind;
+    }
     private void CaptureNaturalSchoolVolume()
     {
         // Collider discovery happens once. Bounds are rebuilt on every call, so moved or disabled

@@ -208,7 +208,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         if (zombified) { a.piglinAngerSound = UnityEngine.Random.Range(0, 21); a.piglinAlertTicks = UnityEngine.Random.Range(80, 121); }
     }
 
-    public void AngerPiglinsAtPlayer(Vector3 position, bool requireSight)
+    public void AngerPiglinsAtPlayer(Vector3 position, bool requireSight = false)
     {
         // Only plain piglins are angered, and only if they don't already have a target; brutes and
         // zombified piglins are unaffected.

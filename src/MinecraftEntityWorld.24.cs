@@ -59,6 +59,18 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
 		motor.TriggerSwing();
 		return true;
 	}
+	/// <summary>
+	/// Barter table read from MinecraftEntities/piglin-bartering with JsonUtility.
+	/// </summary>
+	[System.Serializable]
+	private sealed class PiglinBarterCatalog {
+		public PiglinBarterEntry[] entries;
+	}
+	[System.Serializable]
+	private sealed class PiglinBarterEntry {
+		public string id, potion, enchantment;
+		public int weight, minimum, maximum;
+	}
 	void PiglinBarter(Actor a) {
 		if (piglinBarters == null) {
 			TextAsset data = Resources.Load<TextAsset>("MinecraftEntities/piglin-bartering");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SchoolMinecraft;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -80,7 +81,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         // Speed and slowness work the same way, 20% up per speed level and 15% down per slowness
         // level, never below zero. Speed amplifier 1 gives 1.4.
         float speed = a.definition.speed * speedBoost * Mathf.Max(0f, 1f + 0.2f * (a.health.Amplifier("speed") + 1) - 0.15f * (a.health.Amplifier("slowness") + 1));
-        Vector3 travelled = Move(a, wish, speed, forceJump: false);
+        Vector3 travelled = Move(a, wish, speed);
         FaceSimpleMob(a, attacking ? eyeTarget - feetTarget : wish);
         if (id == "minecraft:silverfish" && a.grounded && a.FluidKind == null)
         {
@@ -91,7 +92,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
             {
                 a.stepDistance %= 1f;
                 MinecraftAudio.PlayAt("entity.silverfish.step", a.health.FeetPosition, 0.15f);
-                MinecraftSculk.Emit(1, a.health.FeetPosition, origin: a.health);
+                MinecraftSculk.Emit(1, a.health.FeetPosition, false, source: a.health);
             }
         }
         WildlifeAmbient(a);
@@ -184,7 +185,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         // A grounded bat gets zero speed, so it does not crawl along the floor.
         Move(a, dir, a.grounded ? 0f : .5f, false);
         a.vertical *= .6f; a.fallDistance = 0f; FaceSimpleMob(a, dir); a.Goal = "bat_flying";
-        if (a.age % 10 == 0) MinecraftSculk.Emit(1, a.health.FeetPosition, origin: a.health);
+        if (a.age % 10 == 0) MinecraftSculk.Emit(1, a.health.FeetPosition, false, source: a.health);
         if (UnityEngine.Random.Range(0, 100) == 0 && BatCeiling(a, out _)) BatRest(a, true);
         WildlifeAmbient(a);
     }
@@ -270,7 +271,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         var state = new Dictionary<string, string>(block.state);
         // The block state is copied before removal so it can be restored. If the infested block
         // cannot be placed, the original block is put back.
-        if (!blocks.RemoveForPriming(block, destructiveEffects: false, suppressLoot: true)) return false;
+        if (!blocks.RemoveForPriming(block, dropContents: false, notifyPiston: false)) return false;
         if (!blocks.PlaceFromFalling(cell, visible, state))
         {
             blocks.PlaceFromFalling(cell, block.blockId, state);
@@ -370,7 +371,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         GameObject visual = CreateArrow(); visual.transform.SetParent(root.transform, false); visual.transform.position = spawn;
         arrows.Add(new Arrow { visual = visual, owner = a.health, position = spawn, velocity = dir * 1.6f * u, damage = 2f, piercing = a.WildlifeWeapon.GetEnchantment("piercing"), crossbow = true });
         MinecraftAudio.PlayAt("item.crossbow.shoot", spawn, 1f, 1f / (UnityEngine.Random.value * .5f + 1f) + .2f);
-        MinecraftSculk.Emit(3, spawn, origin: a.health, vibration: true);
+        MinecraftSculk.Emit(3, spawn, false, source: a.health, projectile: true);
         { var s = a.WildlifeWeapon; s.damage++; if (s.damage >= a.WildlifeWeapon.MaxDamage) { s.count = 0; MinecraftAudio.PlayAt("entity.item.break", a.health.FeetPosition); } }
     }
 }

@@ -405,7 +405,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
                 }
         return progress;
     }
-    Actor ConvertSimpleMob(Actor original, string id, bool cured)
+    Actor ConvertSimpleMob(Actor original, string id, bool cured = false)
     {
         GameObject go = Summon(id, original.health.FeetPosition, false);
         if (go == null)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SchoolMinecraft;
 
 public sealed partial class MinecraftEntityWorld : UnityEngine.MonoBehaviour {
     private UnityEngine.Vector3 SkeletonMobTarget(Actor a, MinecraftNpcHealth victim, out bool strafe) {
@@ -120,6 +121,11 @@ public sealed partial class MinecraftEntityWorld : UnityEngine.MonoBehaviour {
     }
     public static bool SheepFood(string id) => id=="minecraft:short_grass"||id=="minecraft:short_dry_grass"||id=="minecraft:tall_dry_grass"||id=="minecraft:fern";
     public static bool HasFloatGoal(string id) => id=="minecraft:breeze"||IsRaidMob(id)||IsCamel(id)||(IsEquine(id)&&id!="minecraft:skeleton_horse")||id=="minecraft:silverfish"||id=="minecraft:pillager"||id=="minecraft:vindicator"||id=="minecraft:cow"||id=="minecraft:pig"||id=="minecraft:sheep"||id=="minecraft:chicken"||id=="minecraft:creeper"||id=="minecraft:villager"||id=="minecraft:enderman"||id=="minecraft:warden"||id=="minecraft:witch"||IsSpider(id);
+    /// <summary>
+    /// The fluid around a mob: kind is "water", "lava" or null, depth in blocks above the feet.
+    /// The default value means no fluid.
+    /// </summary>
+    private struct MobFluid{public string kind;public double depth;public SchoolMinecraft.DVec flow;}
     private MobFluid SampleMobFluid(UnityEngine.Bounds bounds){
         MinecraftFluids fluids=GetComponent<MinecraftFluids>();
         if(fluids==null)return new MobFluid();

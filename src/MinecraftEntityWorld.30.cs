@@ -1,3 +1,4 @@
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed partial class MinecraftEntityWorld : MonoBehaviour

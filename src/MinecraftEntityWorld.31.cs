@@ -26,7 +26,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
                 // Visual-only hatch=0/1/2, extending the single age timer.
                 var isolated = new Dictionary<string, string>(egg.state);
                 isolated["hatch"] = (stage + 1).ToString();
-                world.UpdatePlacedState(egg, isolated, broadcast: true);
+                world.UpdatePlacedState(egg, isolated, notifyNeighbors: true);
                 snifferEggTicks[egg] = SnifferHatchDelay(egg);
                 MinecraftAudio.PlayAt("block.sniffer_egg.crack", egg.transform.position, 0.7f, 0.9f + Random.value * 0.2f);
             } else if (actors.Count < 256) {
@@ -166,7 +166,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
         a.sulfurMaxFuse = imminent ? Random.Range(0, Math.Max(1, fuse / 4)) + fuse / 8 : fuse;
         a.sulfurFuse = a.sulfurMaxFuse;
         MinecraftAudio.PlayAt("entity.tnt.primed", a.health.FeetPosition);
-        MinecraftSculk.Emit(MinecraftSculk.GameEvent.PRIME_FUSE, a.health.FeetPosition, false, false, a.health);
+        MinecraftSculk.Emit(11, a.health.FeetPosition, false, false, a.health);
         return true;
     }
     public bool HandleSulfurDamage(MinecraftNpcHealth npc, float damage, Vector3? source, string type, bool playerSource, MinecraftNpcHealth attacker) {

@@ -5,7 +5,6 @@ using System.Linq;
 using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.UI;
-using MinecraftPlayerController = MinecraftInputCompatibility.MinecraftPlayerController;
 
 
 public sealed partial class MinecraftEntityWorld : MonoBehaviour

@@ -351,7 +351,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour {
     // Shoulder parrots are drawn only outside first person, sitting lower while the owner sneaks.
     private void RenderShoulderParrots(float alpha) {
         MinecraftCamera camera = manager.minecraftCamera.GetComponent<MinecraftCamera>();
-        bool visible = camera.currentPerspective != MinecraftCamera.Perspective.FirstPerson && !stats.IsDead;
+        bool visible = camera.currentPerspective != MinecraftCamera.CameraPerspective.FirstPerson && !stats.IsDead;
         foreach (Actor a in actors) {
             if (a.parrotShoulder == 0 || a.shoulderPose == null) continue;
             a.shoulderPose.gameObject.SetActive(visible);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 public sealed partial class MinecraftEntityWorld : MonoBehaviour

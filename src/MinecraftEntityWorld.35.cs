@@ -255,7 +255,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
                     new DBox(egg.position - new DVec(.125, 0, .125),
                              egg.position + new DVec(.125, .25, .125))) ?? false) ||
                 MinecraftEnvironmentVolume.Active.Any(v => v != null &&
-                    v.kind == MinecraftEnvironmentVolumeKind.Water &&
+                    v.kind == MinecraftEnvironmentVolume.Kind.Water &&
                     v.Volume.bounds.Contains(worldPoint));
             egg.velocity = EggTickVelocity(egg.velocity, inWater);
             var frame = motor.ToWorld(egg.velocity);

@@ -1,5 +1,4 @@
 using System;
-using MinecraftData;
 using SchoolMinecraft;
 using TMPro;
 using UnityEngine;

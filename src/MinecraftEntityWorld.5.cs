@@ -77,7 +77,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         MinecraftAudio.PlayAt("entity.enderman.teleport", candidate, 1, 1);
         var fx=GetComponent<MinecraftVisualEffects>();
         for(int i=0;i<16;i++) fx?.Emit(Vector3.Lerp(from,candidate,i/15f)+Vector3.up*UnityEngine.Random.Range(0,a.Height)*unit,"portal",2);
-        MinecraftSculk.Emit(10,from,health:a.health);
+        MinecraftSculk.Emit(10,from,false,source:a.health);
         return true;
     }
 
@@ -171,7 +171,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         if(!world.RemoveForPriming(block,false,true))return;
         a.EndermanCarriedBlock=id;
         a.EndermanCarriedState=MinecraftBlockCatalog.State(id);
-        MinecraftSculk.Emit(12,target,health:a.health);
+        MinecraftSculk.Emit(12,target,false,source:a.health);
     }
 
     void PlaceEndermanBlock(Actor a)
@@ -207,7 +207,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         // The carried block is cleared only after a successful placement, so a failed attempt
         // keeps it for later.
         a.EndermanCarriedBlock=null;a.EndermanCarriedState=null;
-        MinecraftSculk.Emit(13,placement.center,health:a.health);
+        MinecraftSculk.Emit(13,placement.center,false,source:a.health);
     }
 
     static bool EndermanFullCube(MinecraftPlacedBlock block)
@@ -217,7 +217,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         return false;
     }
 
-    void MoveSpecialMob(Actor a,Vector3 desired,float speed,Vector3? look)
+    void MoveSpecialMob(Actor a,Vector3 desired,float speed,Vector3? look=null)
     {
         // Movement is horizontal. Inputs longer than 1 are normalised, and shorter ones keep their
         // length as a slower move.
@@ -257,7 +257,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
                 else
                 {
                     var ground=GetComponent<MinecraftBlockWorld>().BlockAt(MinecraftBlockWorld.WorldCell(a.health.FeetPosition-Vector3.up*.001f));
-                    if(ground==null || !MinecraftBlockCatalog.HasTag(ground.blockId,"dampens_vibrations")) MinecraftSculk.Emit(1,a.health.FeetPosition,health:a.health);
+                    if(ground==null || !MinecraftBlockCatalog.HasTag(ground.blockId,"dampens_vibrations")) MinecraftSculk.Emit(1,a.health.FeetPosition,false,source:a.health);
                 }
             }
         }

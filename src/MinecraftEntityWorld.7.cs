@@ -1,4 +1,5 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Text.RegularExpressions; using UnityEngine; using Object=UnityEngine.Object; using SchoolMinecraft; using DBox=SchoolMinecraft.DBox;
+using SchoolMinecraft;
 
 public sealed partial class MinecraftEntityWorld : MonoBehaviour {
 	public void OnBeeHivePlaced(MinecraftPlacedBlock hive, MinecraftItemStack item){

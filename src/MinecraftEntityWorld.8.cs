@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -300,7 +301,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         if ((a.wander - feet).sqrMagnitude > scale * scale * .25f) { SetGoal(a, "wander"); return Direction(a, a.wander); }
         SetGoal(a, "idle"); return Vector3.zero;
     }
-    void CompanionMove(Actor a, Vector3 desired, float modifier, bool look)
+    void CompanionMove(Actor a, Vector3 desired, float modifier, bool look = false)
     {
         // While physics owns the body, steering is skipped entirely and velocity is zeroed.
         if (a.health.PhysicsOwnsMotion) { a.vx = a.vz = a.vertical = 0; return; }

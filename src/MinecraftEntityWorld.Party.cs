@@ -19,5 +19,18 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         internal bool hadPath;
         internal UnityEngine.AI.NavMeshAgent agent;
         internal Vector3 destination, initialFeet;
+        internal readonly System.Collections.Generic.Dictionary<Behaviour, bool> behaviours = new System.Collections.Generic.Dictionary<Behaviour, bool>();
+    }
+
+    /// <summary>
+    /// A scene NPC left falling after its happy ghast dismount, until it lands.
+    /// </summary>
+    private sealed class HappyDetachedNpc
+    {
+        public HappyPassenger passenger;
+        public DVec feet, velocity;
+        public DBox box;
+        public float fallDistance;
+        public int age;
     }
 }

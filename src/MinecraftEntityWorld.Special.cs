@@ -62,7 +62,7 @@ public sealed partial class MinecraftEntityWorld{ public void OnGolemHeadPlaced(
  bool HasSpecialTarget(Actor a)=>(a.specialPlayerTarget||a.specialTarget)&&SpecialTargetValid(a,a.specialPlayerTarget,a.specialTarget);
  bool WithinCylinder(Vector3 from,Vector3 to,float horizontal,float vertical){var d=(to-from)/motor.unitsPerBlock;return d.x*d.x+d.z*d.z<horizontal*horizontal&&Mathf.Abs(d.y)<vertical;}
  void ClearSpecialTarget(Actor a){a.specialTarget=null;a.specialPlayerTarget=a.HasPlayerTarget=false;a.mobTarget=null;a.pathAge=0;a.corners=null;a.unseenTicks=0;}
- void SelectSpecialTarget(Actor a,bool player,MinecraftNpcHealth entity){a.specialPlayerTarget=player;a.specialTarget=entity;a.HasPlayerTarget=player;a.mobTarget=null;foreach(var other in actors)if(other.health==entity){a.mobTarget=other;break;}a.pathAge=0;a.corners=null;a.unseenTicks=0;}
+ void SelectSpecialTarget(Actor a,bool player,MinecraftNpcHealth entity=null){a.specialPlayerTarget=player;a.specialTarget=entity;a.HasPlayerTarget=player;a.mobTarget=null;foreach(var other in actors)if(other.health==entity){a.mobTarget=other;break;}a.pathAge=0;a.corners=null;a.unseenTicks=0;}
  MinecraftNpcHealth SpecialDamageAttacker(Vector3? position,bool playerSource,MinecraftNpcHealth supplied){if(playerSource||supplied||!position.HasValue)return supplied;foreach(var entity in MinecraftNpcHealth.All)if(entity&&entity.IsAvailable&&(entity.transform.position-position.Value).sqrMagnitude<.0001f)return entity;return null;}
  /// <summary>
  /// Returns false to cancel the damage. Wardens ignore fire, and while digging or emerging they

@@ -11,134 +11,26 @@ using TMPro;
 public sealed partial class MinecraftEntityWorld : MonoBehaviour
 {
     /// <summary>
-    /// Offsets from the body centre in blocks, presumably for checking footing. Four corners at
-    /// ±0.18.
+    /// Sample points for checking footing. The static constructor fills these and the other
+    /// static tables.
     /// </summary>
-    static readonly Vector2[] EndermanSupportSamples = { new(0.18f,.18f),new(-.18f,.18f),new(.18f,-.18f),new(-.18f,-.18f) };
-    static readonly Vector2[] EndermanInteriorSamples = { Vector2.zero,new(.16f,0),new(-.16f,0),new(0,.16f),new(0,-.16f),new(.22f,.22f),new(-.22f,.22f),new(.22f,-.22f),new(-.22f,-.22f),new(.18f,.28f),new(-.18f,.28f),new(.18f,-.28f),new(-.18f,-.28f),new(.28f,.18f),new(-.28f,.18f),new(.28f,-.18f),new(-.28f,-.18f) };
-    static readonly int[] commonFishVariants={ 14155008,15061306,7972607,5008273,14582272,7213397 };
+    static readonly Vector2[] EndermanSupportSamples;
+    static readonly Vector2[] EndermanInteriorSamples;
+    static readonly int[] commonFishVariants;
     bool buildingGolem;
     bool endermanSchoolBoundsCaptured;
     static Material aquaticBeamMaterial;
     bool constructingWither, constructingCopper;
-    static readonly string[] CopperStages={ "waxed_copper_block","weathered_copper_block","exposed_copper_block","copper_block" };
-    static readonly string[] CopperPoses={ "waxed_" };
-    public static readonly Definition[] Definitions=
-    {
-        new("minecraft:zombie","Zombie",20,1.35f,0.7f),
-        new("minecraft:skeleton","Skeleton",20,1.8f,0.7f),
-        new("minecraft:creeper","Creeper",20,1.7f,0.7f),
-        new("minecraft:spider","Spider",16,1.05f,1.4f),
-        new("minecraft:enderman","Enderman",40,2.95f,0.7f),
-        new("minecraft:cow","Cow",10,1.4f,0.9f,true),
-        new("minecraft:pig","Pig",10,0.9f,0.9f,true),
-        new("minecraft:sheep","Sheep",8,1.3f,0.9f,true),
-        new("minecraft:chicken","Chicken",4,0.8f,0.4f,true),
-        new("minecraft:iron_golem","Iron Golem",100,2.7f,1.4f,false,true),
-        new("minecraft:snow_golem","Snow Golem",4,1.9f,0.7f,false,true),
-        new("minecraft:slime","Slime",16,1.05f,1.05f),
-        new("minecraft:magma_cube","Magma Cube",25,1.05f,1.05f),
-        new("minecraft:magma_cube","Big Magma Cube",75,4.2f,4.2f),
-        new("minecraft:squid","Squid",10,0.8f,0.39f),
-        new("minecraft:cod","Cod",3,0.3f,0.3f),
-        new("minecraft:salmon","Salmon",3,0.36f,0.42f),
-        new("minecraft:pufferfish","Pufferfish",3,0.35f,0.35f),
-        new("minecraft:tropical_fish","Tropical Fish",3,0.25f,0.3f),
-        new("minecraft:zombie_villager","Zombie Villager",20,1.35f,0.7f),
-        new("minecraft:creaking","Creaking",1,2.7f,0.7f),
-        new("minecraft:breeze","Breeze",30,1.766f,0.9975f),
-        new("minecraft:mooshroom","Mooshroom",10,1.4f,0.9f),
-        new("minecraft:glow_squid","Glow Squid",10,0.8f,0.39f),
-        new("minecraft:villager","Villager",20,1.95f,0.6f),
-        new("minecraft:snow_golem","Snowman",4,1.75f,0.7f),
-        new("minecraft:bogged","Bogged",16,1.99f,0.6f),
-        new("minecraft:witch","Witch",26,1.95f,0.6f),
-        new("minecraft:stray","Stray",20,1.99f,0.6f),
-        new("minecraft:wither_skeleton","Wither Skeleton",20,2.4f,0.7f),
-        new("minecraft:villager","Villager",20,1.95f,0.6f),
-        new("minecraft:skeleton","Stray",20,1.99f,0.6f),
-        new("minecraft:skeleton","Wither Skeleton",20,2.4f,0.7f),
-        new("minecraft:skeleton","Bogged",16,1.99f,0.6f),
-        new("minecraft:witch","Witch",26,1.95f,0.6f),
-        new("minecraft:armored_skeleton","Armored Stray",24,1.99f,0.6f),
-        new("minecraft:armored_skeleton","Armored Wither Skeleton",24,2.4f,0.7f),
-        new("minecraft:armored_skeleton","Armored Bogged",23,1.99f,0.6f),
-        new("minecraft:zombie","Armored Zombie",24,1.95f,0.6f),
-        new("minecraft:zombie_villager","Armored Zombie Villager",24,1.95f,0.6f),
-        new("minecraft:zombie_villager","Husk Villager",20,1.95f,0.6f),
-        new("minecraft:vex","Vex",14,0.8f,0.4f),
-        new("minecraft:vindicator","Vindicator",24,1.95f,0.6f),
-        new("minecraft:vindicator","Johnny",50,1.95f,0.6f),
-        new("minecraft:evoker","Evoker",24,1.95f,0.6f),
-        new("minecraft:ravager","Ravager",100,2.2f,1.95f),
-        new("minecraft:pillager","Pillager",24,1.95f,0.6f),
-        new("minecraft:illusioner","Illusioner",32,1.95f,0.6f),
-        new("minecraft:cat","Cat",10,0.7f,0.6f,true),
-        new("minecraft:pig","Saddled Pig",20,0.9f,0.9f,true),
-        new("minecraft:polar_bear","Polar Bear",30,1.4f,1.4f,true),
-        new("minecraft:axolotl","Axolotl",14,0.375f,0.21f,true),
-        new("minecraft:frog","Frog",10,0.455f,0.455f,true),
-        new("minecraft:strider","Strider",20,1.7f,0.9f,true),
-        new("minecraft:turtle","Turtle",30,0.4f,0.3f),
-        new("minecraft:llama","Llama",22,1.87f,0.9f,true),
-        new("minecraft:trader_llama","Trader Llama",22,1.87f,0.9f,true),
-        new("minecraft:rabbit","Rabbit",3,0.4f,0.5f,true),
-        new("minecraft:allay","Allay",20,0.6f,0.35f),
-        new("minecraft:endermite","Endermite",8,.39f,.39f),
-        new("minecraft:bee","Bee",10,.59f,.49f,true),
-        new("minecraft:bat","Bat",6,.9f,.5f),
-        new("minecraft:fox","Fox",10,.59f,.71f,true),
-        new("minecraft:ocelot","Ocelot",10,.7f,.6f,true),
-        new("minecraft:goat","Goat",10,1.235f,1.17f,true),
-        new("minecraft:parrot","Parrot",6,0.9f,0.5f),
-        new("minecraft:wolf","Wolf",8,0.85f,0.6f,true),
-        new("minecraft:phantom","Phantom",20,0.9f,0.5f),
-        new("minecraft:silverfish","Silverfish",8,0.4f,0.3f),
-        new("minecraft:camel","Camel",32,2.375f,1.7f,true),
-        new("minecraft:panda","Panda",20,1.25f,1.25f,true),
-        new("minecraft:sniffer","Sniffer",32,1.75f,1.05f,true),
-        new("minecraft:armadillo","Armadillo",12,.7f,.65f,true),
-        new("minecraft:zombified_piglin","Zombified Piglin",20,1.95f,0.6f),
-        new("minecraft:piglin","Piglin",16,1.95f,0.6f),
-        new("minecraft:piglin","Piglin Brute",50,1.95f,0.6f),
-        new("minecraft:piglin","Baby Piglin",16,.98f,.49f),
-        new("minecraft:drowned","Drowned",20,1.99f,0.6f),
-        new("minecraft:shulker","White Shulker",30,1,1),
-        new("minecraft:shulker","Orange Shulker",30,1,1),
-        new("minecraft:shulker","Magenta Shulker",30,1,1),
-        new("minecraft:shulker","Light Blue Shulker",30,1,1),
-        new("minecraft:shulker","Yellow Shulker",30,1,1),
-        new("minecraft:shulker","Lime Shulker",30,1,1),
-        new("minecraft:shulker","Pink Shulker",30,1,1),
-        new("minecraft:shulker","Gray Shulker",30,1,1),
-        new("minecraft:shulker","Light Gray Shulker",30,1,1),
-        new("minecraft:shulker","Cyan Shulker",30,1,1),
-        new("minecraft:shulker","Purple Shulker",30,1,1),
-        new("minecraft:shulker","Blue Shulker",30,1,1),
-        new("minecraft:shulker","Brown Shulker",30,1,1),
-        new("minecraft:shulker","Green Shulker",30,1,1),
-        new("minecraft:shulker","Red Shulker",30,1,1),
-        new("minecraft:shulker","Black Shulker",30,1,1),
-        new("minecraft:horse","Horse",15,1.496094f,1.0625f,true),
-        new("minecraft:donkey","Donkey",15,1.496094f,1.265625f,true),
-        new("minecraft:mule","Mule",15,1.496094f,1.265625f,true),
-        new("minecraft:skeleton_horse","Skeleton Horse",15,1.565196f,1.018f,true),
-        new("minecraft:zombie_horse","Zombie Horse",15,1.565196f,1.018f,true),
-        new("minecraft:wither","Wither",600,3.5f,3.5f,false,false,true),
-        new("minecraft:hoglin","Hoglin",40,1.5f,1.4f,true),
-        new("minecraft:zoglin","Zoglin",40,1.5f,1.4f,true),
-        new("minecraft:ender_dragon","Ender Dragon",200,8f,8f,false,false,true),
-        new("minecraft:creeper","Charged Creeper",20,1.7f,.7f)
-    };
-    public static readonly string[] SchoolIds={ "minecraft:zombie","minecraft:skeleton","minecraft:creeper","minecraft:spider","minecraft:enderman","minecraft:cow","minecraft:pig","minecraft:sheep","minecraft:chicken","minecraft:horse","minecraft:donkey","minecraft:mule","minecraft:skeleton_horse","minecraft:zombie_horse" };
+    static readonly string[] CopperStages;
+    static readonly string[] CopperPoses;
+    public static readonly Definition[] Definitions;
+    public static readonly string[] SchoolIds;
     MinecraftIntegrationManager manager;
     MinecraftPlayerController motor;
     MinecraftPlayerStats stats;
     MinecraftCombat combat;
     MinecraftInventory inventory;
     bool active;
-    readonly System.Collections.Generic.List<Actor> actors = new();
-    readonly System.Collections.Generic.List<SchoolMinecraft.DBox> shapes = new();
     GameObject root;
     bool eggListener;
     /// <summary>
@@ -219,7 +111,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         // zombieBaby is set, otherwise 0. An adult whose XP is 1 gets a random 1–3, since the
         // upper bound of Random.Range(int,int) is exclusive. motionReady is cleared so motion
         // state is rebuilt after the resize.
-        c.size=new(d.x,d.y,d.x)*motor.unitsPerBlock;c.center=Vector3.up*d.y*motor.unitsPerBlock*.5f;a.adultPose.gameObject.SetActive(!baby);a.babyPose.gameObject.SetActive(baby);a.pose=baby?a.babyPose:a.adultPose;a.health.experienceReward=a.definition.id=="minecraft:piglin"?a.definition.xp:baby?(a.zombieBaby?12:0):a.definition.xp==1?UnityEngine.Random.Range(1,4):a.definition.xp;a.health.RefreshBodyDimensions();HoglinAgeState(a);RefreshSulfurAge(a);if(IsCamel(a.definition.id))RefreshCamelDimensions(a);a.motionReady=false;
+        c.size=new Vector3(d.x,d.y,d.x)*motor.unitsPerBlock;c.center=Vector3.up*d.y*motor.unitsPerBlock*.5f;a.adultPose.gameObject.SetActive(!baby);a.babyPose.gameObject.SetActive(baby);a.pose=baby?a.babyPose:a.adultPose;a.health.experienceReward=a.definition.id=="minecraft:piglin"?a.definition.xp:baby?(a.zombieBaby?12:0):a.definition.xp==1?UnityEngine.Random.Range(1,4):a.definition.xp;a.health.RefreshBodyDimensions();HoglinAgeState(a);RefreshSulfurAge(a);if(IsCamel(a.definition.id))RefreshCamelDimensions(a);a.motionReady=false;
     }
     void TickAge(Actor a)
     {
@@ -407,22 +299,21 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
     bool buildingSnowGolem;
     Actor riddenHappyGhast, happyCollisionExcluded, happyLastDismounted;
     int happyPlayerBoardingUntil;
-    static readonly string[] HarnessColors={"white","orange","magenta","light_blue","yellow","lime","pink","gray","light_gray","cyan","purple","blue","brown","green","red","black"};
+    static readonly string[] HarnessColors;
     int naturalSpawnCountdown;bool naturalSchoolBoundsCaptured;MinecraftPlayerStats.Difficulty naturalSpawnDifficulty=MinecraftPlayerStats.Difficulty.Normal;
-    static readonly string[] NaturalSchoolMobs={"minecraft:spider","minecraft:zombie","minecraft:zombie_villager","minecraft:skeleton","minecraft:witch","minecraft:creeper"};
+    static readonly string[] NaturalSchoolMobs;
     /// <summary>
-    /// Relative weights in the same order as NaturalSchoolMobs, summing to 1904, so spiders have
-    /// about 29% weight and zombie villagers about 0.4%.
+    /// Relative weights in the same order as NaturalSchoolMobs.
     /// </summary>
-    static readonly int[] NaturalSchoolWeights={558,335,8,334,335,334};
+    static readonly int[] NaturalSchoolWeights;
     Actor riddenLlama;
     static PiglinBarterCatalog piglinBarters;Actor riddenAnimal;SchoolMinecraft.MinecraftInput animalRiderInput;
-    static readonly System.Collections.Generic.Dictionary<string,string>silverfishHosts=new(){{"cobblestone","minecraft:silverfish_spawn_egg"},{"stone_bricks","minecraft:infested_stone_bricks"},{"mossy_stone_bricks","minecraft:infested_mossy_stone_bricks"},{"cracked_stone_bricks","minecraft:infested_cracked_stone_bricks"},{"chiseled_stone_bricks","minecraft:infested_chiseled_stone_bricks"},{"deepslate","minecraft:infested_deepslate"}};
-    static readonly Vector3Int[] wildlifeDirections=new Vector3Int[]{new(1,0,0),new(-1,0,0),new(0,1,0),new(0,-1,0),new(0,0,1),new(0,0,-1)};
+    static readonly System.Collections.Generic.Dictionary<string,string>silverfishHosts;
+    static readonly Vector3Int[] wildlifeDirections;
     Actor shulkerCollisionExcluded;
-    static readonly Vector3Int[] shulkerFaces={new(1,0,0),new(-1,0,0),new(0,1,0),new(0,-1,0),new(0,0,1),new(0,0,-1)};
+    static readonly Vector3Int[] shulkerFaces;
     bool snifferEggListener;
     long villageTicks;
-    static readonly System.Collections.Generic.Dictionary<string,string> villagerJobs=new(){{"minecraft:composter","farmer"},{"minecraft:blast_furnace","armorer"},{"minecraft:smoker","butcher"},{"minecraft:cartography_table","cartographer"},{"minecraft:brewing_stand","cleric"},{"minecraft:barrel","fisherman"},{"minecraft:fletching_table","fletcher"},{"minecraft:cauldron","leatherworker"},{"minecraft:stonecutter","mason"},{"minecraft:smithing_table","toolsmith"},{"minecraft:grindstone","weaponsmith"},{"minecraft:lectern","librarian"},{"minecraft:loom","shepherd"}};
-    int shoulderSitTick;static readonly string[] PandaGenes={"normal","worried","playful","brown","weak","aggressive","lazy"};
+    static readonly System.Collections.Generic.Dictionary<string,string> villagerJobs;
+    int shoulderSitTick;static readonly string[] PandaGenes;
 }

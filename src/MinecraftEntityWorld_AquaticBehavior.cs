@@ -160,7 +160,7 @@ public sealed partial class MinecraftEntityWorld
         a.health.transform.position = a.lastMotionPosition = motor.ToWorld(a.motionPosition);
         a.fallDistance = 0;
     }
-    private void AquaticFace(Actor a, Vector3 direction, float degrees)
+    private void AquaticFace(Actor a, Vector3 direction, float degrees = 90)
     {
         direction.y=0;
         // A purely vertical direction leaves the yaw unchanged.
@@ -336,5 +336,106 @@ public sealed partial class MinecraftEntityWorld
         bool accepted = stats.DamageByType(damage, type, attacker.FeetPosition, true, 0, false);
         if (accepted) OnCompanionOwnerHurt(attacker);
         return accepted;
+    }
+    private void RenderAquaticMob(Actor a, float alpha)
+    {
+        if (IsAquatic(a.definition.id)) a.pose.AnimateAquaticMob(a, alpha);
+    }
+    private bool DropAquaticLoot(Actor a)
+    {
+        if (!IsAquatic(a.definition.id)) return false;
+        string id = a.definition.id.Substring(10);
+        int looting = a.health.RecentlyHitByPlayer ? inventory.Held.GetEnchantment("looting") : 0;
+        if (IsFish(a.definition.id))
+        {
+            // Cod and salmon come out cooked when the fish dies burning; one fish in twenty also
+            // drops bone meal.
+            Drop(a, a.health.IsBurning && (id == "cod" || id == "salmon") ? "cooked_" + id : id, 1);
+            if (UnityEngine.Random.value < .05f) Drop(a, "bone_meal", 1);
+        }
+        else if (IsSquid(a.definition.id)) Drop(a, id == "glow_squid" ? "glow_ink_sac" : "ink_sac", UnityEngine.Random.Range(1, 4) + UnityEngine.Random.Range(0, looting + 1));
+        else
+        {
+            Drop(a, "prismarine_shard", UnityEngine.Random.Range(0, 3) + UnityEngine.Random.Range(0, looting + 1));
+            // Two fifths of guardians drop a cod, two fifths a prismarine crystal, the rest neither.
+            float roll = UnityEngine.Random.value;
+            if (roll < .4f) Drop(a, a.health.IsBurning ? "cooked_cod" : "cod", 1); else if (roll < .8f) Drop(a, "prismarine_crystals", 1);
+            if (id == "elder_guardian") Drop(a, "wet_sponge", 1);
+        }
+        return true;
+    }
+    /// <summary>
+    /// A water bucket takes up a living fish, axolotl or tadpole into its mob bucket, which keeps
+    /// its health, variant, age and name in the bucket's entity data.
+    /// </summary>
+    private bool TryBucketFish(Actor a, int slot)
+    {
+        MinecraftItemStack held = inventory.GetSlot(slot);
+        if (held.id != "minecraft:water_bucket" || !IsBucketAnimal(a.definition.id) || a.health == null || !a.health.IsAvailable) return false;
+        string id = a.definition.id.Substring(10);
+        var bucket = new MinecraftItemStack(id + "_bucket", 1);
+        string data = "{Health:" + a.health.Health.ToString(System.Globalization.CultureInfo.InvariantCulture) + "f";
+        if (id == "tropical_fish") data += ",Variant:" + a.fishVariant;
+        if (id == "axolotl") data += ",Variant:" + a.amphibianVariant + ",Age:" + a.growingAge;
+        if (id == "tadpole") data += ",Age:" + a.tadpoleAge;
+        if (id == "pufferfish") data += ",PuffState:" + a.puffState;
+        if (id == "salmon") data += ",type:\"" + new[] { "small", "medium", "large" }[a.salmonType] + "\"";
+        bucket.components["minecraft:bucket_entity_data"] = data + "}";
+        if (!string.IsNullOrEmpty(a.health.CustomName)) bucket.components["minecraft:custom_name"] = "\"" + a.health.CustomName.Replace("\"", "\\\"") + "\"";
+        // A single non-creative bucket is replaced in its slot; otherwise the filled bucket is
+        // added, dropping at the player when there is no room.
+        if (!manager.isCreative && held.count == 1) inventory.SetSlot(slot, bucket);
+        else { if (!manager.isCreative) inventory.Remove(slot, 1); if (inventory.Add(bucket) > 0) MinecraftDroppedItem.SpawnAt(inventory, bucket, transform.position); }
+        MinecraftAudio.PlayAt("item.bucket.fill_" + (id == "axolotl" || id == "tadpole" ? id : "fish"), a.health.FeetPosition);
+        Remove(a.health); motor.TriggerSwing();
+        return true;
+    }
+    /// <summary>
+    /// A water bucket aimed at a bucketable mob takes it up before the bucket could pour. A mob
+    /// bucket pours a water source at the aimed cell, puts its mob there and leaves an empty bucket.
+    /// </summary>
+    public bool TryUseAquaticItem(int slot)
+    {
+        Resolve();
+        if (!active || manager.InputBlocked || manager.isSpectator || slot < 0 || slot >= inventory.slots.Length) return false;
+        MinecraftItemStack held = inventory.GetSlot(slot);
+        Ray ray = manager.minecraftCamera.GetComponent<MinecraftCamera>().InteractionRay();
+        if (held.id == "minecraft:water_bucket")
+        {
+            var targets = combat.FindTargets(ray, combat.BaseAttackRange + (manager.isCreative ? 2 : 0), 0, 0);
+            Actor target = targets.Count > 0 ? FindActor(targets[0]) : null;
+            return target != null && TryBucketFish(target, slot);
+        }
+        if (manager.isAdventure || !held.id.EndsWith("_bucket", StringComparison.Ordinal)) return false;
+        string id = held.id.Substring(0, held.id.Length - 7);
+        if (!IsBucketAnimal(id)) return false;
+        var fluids = GetComponent<MinecraftFluids>();
+        foreach (RaycastHit hit in Physics.RaycastAll(ray, GetComponent<MinecraftBlockWorld>().EffectiveInteractionRange * motor.unitsPerBlock, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+        {
+            var placed = hit.collider.GetComponentInParent<MinecraftPlacedBlock>(); Vector3 normal = MinecraftBlockWorld.FacingNormal(hit.normal, ray);
+            // The bucket pours through the player, mobs and fluid to the block behind them.
+            if (motor.IsSelf(hit.collider) || hit.collider.GetComponentInParent<MinecraftNpcHealth>() || (placed && MinecraftFluids.IsFluid(placed.blockId))) continue;
+            Vector3Int cell = placed ? MinecraftBlockWorld.PlacementCell(new MinecraftBlockWorld.Target { placed = placed, normal = normal, point = hit.point }) : MinecraftBlockWorld.WorldCell(hit.point + normal * .01f);
+            if (fluids == null || !fluids.PlaceSource(cell, "minecraft:water")) return false;
+            Actor a;
+            try { a = FindActor(Summon(id, MinecraftBlockWorld.CellOrigin(cell) + new Vector3(.5f, 0, .5f) * motor.unitsPerBlock).GetComponent<MinecraftNpcHealth>()); }
+            catch (MinecraftCommandException exception) { MinecraftChatSystem.Instance?.AddMessage(exception.Message); return true; }
+            if (held.components.TryGetValue("minecraft:bucket_entity_data", out string raw))
+            {
+                var data = MinecraftCommandDispatcher.ComponentMap(raw); int number;
+                if (data.TryGetValue("Health", out string health) && float.TryParse(health.TrimEnd('f', 'F'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value)) a.health.SetConvertedHealth(value);
+                if (data.TryGetValue("Variant", out string variant) && MinecraftCommandDispatcher.TrySnbtInt(variant, out number)) { if (id == "minecraft:axolotl") SetAmphibianData(a, number); else SetAquaticData(a, number); }
+                if (data.TryGetValue("Age", out string age) && MinecraftCommandDispatcher.TrySnbtInt(age, out number)) { if (id == "minecraft:tadpole") SetAmphibianData(a, null, number); else SetAge(a, number); }
+                if (data.TryGetValue("PuffState", out string puff) && MinecraftCommandDispatcher.TrySnbtInt(puff, out number)) SetAquaticData(a, null, null, number);
+                if (data.TryGetValue("type", out string size)) SetAquaticData(a, null, Array.IndexOf(new[] { "small", "medium", "large" }, MinecraftCommandReader.Unquote(size)));
+            }
+            SetAquaticData(a, null, null, null, true);
+            if (held.components.TryGetValue("minecraft:custom_name", out string name)) a.health.SetCustomName(MinecraftCommandDispatcher.SnbtString(name), false);
+            if (!manager.isCreative) { inventory.Remove(slot, 1); if (inventory.GetSlot(slot).IsEmpty) inventory.SetSlot(slot, new MinecraftItemStack("bucket", 1)); else inventory.Add(new MinecraftItemStack("bucket", 1)); }
+            MinecraftAudio.PlayAt("item.bucket.empty_" + (id == "minecraft:axolotl" || id == "minecraft:tadpole" ? id.Substring(10) : "fish"), hit.point);
+            motor.TriggerSwing();
+            return true;
+        }
+        return false;
     }
 }

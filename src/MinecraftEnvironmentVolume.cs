@@ -19,7 +19,8 @@ public class MinecraftEnvironmentVolume : MonoBehaviour
         Fire,
         PowderSnow,
         BubbleUp,
-        BubbleDown
+        BubbleDown,
+        PlayerVolume
     }
 
     /// <summary>

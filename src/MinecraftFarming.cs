@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 
 // Farmland and crop/stem behavior: tilling, planting, bone meal, random growth ticks and support checks.

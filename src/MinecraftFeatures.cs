@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 public static class MinecraftEnchanting
@@ -66,6 +67,7 @@ public static class MinecraftEnchanting
         transmitters = new HashSet<string>(data.transmitters);
     }
 
+    public static IEnumerable<Enchantment> All { get { Load(); return data.enchantments; } }
     public static bool ProvidesPower(string id) { Load(); return providers.Contains(id); }
     public static bool TransmitsPower(string id) { Load(); return transmitters.Contains(id); }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 /// <summary>
 /// Marker component with no members; other code can identify a fluid trigger by its presence alone.
@@ -39,7 +40,7 @@ public sealed class MinecraftFluidVisual : MonoBehaviour
     /// Creates the child object, then calls Refresh last, because Refresh needs the collider,
     /// filter and renderer to exist first.
     /// </summary>
-    public static void Build(MinecraftPlacedBlock block, MinecraftFluids fluids, bool selectable)
+    public static void Build(MinecraftPlacedBlock block, MinecraftFluids fluids, bool regularFluid)
     {
         GameObject visual = new GameObject("Minecraft fluid");
         visual.transform.SetParent(block.transform, false);

@@ -158,7 +158,7 @@ public class MinecraftHeldItemView : MonoBehaviour
             && !(usingSlot >= 0 && usingSlot != 40 && offhandCrossbow);
     }
 
-    public static string ModelFor(MinecraftItemStack stack, string usingKind, float timeHeld)
+    public static string ModelFor(MinecraftItemStack stack, string usingKind, float timeHeld = 0)
     {
         MinecraftItemDefinition definition = stack.Definition;
         if (definition == null) return null;
@@ -236,7 +236,7 @@ public class MinecraftHeldItemView : MonoBehaviour
         // first-person continues a swap instead of snapping.
         for (int i = 0; i < ticks; i++) TickEquipment();
         var mc = manager.minecraftCamera.GetComponent<MinecraftCamera>();
-        bool visible = mc.currentPerspective == MinecraftCamera.Perspective.FirstPerson
+        bool visible = mc.currentPerspective == MinecraftCamera.CameraPerspective.FirstPerson
             && !manager.isSpectator;
         projection.gameObject.SetActive(visible);
         if (!visible) return;

@@ -154,6 +154,7 @@ public class MinecraftIntegrationManager : MonoBehaviour
         if (GetComponent<MinecraftItemFrames>() == null) gameObject.AddComponent<MinecraftItemFrames>();
         if (GetComponent<MinecraftCushions>() == null) gameObject.AddComponent<MinecraftCushions>();
         if (GetComponent<MinecraftEndCrystals>() == null) gameObject.AddComponent<MinecraftEndCrystals>();
+        if (GetComponent<MinecraftUniverseState>() == null) gameObject.AddComponent<MinecraftUniverseState>();
     }
     void Start()
     {
@@ -227,10 +228,11 @@ public class MinecraftIntegrationManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The argument is ignored; the mode is always forced on and the state re-applied.
+    /// Turns the block mode on when value is true and back to the school's own mode when false,
+    /// then re-applies the state.
     /// </summary>
     public void SetMinecraftMode(bool value) {
-        isMinecraftMode = true;
+        isMinecraftMode = value;
         ApplyState();
     }
 
@@ -276,7 +278,6 @@ public class MinecraftIntegrationManager : MonoBehaviour
 
     public void ApplyState()
     {
-        isMinecraftMode = true;
         // Re-entrant calls made while switching are ignored, as are calls before Start.
         if (!initialized || IsSwitching) return;
         IsSwitching = true;
@@ -356,6 +357,10 @@ public class MinecraftIntegrationManager : MonoBehaviour
                 foreach (var col in GetComponents<Collider>()) { colliderStates[col] = col.enabled; }
                 if (obstacle != null) obstacle.enabled = false;
 
+                // The school's progress and position are kept before anything below changes them.
+                var universe = GetComponent<MinecraftUniverseState>();
+                if (universe != null) universe.CaptureSchool(GameController);
+
                 // Vanilla boots touch the floor.  The reused Baldi CharacterController is centred
                 // higher, so capture its lower world-space limit before disabling it.
                 Vector3 feetPosition = transform.position;
@@ -426,6 +431,9 @@ public class MinecraftIntegrationManager : MonoBehaviour
                 if (signs != null) signs.EnterMode();
                 var commandBlockEntities = GetComponent<MinecraftCommandBlockEntities>();
                 if (commandBlockEntities != null) commandBlockEntities.EnterMode();
+                // A universe set up before gets back its own simulation and mob motion once every
+                // subsystem has entered.
+                if (universe != null) universe.RestoreMinecraft(minecraftController, GameController);
                 minecraftController.RefreshWorld();
 
                 MinecraftCamera camScript = minecraftCamera != null ? minecraftCamera.GetComponent<MinecraftCamera>() : null;
@@ -437,6 +445,31 @@ public class MinecraftIntegrationManager : MonoBehaviour
                     camScript.SyncRotation(pitch);
                     camScript.SnapToTarget();
                 }
+            }
+            else
+            {
+                // Leaving mirrors entering in reverse: the block universe is kept before its
+                // subsystems exit, then the school gets back its progress, position, colliders,
+                // HUD, camera and tags.
+                var universe = GetComponent<MinecraftUniverseState>();
+                if (universe != null) universe.CaptureMinecraft(minecraftController, GameController);
+                GetComponent<MinecraftCommandBlockEntities>()?.ExitMode(); GetComponent<MinecraftSigns>()?.ExitMode(); GetComponent<MinecraftDecorations>()?.ExitMode();
+                GetComponent<MinecraftFluids>()?.ExitMode(); GetComponent<MinecraftRails>()?.ExitMode(); GetComponent<MinecraftPistons>()?.ExitMode(); GetComponent<MinecraftDriedGhasts>()?.ExitMode();
+                GetComponent<MinecraftSculk>()?.ExitMode(); GetComponent<MinecraftRedstoneWorld>()?.ExitMode(); GetComponent<MinecraftBlockConnections>()?.ExitMode(); GetComponent<MinecraftFallingBlocks>()?.ExitMode();
+                GetComponent<MinecraftFire>()?.ExitMode(); GetComponent<MinecraftExplosives>()?.ExitMode(); GetComponent<MinecraftLeads>()?.ExitMode(); GetComponent<MinecraftBoats>()?.ExitMode();
+                GetComponent<MinecraftEntityWorld>()?.ExitMode(); GetComponent<MinecraftSchoolDiscipline>()?.ExitMode(); GetComponent<MinecraftCombat>()?.ExitMode(); GetComponent<MinecraftInventory>()?.ExitMode();
+                // Containers, beacons and visual effects have no EnterMode but hide what they show.
+                GetComponent<MinecraftContainers>()?.ExitMode(); GetComponent<MinecraftBeacons>()?.ExitMode(); GetComponent<MinecraftVisualEffects>()?.ExitMode();
+                minecraftController.ExitMode();
+                GetComponent<MinecraftBlockWorld>()?.ExitMode();
+                if (universe != null) universe.RestoreSchool(GameController);
+
+                foreach (var kvp in colliderStates) if (kvp.Key != null) kvp.Key.enabled = kvp.Value;
+                if (obstacle != null) obstacle.enabled = true;
+                foreach (var kvp in hudStates) if (kvp.Key != null) kvp.Key.SetActive(kvp.Value);
+                if (minecraftCamera != null) { minecraftCamera.gameObject.SetActive(false); minecraftCamera.tag = "Untagged"; }
+                if (baldiCamera != null) { baldiCamera.gameObject.SetActive(true); baldiCamera.tag = "MainCamera"; }
+                gameObject.tag = "Player";
             }
         }
 

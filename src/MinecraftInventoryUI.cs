@@ -736,7 +736,7 @@ public sealed class MinecraftInventoryUI : MonoBehaviour
             : LogicalSlotRect(slot, creativeInventory);
         return R(left, top, scale, part.x, part.y, part.width, part.height);
     }
-    public static void DrawStack(MinecraftItemStack stack, Rect rect, float scale, bool count = true)
+    public static void DrawStack(MinecraftItemStack stack, Rect rect, float scale = 1f, bool count = true)
     {
         // Icons draw only on Repaint, so layout and input passes skip the icon work.
         if (stack == null || stack.IsEmpty || (Event.current != null && Event.current.type != EventType.Repaint)) return;

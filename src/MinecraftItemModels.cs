@@ -51,7 +51,7 @@ public static class MinecraftItemModels
         return texture;
     }
 
-    public static Matrix4x4 DisplayTransform(string modelId, bool left, bool firstPerson = true)
+    public static Matrix4x4 DisplayTransform(string modelId, bool left = false, bool firstPerson = true)
     {
         Model model = Get(modelId);
         if (model == null) return Matrix4x4.identity;

@@ -142,6 +142,9 @@ public sealed class MinecraftItemDefinition
 
 public static class MinecraftItemRegistry
 {
+	/// <summary>The longest name, in characters, that an anvil gives an item.</summary>
+	public const int MaxAnvilNameLength = 50;
+
 	[Serializable] private sealed class EnchantmentName
 	{
 		public string id;

@@ -278,7 +278,7 @@ public class MinecraftInventory : MonoBehaviour
         NotifyChanged();
     }
 
-    public MinecraftItemStack Remove(int slot, int count)
+    public MinecraftItemStack Remove(int slot, int count = 1)
     {
         MinecraftItemStack stack = GetSlot(slot);
         if (count <= 0 || stack.IsEmpty) return new MinecraftItemStack();
@@ -440,7 +440,7 @@ public class MinecraftInventory : MonoBehaviour
     public float Toughness { get { float value=0; for(int i=36;i<OffhandSlot;i++) if(!GetSlot(i).IsEmpty&&slots[i].Definition!=null&&slots[i].Definition.equipmentSlot==i) value+=slots[i].Definition.toughness; return value; } }
     public float KnockbackResistance { get { float value=0; for(int i=36;i<OffhandSlot;i++) if(!GetSlot(i).IsEmpty&&slots[i].Definition!=null&&slots[i].Definition.equipmentSlot==i) value+=slots[i].Definition.knockbackResistance; return value; } }
     public int GetArmorEnchantment(string id,bool sum=true) { int value=0; for(int i=36;i<OffhandSlot;i++) value=sum?value+GetSlot(i).GetEnchantment(id):Math.Max(value,GetSlot(i).GetEnchantment(id)); return value; }
-    public int DamageSlot(int slot,int amount)
+    public int DamageSlot(int slot,int amount=1)
     {
         MinecraftItemStack stack=GetSlot(slot); if(amount<=0||stack.IsEmpty||stack.MaxDamage<=0||stack.Unbreakable||Creative) return 0;
         int damage = 0; int unbreaking = stack.GetEnchantment("unbreaking");

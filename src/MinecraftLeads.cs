@@ -1,3 +1,4 @@
+using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.AI;
 using System.Linq;

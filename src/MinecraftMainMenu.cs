@@ -508,7 +508,7 @@ public sealed class MinecraftMainMenu : MonoBehaviour
         {
             List<string> lines = new List<string>(MinecraftGuiFont.Wrap(paragraphs[paragraphIndex], wrapWidth));
             MinecraftMenuText label = MinecraftMenuWidgets.Label(content, "Paragraph " + paragraphIndex,
-                new Rect(0f, 0f, wrapWidth, lines.Count * 9f), string.Join("\n", lines.ToArray()), TextAnchor.UpperLeft, wrapped: true);
+                new Rect(0f, 0f, wrapWidth, lines.Count * 9f), string.Join("\n", lines.ToArray()), TextAnchor.UpperLeft);
             LayoutElement layoutElement = label.gameObject.AddComponent<LayoutElement>();
             // Each line is 9 units high, plus 8 units of space between paragraphs: a 3-line
             // paragraph is 35 tall.

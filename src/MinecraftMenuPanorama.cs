@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 
 public static class MinecraftMobHeads

@@ -507,8 +507,8 @@ public class MinecraftNpcHealth : MonoBehaviour
                 string sound = IsSchoolNpc ? "player" : TypeId != null && TypeId.StartsWith("minecraft:", StringComparison.Ordinal)
                     ? TypeId.Substring(10) : "generic";
                 var actor = entities?.FindActor(this); if (sound == "happy_ghast" && actor != null && actor.IsBaby) sound = "ghastling";
-                MinecraftSoundOptions.Category category = IsSchoolNpc ? MinecraftSoundOptions.Category.PLAYER
-                    : (naturallyHostile ? MinecraftSoundOptions.Category.HOSTILE : MinecraftSoundOptions.Category.NEUTRAL);
+                MinecraftSoundOptions.Category category = IsSchoolNpc ? MinecraftSoundOptions.Category.Players
+                    : (naturallyHostile ? MinecraftSoundOptions.Category.Hostile : MinecraftSoundOptions.Category.Friendly);
                 if (!MinecraftAudio.PlayAt("entity." + sound + (IsDead ? ".death" : ".hurt"), transform.position,
                     sound == "ghast" ? 5f : (sound == "warden" || sound == "happy_ghast" ? 4f : 1f), 1f, category))
                     MinecraftAudio.PlayAt("entity.generic." + (IsDead ? "death" : "hurt"), transform.position, 1f, 1f, category);
@@ -918,7 +918,7 @@ public class MinecraftNpcHealth : MonoBehaviour
 
     public int Amplifier(string id) => effects.TryGetValue(EffectId(id), out var effect) ? effect.amplifier : -1;
 
-    public bool GiveEffect(string id, int durationTicks, int amplifier, bool hideParticles = false)
+    public bool GiveEffect(string id, int durationTicks, int amplifier = 0, bool hideParticles = false)
     {
         // Effect amplifiers are kept within 0 to 255.
         id = EffectId(id); amplifier = Mathf.Clamp(amplifier, 0, 255);
@@ -1006,7 +1006,7 @@ public class MinecraftNpcHealth : MonoBehaviour
         bool leather = false;
         if (actor != null)
         {
-            for (int i = 0; i < actor.piglinArmor.Length; i++)
+            for (int i = 0; i < actor.piglinArmor.Count; i++)
             {
                 var piece = actor.piglinArmor[i];
                 if (piece == null || piece.IsEmpty || !piece.id.StartsWith("minecraft:leather_", StringComparison.Ordinal)) continue;

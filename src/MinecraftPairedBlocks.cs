@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 /// <summary>Shared state, validity and actions for two-part blocks plus trapdoors and fence gates.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 public sealed class MinecraftPistons:MonoBehaviour
 {
@@ -175,7 +176,7 @@ public sealed class MinecraftPistons:MonoBehaviour
    Bounds before=new Bounds(block.transform.position+shape.center*2.5f,shape.size*2.5f),after=new Bounds(before.center+delta,before.size),sweep=before;sweep.Encapsulate(after);
    if(motor.Simulation!=null&&!manager.isSpectator)
    {
-    var feet=motor.Simulation.Bounds;Bounds motor=new Bounds(this.motor.ToWorld((feet.min+feet.max)*.5),this.motor.ToWorld(feet.max-feet.min));
+    var feet=this.motor.Simulation.Bounds;Bounds motor=new Bounds(this.motor.ToWorld((feet.min+feet.max)*.5),this.motor.ToWorld(feet.max-feet.min));
     float distance=PushDistance(sweep,after,motor,direction,delta.magnitude);if(distance>0)this.motor.ApplyPistonPush(this.motor.ToBlocks((Vector3)direction*distance));
     // A slime block pushing the player sets the speed along the push axis to 1 block in the push
     // direction.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 public static class MinecraftPlacementStates {
  public static string Opposite(string direction){return direction=="up"?"down":direction=="down"?"up":MinecraftPairedBlocks.Opposite(direction);}

@@ -109,7 +109,7 @@ public class MinecraftPlayerEffects : MonoBehaviour
     // false for an id the game does not know, for an invalid duration or level,
     // or when nothing changed.  A duration of -1 never runs out.  'showIcon' left
     // null follows the particles.
-    public bool Give(string id, int durationTicks, int amplifier,
+    public bool Give(string id, int durationTicks, int amplifier = 0,
                      bool hideParticles = false, bool ambient = false, bool? showIcon = null)
     {
         // Amplifier is limited to 0–255. A duration below -1 is rejected.

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 using UnityEngine.UI;
 

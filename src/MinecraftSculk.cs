@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using SchoolMinecraft;
 using UnityEngine;
 
 public static class MinecraftSchoolTileVariants
@@ -131,7 +132,7 @@ public sealed class MinecraftSculk : MonoBehaviour
         indexDirty=false;
     }
     /// Emits a vanilla frequency from an already-resolved world position.
-    public static void Emit(int frequency,Vector3 position,bool player,bool sneaking=false,
+    public static void Emit(int frequency,Vector3 position,bool player=false,bool sneaking=false,
         MinecraftNpcHealth source=null,bool projectile=false){
         MinecraftIntegrationManager m=MinecraftIntegrationManager.Instance;
         if(m==null||!m.isMinecraftMode||m.WorldPaused||(player&&m.isSpectator))return;
@@ -354,7 +355,7 @@ public sealed class MinecraftSculk : MonoBehaviour
         return true;
     }
     bool CanSummonWarden(MinecraftPlacedBlock b){
-        return State(b,"can_summon")=="true"&&GetComponent<MinecraftPlayerStats>().difficulty!=MinecraftDifficulty.Peaceful
+        return State(b,"can_summon")=="true"&&GetComponent<MinecraftPlayerStats>().difficulty!=MinecraftPlayerStats.Difficulty.Peaceful
             &&MinecraftCommandRules.GetBool("spawn_wardens");
     }
     void TickWardenWarning(){

@@ -1,6 +1,7 @@
 // Sign and hanging sign blocks: placement, support checks, waxing, dyes, broken-support drops and the text editor.
 using System;
 using System.Collections.Generic;
+using SchoolMinecraft;
 using UnityEngine;
 
 /// <summary>

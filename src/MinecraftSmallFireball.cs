@@ -1,4 +1,5 @@
 using System;
+using SchoolMinecraft;
 using UnityEngine;
 using CM = SchoolMinecraft;
 

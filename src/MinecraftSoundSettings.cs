@@ -83,7 +83,7 @@ public static class MinecraftSoundOptions
     /// </summary>
     static void ApplyMaster() { if (Application.isPlaying) AudioListener.volume = GetVolume(Category.Master) * (MuteOnLostFocus && !focused ? 0f : 1f); }
     /// <summary>Attach the route and preserve the existing asset's volume as its authored value.</summary>
-    public static void SetSource(AudioSource source, Category category, float authoredVolume) {
+    public static void SetSource(AudioSource source, Category category, float authoredVolume = 1f) {
         if (source == null) return;
         authoredVolume = float.IsNaN(authoredVolume) || float.IsInfinity(authoredVolume) ? 1f : Mathf.Clamp01(authoredVolume);
         // Outside play mode no route component is added; the authored value is written straight to

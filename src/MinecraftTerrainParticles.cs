@@ -24,7 +24,7 @@ public void Emit(MinecraftBlockWorld.Target target,bool broken)=>EmitInternal(ta
 /// Emits motionless fragments scattered around the bounds for a crumbling shape, each lasting one
 /// to ten ticks.
 /// </summary>
-public void EmitCrumble(string id,Bounds bounds,int count){
+public void EmitCrumble(string id,Bounds bounds,int count=100){
 if(manager==null||!manager.isMinecraftMode)return;
 // The creaking heart asks for its awake-state texture; every other id uses default state.
 var particle=MinecraftBlockModels.ParticleMaterial(id,id=="minecraft:creaking_heart"?new Dictionary<string,string>{["creaking_heart_state"]="awake"}:null);

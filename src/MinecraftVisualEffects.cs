@@ -94,7 +94,7 @@ public sealed class MinecraftVisualEffects : MonoBehaviour
         particle.visual.color = new Color(Mathf.Clamp01((color >> 16 & 255) / 255f * UnityEngine.Random.Range(.875f, 1.125f)), Mathf.Clamp01((color >> 8 & 255) / 255f * UnityEngine.Random.Range(.875f, 1.125f)), Mathf.Clamp01((color & 255) / 255f * UnityEngine.Random.Range(.875f, 1.125f)));
     }
 
-    public void Emit(Vector3 center, string kind, int count)
+    public void Emit(Vector3 center, string kind, int count = 1)
     {
         if (manager == null || !manager.isMinecraftMode) return;
         for (int i = 0; i < count; i++)
@@ -120,7 +120,7 @@ public sealed class MinecraftVisualEffects : MonoBehaviour
 
     private static bool IsSourceParticle(string kind) => kind == "explosion" || kind == "end_rod" || kind == "mycelium" || kind == "portal" || kind == "sonic_boom" || kind == "gust" || kind == "smoke" || kind == "large_smoke" || kind == "white_smoke" || kind == "bubble" || kind == "happy_villager" || kind == "angry_villager" || kind == "heart" || kind == "effect" || kind == "instant_effect" || kind == "entity_effect" || kind == "witch" || kind == "dragon_breath" || kind == "firework" || kind == "flash" || kind == "flame" || kind == "item_slime";
 
-    public static void SourceParticle(string kind, Vector3 position, Vector3 velocity, int life = 0,
+    public static void SourceParticle(string kind, Vector3 position, Vector3 velocity = default, int life = 0,
         Color? color = null, float power = 1, Color? fade = null, bool trail = false, bool twinkle = false)
     {
         MinecraftVisualEffects effects = Current;

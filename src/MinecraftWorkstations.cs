@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SchoolMinecraft;
 using UnityEngine;
 
 /// <summary>Workstation sessions: crafting table, anvil, stonecutter, enchanting table and loom.</summary>

@@ -300,7 +300,7 @@ public sealed class Cart { public GameObject gameObject; public Transform model,
 	bool InWater(Cart cart)
 	{
 		Vector3 p=motor.ToWorld(cart.position+new DVec(0,.2,0));
-		return MinecraftEnvironmentVolume.Active.Any(v=>v!=null && v.kind==MinecraftEnvironmentVolumeKind.Water && v.Volume.bounds.Contains(p));
+		return MinecraftEnvironmentVolume.Active.Any(v=>v!=null && v.kind==MinecraftEnvironmentVolume.Kind.Water && v.Volume.bounds.Contains(p));
 	}
 	void TickCart(Cart cart)
 	{

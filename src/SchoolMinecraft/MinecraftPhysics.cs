@@ -20,7 +20,7 @@ namespace SchoolMinecraft
         public bool creative, spectator;
         public PlayerPose pose = PlayerPose.Standing;
         public double fallDistance;
-        public double Height => pose == PlayerPose.Standing ? 1.8f : pose == PlayerPose.Crouching ? 1.5f : .6f;
+        public float Height => pose == PlayerPose.Standing ? 1.8f : pose == PlayerPose.Crouching ? 1.5f : .6f;
         public float EyeHeight => pose == PlayerPose.Standing ? 1.62f : pose == PlayerPose.Crouching ? 1.27f : .4f;
         public bool canSprint = true;
         public MinecraftAttributes attributes = new MinecraftAttributes();

@@ -1,0 +1,300 @@
+// Stand-in for the school game's two scenes, "MainMenu" and "School", built in code with what the project's scripts look up in them.
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.EventSystems;
+
+namespace School
+{
+    public static class Scenes
+    {
+        public static void Register()
+        {
+            EngineHost.RegisterScene("MainMenu", BuildMainMenu);
+            EngineHost.RegisterScene("School", BuildSchool);
+        }
+
+        static void BuildMainMenu()
+        {
+            EventSystem();
+            new GameObject("Story Start").AddComponent<StartButton>().currentMode = StartMode.Story;
+            new GameObject("Endless Start").AddComponent<StartButton>().currentMode = StartMode.Endless;
+            new GameObject("Minecraft Main Menu", typeof(RectTransform)).AddComponent<MinecraftMainMenu>();
+        }
+
+        static void BuildSchool()
+        {
+            EventSystem();
+            Material white = Colored("School White");
+
+            // The school: a floor and four walls, 200 units square.
+            Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(200, 1, 200));
+            Box("Wall", new Vector3(0, 10, 100.5f), new Vector3(200, 20, 1));
+            Box("Wall", new Vector3(0, 10, -100.5f), new Vector3(200, 20, 1));
+            Box("Wall", new Vector3(100.5f, 10, 0), new Vector3(1, 20, 200));
+            Box("Wall", new Vector3(-100.5f, 10, 0), new Vector3(1, 20, 200));
+            GameObject entrance = Box("WallEntrance", new Vector3(0, 10, -99.5f), new Vector3(20, 20, 1));
+            entrance.AddComponent<EntranceScript>();
+
+            GameObject navigation = new GameObject("School Navigation");
+            navigation.AddComponent<MinecraftSchoolNavigationData>().navigation = new NavMeshData();
+
+            // The player and the school's own camera.
+            GameObject player = new GameObject("Player");
+            player.tag = "Player";
+            player.transform.position = new Vector3(0, 4, 0);
+            CharacterController cc = player.AddComponent<CharacterController>();
+            cc.height = 8f;
+            cc.radius = 2f;
+            PlayerScript ps = player.AddComponent<PlayerScript>();
+            ps.cc = cc;
+            GameObject schoolCamera = new GameObject("Main Camera");
+            schoolCamera.transform.SetParent(player.transform, false);
+            schoolCamera.tag = "MainCamera";
+            schoolCamera.AddComponent<Camera>();
+
+            // The game controller, the HUD, the pause menu and the jump rope screen.
+            GameObject controller = new GameObject("GameController");
+            GameControllerScript gc = controller.AddComponent<GameControllerScript>();
+            gc.player = ps;
+            ps.gc = gc;
+            GameObject hud = new GameObject("Hud");
+            new GameObject("NotebookCount").transform.SetParent(hud.transform, false);
+            new GameObject("ItemSlots").transform.SetParent(hud.transform, false);
+            GameObject detention = new GameObject("DetentionText");
+            detention.transform.SetParent(hud.transform, false);
+            gc.hud = hud;
+            gc.pauseMenu = new GameObject("PauseMenu");
+            GameObject jumpRope = new GameObject("JumpRope");
+            JumpRopeScript rope = jumpRope.AddComponent<JumpRopeScript>();
+            rope.ps = ps;
+            jumpRope.SetActive(false);
+            ps.jumpRopeScreen = jumpRope;
+
+            // Wander targets for the school's characters.
+            GameObject selector = new GameObject("AI_LocationSelector");
+            AILocationSelectorScript wanderer = selector.AddComponent<AILocationSelectorScript>();
+            wanderer.ambience = selector.AddComponent<AmbienceScript>();
+            Vector3[] spots = { new Vector3(60, 4, 60), new Vector3(-60, 4, 60), new Vector3(60, 4, -60), new Vector3(-60, 4, -60), new Vector3(0, 4, 80) };
+            wanderer.newLocation = new Transform[spots.Length];
+            for (int i = 0; i < spots.Length; i++)
+            {
+                wanderer.newLocation[i] = new GameObject("Location " + i).transform;
+                wanderer.newLocation[i].position = spots[i];
+            }
+
+            // The school's characters.
+            GameObject tutor = Character("BaldiTutor", new Vector3(10, 4, 10), false);
+            gc.baldiTutor = tutor;
+            GameObject baldiObject = Character("Baldi", new Vector3(0, 4, 90), true);
+            BaldiScript baldi = baldiObject.AddComponent<BaldiScript>();
+            baldi.player = player.transform;
+            baldi.gc = gc;
+            baldi.wanderer = wanderer;
+            baldi.wanderTarget = selector.transform;
+            baldiObject.AddComponent<NavMeshAgentRay>().player = player.transform;
+            baldiObject.SetActive(false);
+            gc.baldi = baldiObject;
+            gc.baldiScrpt = baldi;
+
+            GameObject principalObject = Character("Principal of the Thing", new Vector3(-60, 4, 0), true);
+            PrincipalScript principal = principalObject.AddComponent<PrincipalScript>();
+            principal.player = player.transform;
+            principal.playerScript = ps;
+            principal.wanderer = wanderer;
+            principal.wanderTarget = selector.transform;
+            principal.audioDevice = principalObject.AddComponent<AudioSource>();
+            gc.principal = principalObject;
+
+            GameObject playtimeObject = Character("Playtime", new Vector3(60, 4, 0), true);
+            PlaytimeScript playtime = playtimeObject.AddComponent<PlaytimeScript>();
+            playtime.player = player.transform;
+            playtime.ps = ps;
+            playtime.wanderer = wanderer;
+            playtime.wanderTarget = selector.transform;
+            gc.playtimeScript = playtime;
+            ps.playtime = playtime;
+            rope.playtime = playtime;
+
+            GameObject bullyObject = Character("It's a Bully", new Vector3(0, 4, 50), false);
+            BullyScript bully = bullyObject.AddComponent<BullyScript>();
+            bully.player = player.transform;
+            bully.ps = ps;
+            gc.bully = bullyObject;
+            principal.bully = bully;
+
+            GameObject prizeObject = Character("1st Prize", new Vector3(60, 4, 60), true);
+            FirstPrizeScript prize = prizeObject.AddComponent<FirstPrizeScript>();
+            prize.player = player.transform;
+            prize.wanderer = wanderer;
+            prize.wanderTarget = selector.transform;
+            gc.firstPrize = prizeObject;
+            ps.firstPrize = prizeObject.GetComponent<NavMeshAgent>();
+            ps.firstPrizeTransform = prizeObject.transform;
+
+            GameObject sweepObject = Character("Gotta Sweep", new Vector3(-60, 4, 60), true);
+            SweepScript sweep = sweepObject.AddComponent<SweepScript>();
+            sweep.wanderer = wanderer;
+            sweep.wanderTarget = selector.transform;
+            gc.gottaSweep = sweepObject;
+            ps.gottaSweep = sweepObject.GetComponent<NavMeshAgent>();
+
+            GameObject craftersObject = Character("Arts and Crafters", new Vector3(-60, 4, -60), true);
+            CraftersScript crafters = craftersObject.AddComponent<CraftersScript>();
+            crafters.player = player.transform;
+            crafters.cc = cc;
+            crafters.playerCamera = schoolCamera.transform;
+
+            // Notebooks, an item to pick up, and doors.
+            Vector3[] notebooks = { new Vector3(0, 4, 20), new Vector3(30, 4, 40), new Vector3(-30, 4, 40) };
+            for (int i = 0; i < notebooks.Length; i++)
+            {
+                GameObject notebook = Box("Notebook", notebooks[i], new Vector3(2, 2, 2));
+                NotebookScript script = notebook.AddComponent<NotebookScript>();
+                script.player = player.transform;
+                script.gc = gc;
+            }
+            GameObject pickup = Box("Energy Bar", new Vector3(-20, 2, -20), new Vector3(2, 1, 2));
+            PickupScript item = pickup.AddComponent<PickupScript>();
+            item.player = player.transform;
+            item.gc = gc;
+            item.itemId = 1;
+
+            DoorScript office = ClassroomDoor("Office Door", new Vector3(-40, 0, -30), player.transform, baldi, white);
+            principal.officeDoor = office;
+            detention.AddComponent<DetentionTextScript>().door = office;
+            ClassroomDoor("Classroom Door", new Vector3(40, 0, -30), player.transform, baldi, white);
+            SwingingDoor("Swinging Door", new Vector3(0, 0, 70), white);
+
+            // The block mode: the player's parts, its camera and its model.
+            player.AddComponent<MinecraftPlayerController>();
+            player.AddComponent<MinecraftPlayerStats>();
+            player.AddComponent<MinecraftIntegrationManager>();
+
+            GameObject rig = new GameObject("MinecraftRig");
+            rig.AddComponent<MinecraftRigFollower>().target = player.transform;
+            GameObject model = new GameObject("MinecraftPlayerModel");
+            model.transform.SetParent(rig.transform, false);
+            foreach (string limb in new[] { "Head", "Body", "LeftArm", "RightArm", "LeftLeg", "RightLeg" })
+                new GameObject(limb).transform.SetParent(model.transform, false);
+            model.AddComponent<MinecraftModelAnimator>();
+
+            GameObject view = new GameObject("Minecraft Camera");
+            view.tag = "MainCamera";
+            view.AddComponent<Camera>();
+            view.AddComponent<MinecraftCamera>().playerBody = player.transform;
+        }
+
+        static void EventSystem()
+        {
+            GameObject events = new GameObject("EventSystem");
+            events.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            events.AddComponent<StandaloneInputModule>();
+        }
+
+        static Material Colored(string name)
+        {
+            return new Material(Shader.Find("Unlit/Color")) { name = name };
+        }
+
+        static GameObject Box(string name, Vector3 position, Vector3 size)
+        {
+            GameObject box = new GameObject(name);
+            box.transform.position = position;
+            box.AddComponent<BoxCollider>().size = size;
+            return box;
+        }
+
+        // A school character: a collider (a trigger for those that walk), a nav agent if it walks, and a sprite.
+        static GameObject Character(string name, Vector3 position, bool walks)
+        {
+            GameObject character = new GameObject(name);
+            character.tag = "NPC";
+            character.transform.position = position;
+            CapsuleCollider body = character.AddComponent<CapsuleCollider>();
+            body.radius = 2f;
+            body.height = 8f;
+            body.isTrigger = walks;
+            if (walks) character.AddComponent<NavMeshAgent>().baseOffset = 4f;
+            GameObject sprite = new GameObject("Sprite");
+            sprite.transform.SetParent(character.transform, false);
+            sprite.AddComponent<SpriteRenderer>();
+            sprite.AddComponent<Billboard>();
+            return character;
+        }
+
+        static DoorScript ClassroomDoor(string name, Vector3 position, Transform player, BaldiScript baldi, Material material)
+        {
+            GameObject root = new GameObject(name);
+            root.transform.position = position;
+            DoorScript door = root.AddComponent<DoorScript>();
+            door.player = player;
+            door.baldi = baldi;
+            door.closed = door.open = door.closedOutside = door.openOutside = material;
+            door.inside = Face(root, "Inside", material);
+            door.outside = Face(root, "Outside", material);
+            door.barrier = Child(root, "Barrier").AddComponent<BoxCollider>();
+            ((BoxCollider)door.barrier).center = new Vector3(0, 5, 0);
+            ((BoxCollider)door.barrier).size = new Vector3(5, 10, 1);
+            door.invisibleBarrier = Child(root, "InvisibleBarrier").AddComponent<BoxCollider>();
+            ((BoxCollider)door.invisibleBarrier).center = new Vector3(0, 5, 0);
+            ((BoxCollider)door.invisibleBarrier).size = new Vector3(5, 10, 1);
+            door.trigger = Trigger(root);
+            return door;
+        }
+
+        static void SwingingDoor(string name, Vector3 position, Material material)
+        {
+            GameObject root = new GameObject(name);
+            root.transform.position = position;
+            SwingingDoorScript door = root.AddComponent<SwingingDoorScript>();
+            door.closed = door.open = door.closedOutside = door.openOutside = material;
+            door.inside = Face(root, "Inside", material);
+            door.outside = Face(root, "Outside", material);
+            BoxCollider barrier = Child(root, "Barrier").AddComponent<BoxCollider>();
+            barrier.center = new Vector3(0, 5, 0);
+            barrier.size = new Vector3(5, 10, 1);
+            barrier.enabled = false;
+            door.barrier = barrier;
+            door.trigger = Trigger(root);
+            door.obstacle = Child(root, "Obstacle");
+            door.obstacle.SetActive(false);
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            GameObject child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        // A door's face: a 5 by 10 quad standing on the floor.
+        static MeshRenderer Face(GameObject parent, string name, Material material)
+        {
+            GameObject face = Child(parent, name);
+            Mesh mesh = new Mesh { name = "Door" };
+            mesh.vertices = new[] { new Vector3(-2.5f, 0, 0), new Vector3(2.5f, 0, 0), new Vector3(-2.5f, 10, 0), new Vector3(2.5f, 10, 0) };
+            mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
+            mesh.triangles = new[] { 0, 2, 1, 2, 3, 1 };
+            mesh.RecalculateBounds();
+            face.AddComponent<MeshFilter>().sharedMesh = mesh;
+            MeshRenderer renderer = face.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = material;
+            return renderer;
+        }
+
+        // The door's trigger: a box mesh a little thicker than the door.
+        static MeshCollider Trigger(GameObject parent)
+        {
+            Mesh mesh = new Mesh { name = "Door Trigger" };
+            Vector3[] corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -2.5f : 2.5f, (i & 2) == 0 ? 0 : 10, (i & 4) == 0 ? -1.5f : 1.5f);
+            mesh.vertices = corners;
+            mesh.triangles = new[] { 0, 1, 2, 1, 3, 2, 4, 6, 5, 5, 6, 7, 0, 4, 1, 1, 4, 5, 2, 3, 6, 3, 7, 6, 0, 2, 4, 2, 6, 4, 1, 5, 3, 3, 5, 7 };
+            mesh.RecalculateBounds();
+            MeshCollider trigger = Child(parent, "Trigger").AddComponent<MeshCollider>();
+            trigger.sharedMesh = mesh;
+            trigger.isTrigger = true;
+            return trigger;
+        }
+    }
+}

@@ -1,0 +1,161 @@
+// Stand-in for the school game's script GameControllerScript: counts notebooks, runs the math games, pauses.
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public class GameControllerScript : MonoBehaviour
+{
+    public PlayerScript player;
+    public BaldiScript baldiScrpt;
+    public GameObject baldiTutor;
+    public GameObject baldi;
+    public GameObject principal;
+    public GameObject bully;
+    public GameObject gottaSweep;
+    public GameObject firstPrize;
+    public PlaytimeScript playtimeScript;
+    public GameObject pauseMenu;
+    public GameObject hud;
+    public int notebooks;
+    public int maxNotebooks = 7;
+    public int[] item = new int[3];
+    public Texture[] itemTextures = new Texture[12];
+    public bool spoopMode;
+    public bool debugMode;
+    public bool isMinecraftMode;
+    public bool mouseLocked;
+    bool learningActive;
+    bool gamePaused;
+
+    public bool IsLearningActive { get { return learningActive; } }
+    public bool IsGamePaused { get { return gamePaused; } }
+
+    void Start()
+    {
+        if (pauseMenu != null) pauseMenu.SetActive(false);
+        LockMouse();
+    }
+
+    void Update()
+    {
+        if (!Input.GetKeyDown(KeyCode.Escape) || learningActive || MinecraftPauseOptions.BlocksLegacyPauseKey(this)) return;
+        // In the block mode, Esc that closes the chat, the inventory or another screen does not pause.
+        MinecraftIntegrationManager manager = MinecraftIntegrationManager.Instance;
+        if (manager != null && manager.isMinecraftMode && (manager.PauseInputConsumed || (!gamePaused && manager.InputBlocked))) return;
+        if (gamePaused) UnpauseGame(); else PauseGame();
+    }
+
+    void OnGUI()
+    {
+        if (hud == null || !hud.activeInHierarchy) return;
+        Transform count = hud.transform.Find("NotebookCount");
+        if (count != null && count.gameObject.activeInHierarchy)
+            GUI.Label(new Rect(10, 10, 200, 30), notebooks + "/" + maxNotebooks + " Notebooks");
+    }
+
+    public void CollectNotebook()
+    {
+        notebooks++;
+        if (spoopMode && baldiScrpt != null) baldiScrpt.GetAngry(1f);
+    }
+
+    public void ActivateLearningGame()
+    {
+        learningActive = true;
+        Time.timeScale = 0f;
+        UnlockMouse();
+        if (hud != null) hud.SetActive(false);
+        GameObject game = new GameObject("MathGame");
+        game.AddComponent<MathGameScript>().gc = this;
+    }
+
+    public void DeactivateLearningGame(GameObject subject)
+    {
+        learningActive = false;
+        Object.Destroy(subject);
+        if (hud != null) hud.SetActive(true);
+        Time.timeScale = 1f;
+        LockMouse();
+        // The first notebook wakes Baldi.
+        if (!spoopMode && notebooks > 0)
+        {
+            spoopMode = true;
+            if (baldiTutor != null) baldiTutor.SetActive(false);
+            if (baldi != null) baldi.SetActive(true);
+        }
+    }
+
+    public void CollectItem(int id)
+    {
+        for (int i = 0; i < item.Length; i++)
+        {
+            if (item[i] == 0)
+            {
+                item[i] = id;
+                return;
+            }
+        }
+        item[0] = id;
+    }
+
+    // Uses a school item from the block mode's hotbar; true when it was used up.
+    public bool UseMinecraftSchoolItem(int id)
+    {
+        switch (id)
+        {
+            case 1:
+                return true;
+            case 4:
+                GameObject spray = new GameObject("BSODA");
+                spray.transform.SetPositionAndRotation(player.transform.position, player.transform.rotation);
+                spray.AddComponent<BsodaSparyScript>();
+                return true;
+            case 6:
+                if (baldiScrpt == null) return false;
+                baldiScrpt.ActivateAntiHearing(30f);
+                return true;
+            case 7:
+                GameObject clock = new GameObject("Alarm Clock");
+                clock.transform.position = player.transform.position;
+                clock.AddComponent<AlarmClockScript>().baldi = baldiScrpt;
+                return true;
+        }
+        return false;
+    }
+
+    public void LockMouse()
+    {
+        if (learningActive || gamePaused) return;
+        Cursor.lockState = CursorLockMode.Locked;
+        Cursor.visible = false;
+        mouseLocked = true;
+    }
+
+    public void UnlockMouse()
+    {
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
+        mouseLocked = false;
+    }
+
+    public void PauseGame()
+    {
+        gamePaused = true;
+        Time.timeScale = 0f;
+        if (pauseMenu != null) pauseMenu.SetActive(true);
+        UnlockMouse();
+    }
+
+    public void UnpauseGame()
+    {
+        gamePaused = false;
+        Time.timeScale = 1f;
+        if (pauseMenu != null) pauseMenu.SetActive(false);
+        LockMouse();
+    }
+
+    public void ExitGame()
+    {
+        Time.timeScale = 1f;
+        SceneManager.LoadSceneAsync("MainMenu");
+    }
+}

@@ -1,0 +1,114 @@
+// Stand-in for the school game's script PlayerScript: the school's runner, moved by its CharacterController.
+using UnityEngine;
+using UnityEngine.AI;
+
+public class PlayerScript : MonoBehaviour
+{
+    public GameControllerScript gc;
+    public CharacterController cc;
+    public GameObject jumpRopeScreen;
+    public PlaytimeScript playtime;
+    public NavMeshAgent gottaSweep;
+    public NavMeshAgent firstPrize;
+    public Transform firstPrizeTransform;
+    public float walkSpeed = 10f;
+    public float runSpeed = 16f;
+    public float mouseSensitivity = 2f;
+    // Height of the transform above the feet.
+    public float height = 4f;
+    public float sweepingFailsave;
+    public float guilt;
+    public string guiltType;
+    public bool gameOver;
+    public bool jumpRope;
+    public bool sweeping;
+    public bool hugging;
+    public bool bootsActive;
+    public bool isMinecraftMode;
+
+    void Start()
+    {
+        if (cc == null) cc = GetComponent<CharacterController>();
+    }
+
+    void Update()
+    {
+        if (guilt > 0f) guilt -= Time.deltaTime;
+        if (sweepingFailsave > 0f) sweepingFailsave -= Time.deltaTime;
+        else { sweeping = false; hugging = false; }
+        // The block mode moves the player with its own controller.
+        if (isMinecraftMode || gameOver || Time.timeScale == 0f || cc == null) return;
+        if (gc != null && gc.mouseLocked) transform.Rotate(Vector3.up * Input.GetAxis("Mouse X") * mouseSensitivity);
+        Vector3 move = Vector3.zero;
+        if (!jumpRope)
+        {
+            if (Input.GetKey(KeyCode.W)) move += transform.forward;
+            if (Input.GetKey(KeyCode.S)) move -= transform.forward;
+            if (Input.GetKey(KeyCode.D)) move += transform.right;
+            if (Input.GetKey(KeyCode.A)) move -= transform.right;
+        }
+        bool running = Input.GetKey(KeyCode.LeftShift);
+        if (running && move != Vector3.zero) ResetGuilt("running", 0.1f);
+        Vector3 velocity = move.normalized * (running ? runSpeed : walkSpeed);
+        if (sweeping && gottaSweep != null) velocity += gottaSweep.velocity;
+        else if (hugging && firstPrize != null) velocity += firstPrize.velocity;
+        cc.Move((velocity + Vector3.down * 20f) * Time.deltaTime);
+    }
+
+    // Keeps the larger of the running guilt and the new one.
+    public void ResetGuilt(string type, float amount)
+    {
+        if (amount >= guilt)
+        {
+            guilt = amount;
+            guiltType = type;
+        }
+    }
+
+    public void ActivateJumpRope()
+    {
+        if (jumpRopeScreen != null) jumpRopeScreen.SetActive(true);
+        jumpRope = true;
+    }
+
+    public void DeactivateJumpRope()
+    {
+        if (jumpRopeScreen != null) jumpRopeScreen.SetActive(false);
+        jumpRope = false;
+    }
+
+    void OnTriggerEnter(Collider other)
+    {
+        if (MinecraftNativeNpcClone.PlayerContact(this, other, 0)) return;
+        if (other.transform.name == "Baldi" && !gc.debugMode)
+        {
+            // In the block mode a catch is a hit that a totem can stop.
+            if (MinecraftCombat.HandleContact(other)) return;
+            gameOver = true;
+        }
+        else if (other.transform.name == "Playtime" && !jumpRope && playtime != null && playtime.playCool <= 0f)
+        {
+            ActivateJumpRope();
+        }
+    }
+
+    void OnTriggerStay(Collider other)
+    {
+        if (MinecraftNativeNpcClone.PlayerContact(this, other, 1)) return;
+        if (other.transform.name == "Gotta Sweep")
+        {
+            sweeping = true;
+            sweepingFailsave = 1f;
+        }
+        else if (other.transform.name == "1st Prize" && firstPrize != null && firstPrize.velocity.magnitude > 5f)
+        {
+            hugging = true;
+            sweepingFailsave = 1f;
+        }
+    }
+
+    void OnTriggerExit(Collider other)
+    {
+        MinecraftNativeNpcClone.PlayerContact(this, other, 2);
+    }
+}

@@ -1,0 +1,85 @@
+// Stand-in for the game engine: Vector2Int and Vector3Int.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Vector2Int : IEquatable<Vector2Int>
+    {
+        public int x;
+        public int y;
+
+        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+
+        public static Vector2Int zero => new Vector2Int(0, 0);
+
+        public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
+        public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
+        public static Vector2Int operator *(Vector2Int a, int b) => new Vector2Int(a.x * b, a.y * b);
+        public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
+        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
+
+        public bool Equals(Vector2Int other) => x == other.x && y == other.y;
+        public override bool Equals(object other) => other is Vector2Int v && Equals(v);
+        public override int GetHashCode() => (x * 73856093) ^ (y * 19349663);
+        public override string ToString() => "(" + x + ", " + y + ")";
+    }
+
+    [Serializable]
+    public struct Vector3Int : IEquatable<Vector3Int>
+    {
+        public int x;
+        public int y;
+        public int z;
+
+        public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
+
+        public int this[int index]
+        {
+            get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3Int index " + index) };
+            set
+            {
+                switch (index)
+                {
+                    case 0: x = value; break;
+                    case 1: y = value; break;
+                    case 2: z = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid Vector3Int index " + index);
+                }
+            }
+        }
+
+        public static Vector3Int zero => new Vector3Int(0, 0, 0);
+        public static Vector3Int up => new Vector3Int(0, 1, 0);
+        public static Vector3Int down => new Vector3Int(0, -1, 0);
+        public static Vector3Int left => new Vector3Int(-1, 0, 0);
+        public static Vector3Int right => new Vector3Int(1, 0, 0);
+        public static Vector3Int forward => new Vector3Int(0, 0, 1);
+        public static Vector3Int back => new Vector3Int(0, 0, -1);
+
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+        public int sqrMagnitude => x * x + y * y + z * z;
+
+        public static float Distance(Vector3Int a, Vector3Int b) => (a - b).magnitude;
+        public static Vector3Int Min(Vector3Int a, Vector3Int b) => new Vector3Int(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+        public static Vector3Int Max(Vector3Int a, Vector3Int b) => new Vector3Int(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        public static Vector3Int FloorToInt(Vector3 v) => new Vector3Int(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y), Mathf.FloorToInt(v.z));
+        public static Vector3Int RoundToInt(Vector3 v) => new Vector3Int(Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.y), Mathf.RoundToInt(v.z));
+
+        public static Vector3Int operator +(Vector3Int a, Vector3Int b) => new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3Int operator -(Vector3Int a, Vector3Int b) => new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3Int operator -(Vector3Int a) => new Vector3Int(-a.x, -a.y, -a.z);
+        public static Vector3Int operator *(Vector3Int a, int b) => new Vector3Int(a.x * b, a.y * b, a.z * b);
+        public static Vector3Int operator *(int b, Vector3Int a) => new Vector3Int(a.x * b, a.y * b, a.z * b);
+        public static Vector3Int operator /(Vector3Int a, int b) => new Vector3Int(a.x / b, a.y / b, a.z / b);
+        public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
+        public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
+        public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
+
+        public bool Equals(Vector3Int other) => x == other.x && y == other.y && z == other.z;
+        public override bool Equals(object other) => other is Vector3Int v && Equals(v);
+        public override int GetHashCode() => (x * 73856093) ^ (y * 19349663) ^ (z * 83492791);
+        public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
+    }
+}
