@@ -37,7 +37,7 @@ public class GameControllerScript : MonoBehaviour
 
     void Update()
     {
-        if (!Input.GetKeyDown(KeyCode.Escape) || learningActive || MinecraftPauseOptions.BlocksLegacyPauseKey(this)) return;
+        if (!InputManager.Instance.GetActionKeyDown(InputAction.PauseOrCancel) || learningActive || MinecraftPauseOptions.BlocksLegacyPauseKey(this)) return;
         // In the block mode, Esc that closes the chat, the inventory or another screen does not pause.
         MinecraftIntegrationManager manager = MinecraftIntegrationManager.Instance;
         if (manager != null && manager.isMinecraftMode && (manager.PauseInputConsumed || (!gamePaused && manager.InputBlocked))) return;

@@ -1,4 +1,4 @@
-// Stand-in for the school game's script JumpRopeScript: the jump rope screen; five jumps with Space end it.
+// Stand-in for the school game's script JumpRopeScript: the jump rope screen; five jumps (the jump key) end it.
 using UnityEngine;
 
 public class JumpRopeScript : MonoBehaviour
@@ -14,7 +14,7 @@ public class JumpRopeScript : MonoBehaviour
 
     void Update()
     {
-        if (!Input.GetKeyDown(KeyCode.Space)) return;
+        if (!InputManager.Instance.GetActionKeyDown(InputAction.Jump)) return;
         jumps++;
         if (jumps < 5) return;
         if (playtime != null) playtime.playCool = 15f;

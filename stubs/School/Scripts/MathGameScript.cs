@@ -17,11 +17,9 @@ public class MathGameScript : MonoBehaviour
     void Update()
     {
         foreach (char c in Input.inputString)
-        {
-            if (c == '\n' || c == '\r') Submit();
-            else if (c == '\b') { if (answer.Length > 0) answer = answer.Substring(0, answer.Length - 1); }
-            else if (char.IsDigit(c) || c == '-') answer += c;
-        }
+            if (char.IsDigit(c) || c == '-') answer += c;
+        if (Input.GetKeyDown(KeyCode.Backspace) && answer.Length > 0) answer = answer.Substring(0, answer.Length - 1);
+        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) Submit();
     }
 
     void Submit()

@@ -42,12 +42,13 @@ public class PlayerScript : MonoBehaviour
         Vector3 move = Vector3.zero;
         if (!jumpRope)
         {
-            if (Input.GetKey(KeyCode.W)) move += transform.forward;
-            if (Input.GetKey(KeyCode.S)) move -= transform.forward;
-            if (Input.GetKey(KeyCode.D)) move += transform.right;
-            if (Input.GetKey(KeyCode.A)) move -= transform.right;
+            InputManager input = InputManager.Instance;
+            if (input.GetActionKey(InputAction.MoveForward)) move += transform.forward;
+            if (input.GetActionKey(InputAction.MoveBackward)) move -= transform.forward;
+            if (input.GetActionKey(InputAction.MoveRight)) move += transform.right;
+            if (input.GetActionKey(InputAction.MoveLeft)) move -= transform.right;
         }
-        bool running = Input.GetKey(KeyCode.LeftShift);
+        bool running = InputManager.Instance.GetActionKey(InputAction.Run);
         if (running && move != Vector3.zero) ResetGuilt("running", 0.1f);
         Vector3 velocity = move.normalized * (running ? runSpeed : walkSpeed);
         if (sweeping && gottaSweep != null) velocity += gottaSweep.velocity;

@@ -37,7 +37,7 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
-        Rect rect = new Rect(0f, 0f, 1f, 1f);
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
         // The enabled cameras of active objects.
         public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();

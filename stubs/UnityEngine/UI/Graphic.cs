@@ -53,7 +53,7 @@ namespace UnityEngine.UI
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
     }
 
-    /// <summary>A drawn UI element; it keeps what is set on it and builds its mesh when asked, drawing nothing.</summary>
+    /// <summary>A drawn UI element; it keeps what is set on it and draws nothing.</summary>
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
@@ -66,21 +66,12 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
 
-        internal bool verticesDirty = true;
-
-        public virtual void SetVerticesDirty() { verticesDirty = true; }
+        public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
 
         public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
-
-        /// <summary>Fills a vertex helper from OnPopulateMesh, as a canvas rebuild would.</summary>
-        internal void Rebuild(VertexHelper vh)
-        {
-            verticesDirty = false;
-            OnPopulateMesh(vh);
-        }
 
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
     }
