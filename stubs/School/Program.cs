@@ -32,7 +32,7 @@ namespace School
             return 0;
         }
 
-        static void Run(string line)
+        public static void Run(string line)
         {
             if (line.Length == 0 || line.StartsWith("#")) return;
             int space = line.IndexOf(' ');
@@ -111,7 +111,7 @@ namespace School
         }
 
         // The chat keeps its received lines to itself; they are read as the chat draws them.
-        static string[] ChatLines()
+        public static string[] ChatLines()
         {
             var chat = MinecraftChatSystem.Instance;
             if (chat == null) return new string[0];

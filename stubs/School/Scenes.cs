@@ -41,9 +41,10 @@ namespace School
             // The player and the school's own camera.
             GameObject player = new GameObject("Player");
             player.tag = "Player";
-            player.transform.position = new Vector3(0, 4, 0);
+            player.transform.position = Vector3.zero;
             CharacterController cc = player.AddComponent<CharacterController>();
             cc.height = 8f;
+            cc.center = new Vector3(0, 4, 0);
             cc.radius = 2f;
             PlayerScript ps = player.AddComponent<PlayerScript>();
             ps.cc = cc;
