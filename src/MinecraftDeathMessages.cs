@@ -64,25 +64,22 @@ public static class MinecraftDeathLanguage
     /// plain "%s" markers take the arguments in order from the first; surplus "%s" markers stay as
     /// they are.
     /// </summary>
-    public static string Text(string key, params string[] args)
+    public static string Text(string key, params string[] args) => Text(ref values, "MinecraftUI/death_language", key, args);
+
+    /// <summary>
+    /// Text from the language file at path (read once into values), shared with MinecraftCommandLanguage.
+    /// </summary>
+    internal static string Text(ref Dictionary<string, string> values, string path, string key, string[] args)
     {
         if (values == null)
         {
             values = new Dictionary<string, string>(System.StringComparer.Ordinal);
-            TextAsset asset = Resources.Load<TextAsset>("MinecraftUI/death_language");
+            TextAsset asset = Resources.Load<TextAsset>(path);
             if (asset != null)
                 foreach (Entry entry in JsonUtility.FromJson<Data>(asset.text).entries) values[entry.key] = entry.value;
         }
         string pattern;
         if (!values.TryGetValue(key, out pattern)) pattern = key;
-        return Substitute(pattern, args);
-    }
-
-    /// <summary>
-    /// The substitution of Text, shared with MinecraftCommandLanguage.
-    /// </summary>
-    internal static string Substitute(string pattern, string[] args)
-    {
         for (int i = 0; i < args.Length; i++) pattern = pattern.Replace("%" + (i + 1) + "$s", args[i] ?? "");
         int sequential = 0;
         while (pattern.Contains("%s") && sequential < args.Length)
