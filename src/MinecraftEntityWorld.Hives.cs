@@ -50,7 +50,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         a.health.gameObject.SetActive(true);
         a.health.TeleportFeet(MinecraftBlockWorld.CellOrigin(exit) + new Vector3(.5f, .5f - a.Height * .5f, .5f) * scale);
         a.motionReady = false; ResetInterpolation(a);
-        a.beeStored = false; a.beeHiveCooldown = 400;
+        a.beeStored = false; a.beeHiveCooldown = 400; a.Goal = "idle";
         if (hive != null && !emergency && a.beeNectar) { a.beeNectar = false; if (HoneyLevel(hive) < 5) SetHoneyLevel(hive, HoneyLevel(hive) + 1); }
         MinecraftAudio.PlayAt("block.beehive.exit", a.health.FeetPosition);
         return true;

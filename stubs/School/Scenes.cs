@@ -26,8 +26,8 @@ namespace School
             EventSystem();
             Material white = Colored("School White");
 
-            // The school: a floor and four walls, 200 units square.
-            Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(200, 1, 200));
+            // The school: a floor and four walls, 200 units square. The floor is a flat quad mesh named "Floor", as the respawn search looks for.
+            Floor(100f);
             Box("Wall", new Vector3(0, 10, 100.5f), new Vector3(200, 20, 1));
             Box("Wall", new Vector3(0, 10, -100.5f), new Vector3(200, 20, 1));
             Box("Wall", new Vector3(100.5f, 10, 0), new Vector3(1, 20, 200));
@@ -203,6 +203,22 @@ namespace School
             box.transform.position = position;
             box.AddComponent<BoxCollider>().size = size;
             return box;
+        }
+
+        // The floor: a quad at height 0 reaching half units from the centre each way, facing up.
+        static void Floor(float half)
+        {
+            Mesh mesh = new Mesh { name = "Floor" };
+            mesh.vertices = new[] { new Vector3(-half, 0, -half), new Vector3(half, 0, -half), new Vector3(-half, 0, half), new Vector3(half, 0, half) };
+            mesh.triangles = new[] { 0, 2, 1, 2, 3, 1 };
+            mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            // Drawn like the school's floor, so the block mode can place on it and break it into tiles.
+            GameObject floor = new GameObject("Floor");
+            floor.AddComponent<MeshFilter>().sharedMesh = mesh;
+            floor.AddComponent<MeshRenderer>().sharedMaterial = Colored("School Floor");
+            floor.AddComponent<MeshCollider>().sharedMesh = mesh;
         }
 
         // A school character: a collider (a trigger for those that walk), a nav agent if it walks, and a sprite.

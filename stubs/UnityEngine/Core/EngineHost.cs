@@ -152,6 +152,7 @@ namespace UnityEngine
             Application.ResetState();
             Resources.ResetState();
             PlayerPrefs.ResetState();
+            Random.ResetState();
             Event.current = null;
             ResetHook?.Invoke();
         }

@@ -9,6 +9,8 @@ namespace UnityEngine
 
         static Random() { InitState(0x1F123BB5); }
 
+        internal static void ResetState() => InitState(0x1F123BB5);
+
         static void InitState(int seed)
         {
             s0 = (uint)seed;
