@@ -50,6 +50,7 @@ namespace School
             ps.cc = cc;
             GameObject schoolCamera = new GameObject("Main Camera");
             schoolCamera.transform.SetParent(player.transform, false);
+            schoolCamera.transform.localPosition = new Vector3(0, ps.height, 0);
             schoolCamera.tag = "MainCamera";
             schoolCamera.AddComponent<Camera>();
 
@@ -151,12 +152,12 @@ namespace School
             {
                 GameObject notebook = Box("Notebook", notebooks[i], new Vector3(2, 2, 2));
                 NotebookScript script = notebook.AddComponent<NotebookScript>();
-                script.player = player.transform;
+                script.player = schoolCamera.transform;
                 script.gc = gc;
             }
-            GameObject pickup = Box("Energy Bar", new Vector3(-20, 2, -20), new Vector3(2, 1, 2));
+            GameObject pickup = Box("Energy Bar", new Vector3(-20, 4, -20), new Vector3(2, 1, 2));
             PickupScript item = pickup.AddComponent<PickupScript>();
-            item.player = player.transform;
+            item.player = schoolCamera.transform;
             item.gc = gc;
             item.itemId = 1;
 

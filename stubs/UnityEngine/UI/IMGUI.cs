@@ -1,4 +1,4 @@
-// Stand-in for the game engine: the immediate-mode GUI (GUI, GUIStyle, GUISkin, GUIUtility); drawing records labels only.
+// Stand-in for the game engine: the immediate-mode GUI (GUI, GUIStyle, GUISkin, GUIUtility); drawing records labels and textures.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -48,6 +48,7 @@ namespace UnityEngine
     public static class GUI
     {
         static readonly List<(Rect rect, string text)> drawn = new List<(Rect, string)>();
+        static readonly List<(Rect rect, Texture image)> drawnTextures = new List<(Rect, Texture)>();
         static readonly Stack<Vector2> groups = new Stack<Vector2>();
         static Vector2 groupOffset;
 
@@ -59,27 +60,39 @@ namespace UnityEngine
 
         /// <summary>What GUI.Label drew in this frame's Repaint rounds, in screen pixels with a top-left origin.</summary>
         public static IReadOnlyList<(Rect rect, string text)> Drawn => drawn;
+        /// <summary>What GUI.DrawTexture and DrawTextureWithTexCoords drew in this frame's Repaint rounds, in screen pixels with a top-left origin.</summary>
+        public static IReadOnlyList<(Rect rect, Texture image)> DrawnTextures => drawnTextures;
 
         internal static void ClearDrawn()
         {
             drawn.Clear();
+            drawnTextures.Clear();
             groups.Clear();
             groupOffset = Vector2.zero;
         }
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
+        {
+            if (Event.current == null || Event.current.type != EventType.Repaint || image == null) return;
+            drawnTextures.Add((ToScreen(position), image));
+        }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
             if (Event.current == null || Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text)) return;
+            drawn.Add((ToScreen(position), text));
+        }
+
+        static Rect ToScreen(Rect position)
+        {
             Vector3 min = matrix.MultiplyPoint3x4(new Vector3(position.xMin + groupOffset.x, position.yMin + groupOffset.y, 0f));
             Vector3 max = matrix.MultiplyPoint3x4(new Vector3(position.xMax + groupOffset.x, position.yMax + groupOffset.y, 0f));
-            drawn.Add((Rect.MinMaxRect(min.x, min.y, max.x, max.y), text));
+            return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
         }
 
         public static void BeginGroup(Rect position)
