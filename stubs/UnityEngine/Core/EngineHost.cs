@@ -613,6 +613,7 @@ namespace UnityEngine
             if (go.isDestroyed) return;
             go.transform.parentTransform?.children.Remove(go.transform);
             go.transform.parentTransform = null;
+            Transform.changes++;
             KillHierarchy(go.transform);
         }
 

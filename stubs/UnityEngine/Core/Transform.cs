@@ -57,12 +57,20 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
+        // Counts every change to any transform; a world matrix worked out since the last change still holds.
+        internal static int changes;
+        int worldAt = -1;
+        Matrix4x4 world;
+
         public Matrix4x4 localToWorldMatrix
         {
             get
             {
+                if (worldAt == changes) return world;
                 var m = Matrix4x4.TRS(localPos, localRot, localScl);
-                return parentTransform == null ? m : parentTransform.localToWorldMatrix * m;
+                world = parentTransform == null ? m : parentTransform.localToWorldMatrix * m;
+                worldAt = changes;
+                return world;
             }
         }
 
@@ -70,6 +78,7 @@ namespace UnityEngine
 
         void Changed()
         {
+            changes++;
             hasChanged = true;
             foreach (var child in children) child.Changed();
         }
@@ -222,6 +231,7 @@ namespace UnityEngine
         /// <summary>Takes over the state of the transform this one replaces (a RectTransform added to an object).</summary>
         internal void TakeOver(Transform old)
         {
+            changes++;
             localPos = old.localPos;
             localRot = old.localRot;
             localScl = old.localScl;
@@ -235,6 +245,7 @@ namespace UnityEngine
 
         internal void CopyLocal(Transform source)
         {
+            changes++;
             localPos = source.localPos;
             localRot = source.localRot;
             localScl = source.localScl;
@@ -242,6 +253,7 @@ namespace UnityEngine
 
         internal void AttachClone(Transform p)
         {
+            changes++;
             parentTransform = p;
             p.children.Add(this);
         }
