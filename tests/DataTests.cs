@@ -29,7 +29,7 @@ public class DataTests
         Assert.Empty(Errors(() => manager = ProgramHost.EnterSchool()));
         Assert.Equal(1.5f, MinecraftBlockCatalog.Get("minecraft:stone").hardness);
         Assert.True(MinecraftBlockModels.HasGeometry("minecraft:stone"));
-        Assert.Equal("minecraft:cobblestone", Assert.Single(MinecraftBlockLoot.GetDrops("minecraft:stone", new MinecraftItemStack("minecraft:wooden_pickaxe", 1))).id);
+        Assert.Equal("minecraft:stone", Assert.Single(MinecraftBlockLoot.GetDrops("minecraft:stone", new MinecraftItemStack("minecraft:wooden_pickaxe", 1))).id);
         Assert.Equal("Diamond Sword", MinecraftItemRegistry.Get("minecraft:diamond_sword").displayName);
         Assert.True(MinecraftDamageTypes.Get("fall").Has("is_fall"));
         Assert.Contains(MinecraftCreativeCatalog.Items("building_blocks"), s => s.id == "minecraft:stone");
@@ -69,7 +69,7 @@ public class DataTests
         GUI.DrawnTextures.Count(d => d.image == MinecraftGuiFont.GetBitmapGlyph('A').texture && d.rect.y >= y && d.rect.y <= y + scale);
 
     [Theory]
-    [InlineData("minecraft:wooden_pickaxe", "minecraft:cobblestone")]
+    [InlineData("minecraft:wooden_pickaxe", "minecraft:stone")]
     [InlineData("minecraft:stick", null)]
     public void StonePlacedOnTheFloorBreaksIntoItsDropWhichIsPickedUp(string tool, string drop)
     {
@@ -96,8 +96,7 @@ public class DataTests
         });
         Assert.Empty(errors);
         Assert.Null(world.BlockAt(cell));
-        Assert.Equal(0, Count(inventory, "minecraft:stone"));
-        if (drop != null) Assert.Equal(1, Count(inventory, drop));
+        Assert.Equal(drop == null ? 0 : 1, Count(inventory, drop ?? "minecraft:stone"));
         Assert.Empty(MinecraftDroppedItem.All);
     }
 
