@@ -371,9 +371,9 @@ namespace UnityEngine
         static void RunGui()
         {
             var list = Phase("OnGUI");
-            var rounds = new List<Event> { new Event(EventType.Layout) { mousePosition = Input.GuiMousePosition } };
+            var rounds = new List<Event> { new Event(EventType.Layout) { screenPosition = Input.GuiMousePosition } };
             rounds.AddRange(Input.TakeGuiEvents());
-            rounds.Add(new Event(EventType.Repaint) { mousePosition = Input.GuiMousePosition });
+            rounds.Add(new Event(EventType.Repaint) { screenPosition = Input.GuiMousePosition });
             foreach (var e in rounds)
             {
                 Event.current = e;

@@ -78,14 +78,14 @@ namespace UnityEngine
             pendingKeys.Add((key, pressed));
             if (pressed) hostHeld.Add(key); else hostHeld.Remove(key);
             if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) return;
-            pendingGui.Add(new Event(pressed ? EventType.KeyDown : EventType.KeyUp) { keyCode = key, modifiers = Modifiers(), mousePosition = GuiPosition(pendingPosition) });
+            pendingGui.Add(new Event(pressed ? EventType.KeyDown : EventType.KeyUp) { keyCode = key, modifiers = Modifiers(), screenPosition = GuiPosition(pendingPosition) });
         }
 
         internal static void FeedMouseButton(int button, bool pressed)
         {
             FeedKey(KeyCode.Mouse0 + button, pressed);
             pendingGui.Add(new Event(pressed ? EventType.MouseDown : EventType.MouseUp)
-                { button = button, clickCount = 1, modifiers = Modifiers(), mousePosition = GuiPosition(pendingPosition) });
+                { button = button, clickCount = 1, modifiers = Modifiers(), screenPosition = GuiPosition(pendingPosition) });
         }
 
         internal static void FeedMouseMove(Vector2 screenPosition) { pendingPosition = screenPosition; }
@@ -93,14 +93,14 @@ namespace UnityEngine
         internal static void FeedScroll(float delta)
         {
             pendingScroll += delta;
-            pendingGui.Add(new Event(EventType.ScrollWheel) { delta = new Vector2(0f, -delta), modifiers = Modifiers(), mousePosition = GuiPosition(pendingPosition) });
+            pendingGui.Add(new Event(EventType.ScrollWheel) { delta = new Vector2(0f, -delta), modifiers = Modifiers(), screenPosition = GuiPosition(pendingPosition) });
         }
 
         internal static void FeedText(string text)
         {
             pendingText.Append(text);
             foreach (char c in text)
-                pendingGui.Add(new Event(EventType.KeyDown) { character = c, modifiers = Modifiers(), mousePosition = GuiPosition(pendingPosition) });
+                pendingGui.Add(new Event(EventType.KeyDown) { character = c, modifiers = Modifiers(), screenPosition = GuiPosition(pendingPosition) });
         }
 
         static Vector2 GuiPosition(Vector2 p) => new Vector2(p.x, Screen.height - p.y);

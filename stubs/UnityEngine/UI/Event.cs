@@ -28,8 +28,10 @@ namespace UnityEngine
         public EventType rawType { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        /// <summary>Pointer position in GUI space (top-left origin).</summary>
-        public Vector2 mousePosition { get; set; }
+        /// <summary>Pointer position in the GUI space of the current GUI.matrix and group (top-left origin), as the engine maps it.</summary>
+        public Vector2 mousePosition { get => GUI.ToGuiPoint(screenPosition); set => screenPosition = GUI.ToScreenPoint(value); }
+        /// <summary>Pointer position in screen pixels (top-left origin), as the host fed it.</summary>
+        internal Vector2 screenPosition;
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }

@@ -95,6 +95,19 @@ namespace UnityEngine
             return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
         }
 
+        /// <summary>A point in screen pixels mapped into the current GUI space: through the inverse of GUI.matrix, then into the group.</summary>
+        internal static Vector2 ToGuiPoint(Vector2 screen)
+        {
+            Vector3 p = matrix.inverse.MultiplyPoint3x4(new Vector3(screen.x, screen.y, 0f));
+            return new Vector2(p.x - groupOffset.x, p.y - groupOffset.y);
+        }
+
+        internal static Vector2 ToScreenPoint(Vector2 gui)
+        {
+            Vector3 p = matrix.MultiplyPoint3x4(new Vector3(gui.x + groupOffset.x, gui.y + groupOffset.y, 0f));
+            return new Vector2(p.x, p.y);
+        }
+
         public static void BeginGroup(Rect position)
         {
             groups.Push(groupOffset);
