@@ -1,5 +1,6 @@
 // The start: registers the school game's scenes, boots the engine stand-in from "MainMenu" and steps it frame by frame,
 // feeding it a user's actions read from standard input (see README.md), until the game quits or the input ends.
+// With `-executeMethod Class.Method` it does the engine's part of that option instead: it runs the method once the engine has booted.
 using System;
 using System.Collections;
 using System.Linq;
@@ -17,6 +18,8 @@ namespace School
         {
             Scenes.Register();
             EngineHost.Boot();
+            int execute = Array.IndexOf(args, "-executeMethod");
+            if (execute >= 0) return ExecuteMethod(execute + 1 < args.Length ? args[execute + 1] : "");
             if (args.Contains("--minecraft-smoke-test"))
             {
                 // The project's self-test drives everything and ends the run through Application.Quit.
@@ -30,6 +33,36 @@ namespace School
                 if (EngineHost.QuitRequested) return EngineHost.ExitCode;
             }
             return 0;
+        }
+
+        /// <summary>Runs the public static method named "Class.Method" from the project's scripts, prints what it returns or the
+        /// exception that it throws, and answers the exit code: 0 when it returned, 1 when it threw or was not found.</summary>
+        public static int ExecuteMethod(string name)
+        {
+            int dot = name.LastIndexOf('.');
+            Type type = dot > 0 ? typeof(MinecraftChatSystem).Assembly.GetType(name.Substring(0, dot)) : null;
+            if (type == null)
+            {
+                Console.WriteLine("executeMethod class '" + (dot > 0 ? name.Substring(0, dot) : name) + "' could not be found.");
+                return 1;
+            }
+            MethodInfo method = type.GetMethod(name.Substring(dot + 1), BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
+            if (method == null)
+            {
+                Console.WriteLine("executeMethod method '" + name.Substring(dot + 1) + "' in class '" + type.FullName + "' could not be found.");
+                return 1;
+            }
+            try
+            {
+                object result = method.Invoke(null, null);
+                if (result != null) Console.WriteLine(result);
+                return 0;
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.WriteLine(e.InnerException);
+                return 1;
+            }
         }
 
         public static void Run(string line)
