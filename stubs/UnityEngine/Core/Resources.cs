@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
@@ -28,7 +29,8 @@ namespace UnityEngine
 
     /// <summary>
     /// Loads Path.Combine(AppContext.BaseDirectory, "Resources", path + extension): .json/.txt/.bytes (and other text) as TextAsset,
-    /// .png/.jpg as Texture2D, .shader as a Shader, .ogg/.wav/.mp3 as an AudioClip placeholder. No file answers null. Assets are cached.
+    /// .png/.jpg as Texture2D, .shader as a Shader named as its file writes it (Shader "Name"; an empty file: its file name),
+    /// .ogg/.wav/.mp3 as an AudioClip placeholder. No file answers null. Assets are cached.
     /// </summary>
     public static class Resources
     {
@@ -101,7 +103,8 @@ namespace UnityEngine
                     texture.LoadImage(File.ReadAllBytes(file));
                     return texture;
                 case ".shader":
-                    return Shader.Placeholder(name);
+                    var written = Regex.Match(File.ReadAllText(file), "^\\s*Shader\\s+\"([^\"]+)\"");
+                    return Shader.Placeholder(written.Success ? written.Groups[1].Value : name);
                 case ".ogg":
                 case ".wav":
                 case ".mp3":
