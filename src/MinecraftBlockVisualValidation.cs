@@ -74,7 +74,7 @@ public static class MinecraftBlockVisualValidation
         // The length of column 0 is the x-axis scale of the hand matrix, including any rotation.
         Check(Near(((Vector3)hand.GetColumn(0)).magnitude, .4f), "source first-person cube scale0.4", report);
         Texture icon = MinecraftBlockItemVisuals.Icon(new MinecraftItemStack("stone", 1), 0);
-        Check(icon != null && icon.width == 32 && icon.height == 32, "source cube GUI icon renders", report);
+        Check(icon != null && icon.width == MinecraftGuiIconRenderer.Resolution && icon.height == MinecraftGuiIconRenderer.Resolution, "source cube GUI icon renders", report);
         // The directory is created before writing because WriteAllText does not create missing
         // folders.
         string text = string.Join("\n", report); Directory.CreateDirectory("Temp/MinecraftValidation");

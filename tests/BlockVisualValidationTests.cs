@@ -17,15 +17,14 @@ public class BlockVisualValidationTests
     }
 
     [Fact]
-    public void ValidationPassesEveryBlockCheckUpToTheIconSize()
+    public void ValidationPassesEveryBlockCheckAndWritesItsReport()
     {
-        // The checks run in order and the first failure throws, so failing at the last one (the icon) means that every block
-        // check before it passed: cube, slabs, stairs, grass overlay, translucent glass, fence models, door sprite, hand scale.
-        // The last check wants a 32x32 icon, but MinecraftGuiIconRenderer renders icons at 64..256 pixels (its Resolution and
-        // Render clamp), so that check cannot pass as the code stands; the report is then not written.
+        if (Directory.Exists("Temp/MinecraftValidation")) Directory.Delete("Temp/MinecraftValidation", true);
         var (code, output) = Execute("MinecraftBlockVisualValidation.Run");
-        Assert.Contains("FAILED: source cube GUI icon renders", output);
-        Assert.Equal(1, code);
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("FAILED", output);
+        Assert.Equal(12, File.ReadAllText("Temp/MinecraftValidation/block-visuals.txt").Split('\n').Length);
+        Assert.Contains("PASS: source cube GUI icon renders", output);
     }
 
     [Fact]
