@@ -1,0 +1,37 @@
+// Blocks and the world (issue 12): fences, walls and panes join, gravel falls, lava flows, fire burns, TNT explodes,
+// crops grow, and blocks and the menu play their sounds, each from the start in the school in the block mode.
+using System.Collections.Generic;
+using System.Linq;
+using SchoolMinecraft;
+using UnityEngine;
+using Xunit;
+
+public class BlockWorldTests
+{
+    // The last click of the way in was at 640 126: 640 285 looks about 32 degrees down, at the floor two cells ahead.
+    const string LookDown = "move 640 285", UseDown = "click 640 285 1";
+
+    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
+    static MinecraftPlacedBlock At(MinecraftIntegrationManager m, string id) => m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.FirstOrDefault(b => b.blockId == id);
+    static List<MinecraftPlacedBlock> All(MinecraftIntegrationManager m, string id) => m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Where(b => b.blockId == id).ToList();
+
+    [Fact]
+    public void FencesWallsAndPanesSideBySideJoin()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // A fence placed on the floor two cells ahead, another put beside it to the east; walls and panes two by two beside them.
+        Say("/give @s minecraft:oak_fence");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Say("/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:oak_fence", "/fill ~3 ~ ~2 ~4 ~ ~2 minecraft:cobblestone_wall", "/fill ~6 ~ ~2 ~7 ~ ~2 minecraft:glass_pane");
+        ProgramHost.Input("wait 5");
+        foreach (var (id, x, joined, apart) in new[] { ("oak_fence", 0, "true", "false"), ("cobblestone_wall", 3, "low", "none"), ("glass_pane", 6, "true", "false") })
+        {
+            var west = world.BlockAt(new Vector3Int(x, 0, 2)); var east = world.BlockAt(new Vector3Int(x + 1, 0, 2));
+            Assert.Equal("minecraft:" + id, west.blockId);
+            Assert.Equal((joined, apart), (west.state["east"], west.state["west"]));
+            Assert.Equal((joined, apart), (east.state["west"], east.state["east"]));
+            Assert.Equal(apart, west.state["north"]);
+        }
+    }
+}
