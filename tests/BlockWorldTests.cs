@@ -34,4 +34,19 @@ public class BlockWorldTests
             Assert.Equal(apart, west.state["north"]);
         }
     }
+
+    [Fact]
+    public void GravelPlacedOnABlockFallsWhenTheBlockBelowIsBroken()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // Gravel put on the top of a dirt block two cells ahead stays there; the dirt broken from its side, the gravel falls in its place.
+        Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:dirt", "/give @s minecraft:gravel");
+        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 20");
+        Assert.Equal("minecraft:gravel", world.BlockAt(new Vector3Int(0, 1, 2))?.blockId);
+        Say("/gamemode creative");
+        ProgramHost.Input(LookDown, "click 640 285", "wait 40");
+        Assert.Equal("minecraft:gravel", world.BlockAt(new Vector3Int(0, 0, 2))?.blockId);
+        Assert.Null(world.BlockAt(new Vector3Int(0, 1, 2)));
+    }
 }
