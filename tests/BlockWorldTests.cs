@@ -49,4 +49,30 @@ public class BlockWorldTests
         Assert.Equal("minecraft:gravel", world.BlockAt(new Vector3Int(0, 0, 2))?.blockId);
         Assert.Null(world.BlockAt(new Vector3Int(0, 1, 2)));
     }
+
+    [Fact]
+    public void TheMenuPlaysItsTrackAndAPlacedBlockItsPlaceSoundUnderTheirSliders()
+    {
+        // The menu: its track starts a few seconds after the disclaimer, under the Music slider.
+        ProgramHost.Boot();
+        ProgramHost.Input("wait 300", "click 640 666", "wait 400");
+        AudioSource music = Object.FindObjectOfType<MinecraftMenuMusic>().transform.Find("Minecraft menu music").GetComponent<AudioSource>();
+        Assert.True(music.isPlaying);
+        Assert.Equal(MinecraftSoundOptions.Category.Music, music.GetComponent<MinecraftSoundSource>().Category);
+
+        // On into the school as ProgramHost.EnterSchool goes (Play, Allow Cheats, Story Mode), where planks put on the floor
+        // play the wood place event, under the Blocks slider.
+        ProgramHost.Input("click 640 354", "wait 10", "click 877 432", "click 640 126", "wait 120");
+        Assert.False(music.isPlaying);
+        Say("/give @s minecraft:oak_planks");
+        int played = MinecraftAudio.PlayedCount;
+        ProgramHost.Input(LookDown, UseDown);
+        Assert.Equal(played + 1, MinecraftAudio.PlayedCount);
+        Assert.Equal("block.wood.place", MinecraftAudio.BlockEvent("minecraft:oak_planks", "place"));
+        AudioSource sound = Object.FindObjectsOfType<AudioSource>().Single(a => a.isPlaying && a.GetComponent<MinecraftSoundSource>()?.Category == MinecraftSoundOptions.Category.Blocks);
+        MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Blocks, 0);
+        ProgramHost.Input("wait 1");
+        Assert.Equal(0, sound.volume);
+        MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Blocks, 1);
+    }
 }
