@@ -75,4 +75,27 @@ public class BlockWorldTests
         Assert.Equal(0, sound.volume);
         MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Blocks, 1);
     }
+
+    [Fact]
+    public void ALavaBucketPlacesLavaThatFlowsAnEmptyBucketTakesItBackAndWaterTurnsItToObsidian()
+    {
+        var m = ProgramHost.EnterSchool();
+        var fluids = m.GetComponent<MinecraftFluids>();
+        var inventory = m.GetComponent<MinecraftInventory>();
+        Vector3Int source = new Vector3Int(0, 0, 2);
+        Say("/give @s minecraft:lava_bucket");
+        // Poured on the floor two cells ahead, it spreads one cell each way, two levels down; scooped, it goes.
+        ProgramHost.Input(LookDown, UseDown, "wait 100");
+        Assert.True(fluids.At(source).Source);
+        Assert.Equal("minecraft:bucket", inventory.GetSlot(0).id);
+        Assert.Equal(("minecraft:lava", 2), (fluids.At(source + Vector3Int.right).kind, fluids.At(source + Vector3Int.right).level));
+        ProgramHost.Input(UseDown, "wait 5");
+        Assert.True(fluids.At(source).Empty);
+        Assert.Equal("minecraft:lava_bucket", inventory.GetSlot(0).id);
+        // Poured again, with water beside it: at its next turn the source becomes obsidian.
+        ProgramHost.Input(UseDown, "wait 5");
+        Say("/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:water");
+        ProgramHost.Input("wait 100");
+        Assert.Equal("minecraft:obsidian", m.GetComponent<MinecraftBlockWorld>().BlockAt(source)?.blockId);
+    }
 }
