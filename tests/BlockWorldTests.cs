@@ -98,4 +98,35 @@ public class BlockWorldTests
         ProgramHost.Input("wait 100");
         Assert.Equal("minecraft:obsidian", m.GetComponent<MinecraftBlockWorld>().BlockAt(source)?.blockId);
     }
+
+    static bool WaitFor(System.Func<bool> done, int frames)
+    {
+        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
+        return done();
+    }
+
+    [Fact]
+    public void FlintAndSteelLightsFireOnPlanksThatBurnsThemAway()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // Planks two cells ahead, lit on their top.
+        Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:oak_planks", "/give @s minecraft:flint_and_steel");
+        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 2");
+        Assert.Equal("minecraft:fire", world.BlockAt(new Vector3Int(0, 1, 2))?.blockId);
+        Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
+        Assert.True(WaitFor(() => world.BlockAt(new Vector3Int(0, 0, 2)) == null, 2000));
+    }
+
+    [Fact]
+    public void FlintAndSteelOnASpotThatCannotBurnChangesNothing()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // Stone hanging one cell up, two ahead: the spot before its face has nothing under it and nothing beside it that burns.
+        Say("/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:stone", "/give @s minecraft:flint_and_steel");
+        ProgramHost.Input("move 640 143", "click 640 143 1", "wait 40");
+        Assert.Equal("minecraft:stone", Assert.Single(world.PlacedBlocks).blockId);
+        Assert.Equal(0, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
+    }
 }
