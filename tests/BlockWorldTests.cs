@@ -129,4 +129,22 @@ public class BlockWorldTests
         Assert.Equal("minecraft:stone", Assert.Single(world.PlacedBlocks).blockId);
         Assert.Equal(0, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
     }
+
+    [Fact]
+    public void FlintAndSteelLightsTntThatExplodesBreakingBlocksAndHurtingThePlayer()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        var stats = m.GetComponent<MinecraftPlayerStats>();
+        // TNT two cells ahead with stone beside it; lit, it goes after its fuse of four seconds, while the player backs off.
+        Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:tnt", "/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:stone", "/give @s minecraft:flint_and_steel");
+        ProgramHost.Input(LookDown, UseDown, "wait 2");
+        Assert.Null(world.BlockAt(new Vector3Int(0, 0, 2)));
+        Assert.Equal(1, m.GetComponent<MinecraftExplosives>().PrimedCount);
+        Assert.Equal(20, stats.health);
+        ProgramHost.Input("down S", "wait 60", "up S", "wait 200");
+        Assert.Equal(0, m.GetComponent<MinecraftExplosives>().PrimedCount);
+        Assert.Null(world.BlockAt(new Vector3Int(1, 0, 2)));
+        Assert.InRange(stats.health, 1, 19);
+    }
 }
