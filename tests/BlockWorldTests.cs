@@ -147,4 +147,38 @@ public class BlockWorldTests
         Assert.Null(world.BlockAt(new Vector3Int(1, 0, 2)));
         Assert.InRange(stats.health, 1, 19);
     }
+
+    [Fact]
+    public void AHoeTillsDirtBesideATorchWhereSeedsGrowWithBoneMealAndWithTime()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        Vector3Int soil = new Vector3Int(0, 0, 2), crop = soil + Vector3Int.up;
+        // Dirt two cells ahead with a torch on the floor beside it (the school's own light is too dim for crops), used on its top.
+        Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:dirt", "/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:torch", "/give @s minecraft:wooden_hoe", "/give @s minecraft:wheat_seeds", "/give @s minecraft:bone_meal");
+        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 20");
+        Assert.Equal("minecraft:farmland", world.BlockAt(soil).blockId);
+        ProgramHost.Input("key Alpha2", "click 640 200 1", "wait 20");
+        Assert.Equal("0", world.BlockAt(crop).state["age"]);
+        ProgramHost.Input("key Alpha3", "click 640 200 1", "wait 20");
+        Assert.InRange(int.Parse(world.BlockAt(crop).state["age"]), 2, 5);
+        // Time: with the random ticks sped up, the crop grows to its last age.
+        Say("/gamerule random_tick_speed 1000");
+        Assert.True(WaitFor(() => world.BlockAt(crop).state["age"] == "7", 1200));
+    }
+
+    [Fact]
+    public void SeedsOnUntilledDirtOrOnFarmlandInTheDarkChangeNothing()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // Seeds on dirt beside a torch, then on farmland with the torch gone.
+        Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:dirt", "/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:torch", "/give @s minecraft:wheat_seeds");
+        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 20");
+        Assert.Equal(2, world.PlacedCount);
+        Say("/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:air", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:farmland");
+        ProgramHost.Input("click 640 200 1", "wait 20");
+        Assert.Equal("minecraft:farmland", Assert.Single(world.PlacedBlocks).blockId);
+        Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).count);
+    }
 }
