@@ -1,6 +1,5 @@
 // Blocks and the world (issue 12): fences, walls and panes join, gravel falls, lava flows, fire burns, TNT explodes,
 // crops grow, and blocks and the menu play their sounds, each from the start in the school in the block mode.
-using System.Collections.Generic;
 using System.Linq;
 using SchoolMinecraft;
 using UnityEngine;
@@ -8,12 +7,17 @@ using Xunit;
 
 public class BlockWorldTests
 {
-    // The last click of the way in was at 640 126: 640 285 looks about 32 degrees down, at the floor two cells ahead.
-    const string LookDown = "move 640 285", UseDown = "click 640 285 1";
+    // The last click of the way in was at 640 126: 640 285 looks about 32 degrees down, at the floor two cells ahead (or the
+    // side of a block standing there); 640 200 looks about 14 degrees down, at the top of that block.
+    const string LookDown = "move 640 285", UseDown = "click 640 285 1", LookAtTop = "move 640 200", UseTop = "click 640 200 1";
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
-    static MinecraftPlacedBlock At(MinecraftIntegrationManager m, string id) => m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.FirstOrDefault(b => b.blockId == id);
-    static List<MinecraftPlacedBlock> All(MinecraftIntegrationManager m, string id) => m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Where(b => b.blockId == id).ToList();
+
+    static bool WaitFor(System.Func<bool> done, int frames)
+    {
+        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
+        return done();
+    }
 
     [Fact]
     public void FencesWallsAndPanesSideBySideJoin()
@@ -42,7 +46,7 @@ public class BlockWorldTests
         var world = m.GetComponent<MinecraftBlockWorld>();
         // Gravel put on the top of a dirt block two cells ahead stays there; the dirt broken from its side, the gravel falls in its place.
         Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:dirt", "/give @s minecraft:gravel");
-        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 20");
+        ProgramHost.Input(LookAtTop, UseTop, "wait 20");
         Assert.Equal("minecraft:gravel", world.BlockAt(new Vector3Int(0, 1, 2))?.blockId);
         Say("/gamemode creative");
         ProgramHost.Input(LookDown, "click 640 285", "wait 40");
@@ -99,12 +103,6 @@ public class BlockWorldTests
         Assert.Equal("minecraft:obsidian", m.GetComponent<MinecraftBlockWorld>().BlockAt(source)?.blockId);
     }
 
-    static bool WaitFor(System.Func<bool> done, int frames)
-    {
-        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
-        return done();
-    }
-
     [Fact]
     public void FlintAndSteelLightsFireOnPlanksThatBurnsThemAway()
     {
@@ -112,7 +110,7 @@ public class BlockWorldTests
         var world = m.GetComponent<MinecraftBlockWorld>();
         // Planks two cells ahead, lit on their top.
         Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:oak_planks", "/give @s minecraft:flint_and_steel");
-        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 2");
+        ProgramHost.Input(LookAtTop, UseTop, "wait 2");
         Assert.Equal("minecraft:fire", world.BlockAt(new Vector3Int(0, 1, 2))?.blockId);
         Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
         Assert.True(WaitFor(() => world.BlockAt(new Vector3Int(0, 0, 2)) == null, 2000));
@@ -156,11 +154,11 @@ public class BlockWorldTests
         Vector3Int soil = new Vector3Int(0, 0, 2), crop = soil + Vector3Int.up;
         // Dirt two cells ahead with a torch on the floor beside it (the school's own light is too dim for crops), used on its top.
         Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:dirt", "/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:torch", "/give @s minecraft:wooden_hoe", "/give @s minecraft:wheat_seeds", "/give @s minecraft:bone_meal");
-        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 20");
+        ProgramHost.Input(LookAtTop, UseTop, "wait 20");
         Assert.Equal("minecraft:farmland", world.BlockAt(soil).blockId);
-        ProgramHost.Input("key Alpha2", "click 640 200 1", "wait 20");
+        ProgramHost.Input("key Alpha2", UseTop, "wait 20");
         Assert.Equal("0", world.BlockAt(crop).state["age"]);
-        ProgramHost.Input("key Alpha3", "click 640 200 1", "wait 20");
+        ProgramHost.Input("key Alpha3", UseTop, "wait 20");
         Assert.InRange(int.Parse(world.BlockAt(crop).state["age"]), 2, 5);
         // Time: with the random ticks sped up, the crop grows to its last age.
         Say("/gamerule random_tick_speed 1000");
@@ -174,10 +172,10 @@ public class BlockWorldTests
         var world = m.GetComponent<MinecraftBlockWorld>();
         // Seeds on dirt beside a torch, then on farmland with the torch gone.
         Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:dirt", "/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:torch", "/give @s minecraft:wheat_seeds");
-        ProgramHost.Input("move 640 200", "click 640 200 1", "wait 20");
+        ProgramHost.Input(LookAtTop, UseTop, "wait 20");
         Assert.Equal(2, world.PlacedCount);
         Say("/fill ~1 ~ ~2 ~1 ~ ~2 minecraft:air", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:farmland");
-        ProgramHost.Input("click 640 200 1", "wait 20");
+        ProgramHost.Input(UseTop, "wait 20");
         Assert.Equal("minecraft:farmland", Assert.Single(world.PlacedBlocks).blockId);
         Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).count);
     }
