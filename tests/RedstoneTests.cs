@@ -7,7 +7,7 @@ using Xunit;
 public class RedstoneTests
 {
     // 640 285 looks about 32 degrees down, at the floor two cells ahead; the last click of the way in was at 640 126, level.
-    const string UseDown = "click 640 285 1";
+    const string UseDown = "click 640 285 1", Use = "click 640 126 1";
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
     static MinecraftPlacedBlock At(MinecraftIntegrationManager m, string id) =>
@@ -34,5 +34,45 @@ public class RedstoneTests
         ProgramHost.Input("wait 60");
         Assert.Equal("false", State(m, "stone_button", "powered"));
         Assert.Equal("false", State(m, "redstone_lamp", "lit"));
+    }
+
+    [Fact]
+    public void BellRingsNoteBlockStepsItsNoteAndGoatHornSoundsThenWaitsOutItsCooldown()
+    {
+        var m = ProgramHost.EnterSchool();
+        // A bell standing on a stone, its side in the line of sight.
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:stone", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:bell[facing=north]");
+        int played = MinecraftAudio.PlayedCount;
+        ProgramHost.Input(Use, "wait 2");
+        Assert.True(m.GetComponent<MinecraftDecorations>().GetRing(At(m, "bell").cell).shaking);
+        Assert.True(MinecraftAudio.PlayedCount > played);
+
+        Say("/fill ~ ~ ~2 ~ ~1 ~2 minecraft:air", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:note_block");
+        ProgramHost.Input(UseDown, "wait 2");
+        Assert.Equal("1", State(m, "note_block", "note"));
+
+        Say("/fill ~ ~ ~2 ~ ~ ~2 minecraft:air", "/give @s minecraft:goat_horn");
+        var use = m.GetComponent<MinecraftItemUse>();
+        var horn = m.GetComponent<MinecraftInventory>().Held;
+        played = MinecraftAudio.PlayedCount;
+        ProgramHost.Input(Use, "wait 2");
+        Assert.Equal(played + 1, MinecraftAudio.PlayedCount);
+        Assert.True(use.InstrumentCooldownFraction(horn) > 0.9f);
+        // Blown again while cooling down, the horn stays silent; seven seconds later it sounds again.
+        ProgramHost.Input(Use, "wait 2");
+        Assert.Equal(played + 1, MinecraftAudio.PlayedCount);
+        ProgramHost.Input("wait 420", Use, "wait 2");
+        Assert.Equal(played + 2, MinecraftAudio.PlayedCount);
+    }
+
+    [Theory]
+    [InlineData("creative", "z")]
+    [InlineData("survival", "y")]
+    public void DebugStickCyclesALogsAxisOnlyInCreative(string mode, string axis)
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/gamemode " + mode, "/fill ~ ~ ~2 ~ ~ ~2 minecraft:oak_log", "/give @s minecraft:debug_stick");
+        ProgramHost.Input(UseDown, "wait 2");
+        Assert.Equal(axis, State(m, "oak_log", "axis"));
     }
 }
