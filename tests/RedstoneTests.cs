@@ -75,4 +75,24 @@ public class RedstoneTests
         ProgramHost.Input(UseDown, "wait 2");
         Assert.Equal(axis, State(m, "oak_log", "axis"));
     }
+
+    [Theory]
+    [InlineData("stone", true)]
+    [InlineData("chest", false)]
+    public void LeverPoweredPistonPushesAStoneAndRetractsButLeavesAChest(string pushed, bool moves)
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        var start = MinecraftBlockWorld.WorldCell(m.transform.position);
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:lever[face=floor]", "/fill ~ ~ ~3 ~ ~ ~3 minecraft:piston[facing=south]",
+            "/fill ~ ~ ~4 ~ ~ ~4 minecraft:" + pushed);
+        ProgramHost.Input(UseDown, "wait 20");
+        Assert.Equal(moves ? "true" : "false", State(m, "piston", "extended"));
+        Assert.Equal(start + new Vector3Int(0, 0, moves ? 5 : 4), At(m, pushed).cell);
+        Assert.Equal(moves, world.PlacedBlocks.Any(b => b.blockId == "minecraft:piston_head"));
+        ProgramHost.Input(UseDown, "wait 20");
+        Assert.Equal("false", State(m, "piston", "extended"));
+        Assert.DoesNotContain(world.PlacedBlocks, b => b.blockId == "minecraft:piston_head");
+        Assert.Equal(start + new Vector3Int(0, 0, moves ? 5 : 4), At(m, pushed).cell);
+    }
 }
