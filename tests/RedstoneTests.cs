@@ -95,4 +95,41 @@ public class RedstoneTests
         Assert.DoesNotContain(world.PlacedBlocks, b => b.blockId == "minecraft:piston_head");
         Assert.Equal(start + new Vector3Int(0, 0, moves ? 5 : 4), At(m, pushed).cell);
     }
+
+    [Fact]
+    public void DoorAndBedPlaceTheirTwoHalvesAndTheDoorOpensAndCloses()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // Near the west side of the cell, the ray meets the door both shut and swung open on its right hinge.
+        Say("/tp @s ~0.1 ~ ~", "/give @s minecraft:oak_door", "/give @s minecraft:red_bed");
+        ProgramHost.Input(UseDown, "wait 20");
+        var halves = world.PlacedBlocks.Where(b => b.blockId == "minecraft:oak_door").OrderBy(b => b.cell.y).ToArray();
+        Assert.Equal(new[] { "lower", "upper" }, halves.Select(b => b.state["half"]));
+        Assert.Equal(halves[0].cell + Vector3Int.up, halves[1].cell);
+        foreach (string open in new[] { "true", "false" })
+        {
+            ProgramHost.Input(UseDown, "wait 20");
+            Assert.All(halves, b => Assert.Equal(open, b.state["open"]));
+        }
+        // The bed's foot goes where the floor was clicked and its head one cell further on.
+        Say("/fill ~ ~ ~2 ~ ~1 ~2 minecraft:air");
+        ProgramHost.Input("key Alpha2", UseDown, "wait 20");
+        var bed = world.PlacedBlocks.Where(b => b.blockId == "minecraft:red_bed").ToDictionary(b => b.state["part"]);
+        Assert.Equal(bed["foot"].cell + new Vector3Int(0, 0, 1), bed["head"].cell);
+    }
+
+    [Theory]
+    [InlineData("oak_trapdoor")]
+    [InlineData("oak_fence_gate")]
+    public void TrapdoorAndGateOpenAndClose(string id)
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:" + id + "[facing=south]");
+        foreach (string open in new[] { "true", "false" })
+        {
+            ProgramHost.Input(UseDown, "wait 20");
+            Assert.Equal(open, State(m, id, "open"));
+        }
+    }
 }
