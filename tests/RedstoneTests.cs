@@ -8,6 +8,8 @@ public class RedstoneTests
 {
     // 640 285 looks about 32 degrees down, at the floor two cells ahead; the last click of the way in was at 640 126, level.
     const string UseDown = "click 640 285 1", Use = "click 640 126 1";
+    // The sign editor's Done button, 200×20 at GUI scale 3, centred at x 640 and 204 + 10 GUI units down.
+    const string SignDone = "click 640 642";
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
     static MinecraftPlacedBlock At(MinecraftIntegrationManager m, string id) =>
@@ -131,5 +133,22 @@ public class RedstoneTests
             ProgramHost.Input(UseDown, "wait 20");
             Assert.Equal(open, State(m, id, "open"));
         }
+    }
+
+    [Fact]
+    public void PlacedSignTakesTypedTextAndItsDoneButtonAnswersAClickWhereItIsDrawn()
+    {
+        var m = ProgramHost.EnterSchool();
+        var signs = m.GetComponent<MinecraftSigns>();
+        Say("/tp @s ~0.5 ~ ~", "/give @s minecraft:oak_sign");
+        // Placed, the sign opens its editor; a click on its first line (GUI y 70 to 80) puts the caret there.
+        ProgramHost.Input(UseDown, "wait 5", "click 640 225", "type Hello", "wait 2");
+        Assert.True(signs.IsEditing);
+        // A click beside the button leaves the editor open.
+        ProgramHost.Input("click 640 600", "wait 2");
+        Assert.True(signs.IsEditing);
+        ProgramHost.Input(SignDone, "wait 2");
+        Assert.False(signs.IsEditing);
+        Assert.Equal("Hello", MinecraftSigns.ReadFace(At(m, "oak_sign"), true).lines[0]);
     }
 }
