@@ -151,4 +151,27 @@ public class RedstoneTests
         Assert.False(signs.IsEditing);
         Assert.Equal("Hello", MinecraftSigns.ReadFace(At(m, "oak_sign"), true).lines[0]);
     }
+
+    [Fact]
+    public void OpeningAChestActivatesASculkSensorAndTheShriekerBesideItShrieks()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:chest", "/fill ~2 ~ ~3 ~2 ~ ~3 minecraft:sculk_sensor",
+            "/fill ~3 ~ ~3 ~3 ~ ~3 minecraft:sculk_shrieker");
+        ProgramHost.Input(UseDown, "wait 15");
+        Assert.Equal("active", State(m, "sculk_sensor", "sculk_sensor_phase"));
+        Assert.Equal("true", State(m, "sculk_shrieker", "shrieking"));
+    }
+
+    [Fact]
+    public void WetFullyHydratedDriedGhastHatchesAHappyGhast()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:dried_ghast[hydration=3,waterlogged=true]");
+        // The random tick that finds it wet schedules the hatching 5000 ticks on.
+        m.GetComponent<MinecraftDriedGhasts>().RandomTick(At(m, "dried_ghast").cell);
+        ProgramHost.Input("wait 15100");
+        Assert.DoesNotContain(m.GetComponent<MinecraftBlockWorld>().PlacedBlocks, b => b.blockId == "minecraft:dried_ghast");
+        Assert.Contains(MinecraftNpcHealth.All, n => n != null && n.EntityId == "minecraft:happy_ghast" && !n.IsDead);
+    }
 }
