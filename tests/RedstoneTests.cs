@@ -10,6 +10,8 @@ public class RedstoneTests
     const string UseDown = "click 640 285 1", Use = "click 640 126 1";
     // The sign editor's Done button, 200×20 at GUI scale 3, centred at x 640 and 204 + 10 GUI units down.
     const string SignDone = "click 640 642";
+    // The beacon screen, 230×219 at GUI scale 3 from 295,31: the first hotbar slot, the payment slot, Speed and Done.
+    const string BeaconHotbar0 = "click 427 640", BeaconPayment = "click 727 385", BeaconSpeed = "click 487 130", BeaconDone = "click 820 385";
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
     static MinecraftPlacedBlock At(MinecraftIntegrationManager m, string id) =>
@@ -173,5 +175,20 @@ public class RedstoneTests
         ProgramHost.Input("wait 15100");
         Assert.DoesNotContain(m.GetComponent<MinecraftBlockWorld>().PlacedBlocks, b => b.blockId == "minecraft:dried_ghast");
         Assert.Contains(MinecraftNpcHealth.All, n => n != null && n.EntityId == "minecraft:happy_ghast" && !n.IsDead);
+    }
+
+    [Fact]
+    public void BeaconOnAnIronBaseTakesADiamondAndGivesTheChosenEffect()
+    {
+        var m = ProgramHost.EnterSchool();
+        var beacons = m.GetComponent<MinecraftBeacons>();
+        Say("/tp @s ~0.5 ~ ~", "/fill ~-1 ~ ~1 ~1 ~ ~3 minecraft:iron_block", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:beacon", "/give @s minecraft:diamond");
+        ProgramHost.Input("wait 300", Use, "wait 2");
+        Assert.True(beacons.IsOpen);
+        Assert.Equal(1, beacons.ActiveLevels);
+        ProgramHost.Input(BeaconHotbar0, BeaconPayment, BeaconSpeed, BeaconDone, "wait 300");
+        Assert.False(beacons.IsOpen);
+        Assert.True(m.GetComponent<MinecraftInventory>().GetSlot(0).IsEmpty);
+        Assert.True(m.GetComponent<MinecraftPlayerEffects>().Has("speed"));
     }
 }
