@@ -11,6 +11,8 @@ public class RedstoneTests
     // The sign editor's Done button, 200×20 at GUI scale 3, centred at x 640 and 204 + 10 GUI units down.
     const string SignDone = "click 640 642";
     // The beacon screen, 230×219 at GUI scale 3 from 295,31: the first hotbar slot, the payment slot, Speed and Done.
+    // The command block editor at GUI scale 3: its Needs Redstone / Always Active button and its Done button.
+    const string CommandAlwaysActive = "click 952 525", CommandDone = "click 403 606";
     const string BeaconHotbar0 = "click 427 640", BeaconPayment = "click 727 385", BeaconSpeed = "click 487 130", BeaconDone = "click 820 385";
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
@@ -190,5 +192,21 @@ public class RedstoneTests
         Assert.False(beacons.IsOpen);
         Assert.True(m.GetComponent<MinecraftInventory>().GetSlot(0).IsEmpty);
         Assert.True(m.GetComponent<MinecraftPlayerEffects>().Has("speed"));
+    }
+
+    [Theory]
+    [InlineData("creative", 1)]
+    [InlineData("survival", 0)]
+    public void AlwaysActiveCommandBlockGivesADiamondAndOpensOnlyInCreative(string mode, int diamonds)
+    {
+        var m = ProgramHost.EnterSchool();
+        var commands = m.GetComponent<MinecraftCommandBlockEntities>();
+        Say("/tp @s ~0.5 ~ ~", "/gamemode " + mode, "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:command_block");
+        ProgramHost.Input(Use, "wait 2");
+        Assert.Equal(diamonds == 1, commands.IsEditing);
+        ProgramHost.Input("type /give @p minecraft:diamond", CommandAlwaysActive, CommandDone, "wait 10");
+        Assert.False(commands.IsEditing);
+        var inventory = m.GetComponent<MinecraftInventory>();
+        Assert.Equal(diamonds, Enumerable.Range(0, 36).Select(inventory.GetSlot).Where(s => s.id == "minecraft:diamond").Sum(s => s.count));
     }
 }
