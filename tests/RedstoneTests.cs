@@ -179,19 +179,22 @@ public class RedstoneTests
         Assert.Contains(MinecraftNpcHealth.All, n => n != null && n.EntityId == "minecraft:happy_ghast" && !n.IsDead);
     }
 
-    [Fact]
-    public void BeaconOnAnIronBaseTakesADiamondAndGivesTheChosenEffect()
+    [Theory]
+    [InlineData("iron_block", 1)]
+    [InlineData("stone", 0)]
+    public void BeaconOnAnIronBaseTakesADiamondAndGivesTheChosenEffect(string floor, int levels)
     {
         var m = ProgramHost.EnterSchool();
         var beacons = m.GetComponent<MinecraftBeacons>();
-        Say("/tp @s ~0.5 ~ ~", "/fill ~-1 ~ ~1 ~1 ~ ~3 minecraft:iron_block", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:beacon", "/give @s minecraft:diamond");
+        Say("/tp @s ~0.5 ~ ~", "/fill ~-1 ~ ~1 ~1 ~ ~3 minecraft:" + floor, "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:beacon", "/give @s minecraft:diamond");
         ProgramHost.Input("wait 300", Use, "wait 2");
         Assert.True(beacons.IsOpen);
-        Assert.Equal(1, beacons.ActiveLevels);
+        Assert.Equal(levels, beacons.ActiveLevels);
+        // On a stone base no power can be chosen, so Done stays greyed out and the screen stays open.
         ProgramHost.Input(BeaconHotbar0, BeaconPayment, BeaconSpeed, BeaconDone, "wait 300");
-        Assert.False(beacons.IsOpen);
+        Assert.Equal(levels == 0, beacons.IsOpen);
         Assert.True(m.GetComponent<MinecraftInventory>().GetSlot(0).IsEmpty);
-        Assert.True(m.GetComponent<MinecraftPlayerEffects>().Has("speed"));
+        Assert.Equal(levels == 1, m.GetComponent<MinecraftPlayerEffects>().Has("speed"));
     }
 
     [Theory]
