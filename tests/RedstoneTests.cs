@@ -1,4 +1,6 @@
-// Redstone and the blocks around it (issue 13): levers, buttons and repeaters power a lamp down a line of redstone.
+// Redstone and the blocks around it (issue 13): a lamp powered down a line of redstone, pistons, doors, beds, signs, bells,
+// note blocks, goat horns, sculk, dried ghasts, the debug stick, beacons and command blocks, each from blocks laid with
+// /fill or placed from the hand and used with the start's clicks and typed text.
 using System.Linq;
 using UnityEngine;
 using SchoolMinecraft;
@@ -10,9 +12,9 @@ public class RedstoneTests
     const string UseDown = "click 640 285 1", Use = "click 640 126 1";
     // The sign editor's Done button, 200×20 at GUI scale 3, centred at x 640 and 204 + 10 GUI units down.
     const string SignDone = "click 640 642";
-    // The beacon screen, 230×219 at GUI scale 3 from 295,31: the first hotbar slot, the payment slot, Speed and Done.
     // The command block editor at GUI scale 3: its Needs Redstone / Always Active button and its Done button.
     const string CommandAlwaysActive = "click 952 525", CommandDone = "click 403 606";
+    // The beacon screen, 230×219 at GUI scale 3 from 295,31: the first hotbar slot, the payment slot, Speed and Done.
     const string BeaconHotbar0 = "click 427 640", BeaconPayment = "click 727 385", BeaconSpeed = "click 487 130", BeaconDone = "click 820 385";
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
