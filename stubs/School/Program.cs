@@ -66,6 +66,10 @@ namespace School
                     Move(words);
                     Step(1);
                     break;
+                case "scroll":
+                    EngineHost.Scroll(float.Parse(words[0]));
+                    Step(1);
+                    break;
                 case "type":
                     EngineHost.Type(rest);
                     Step(1);

@@ -169,7 +169,7 @@ namespace School
 
             // The block mode: the player's parts, its camera and its model.
             player.AddComponent<MinecraftPlayerController>();
-            player.AddComponent<MinecraftPlayerStats>();
+            PlayerHud(player.AddComponent<MinecraftPlayerStats>());
             player.AddComponent<MinecraftIntegrationManager>();
 
             GameObject rig = new GameObject("MinecraftRig");
@@ -184,6 +184,54 @@ namespace School
             view.tag = "MainCamera";
             view.AddComponent<Camera>();
             view.AddComponent<MinecraftCamera>().playerBody = player.transform;
+        }
+
+        // The block mode's HUD as the school's player carries it: a canvas with ten hearts over their backgrounds, ten
+        // food icons and the hotbar's selection frame (nine slots 80 apart), and the heart and food sprites (blank art).
+        static void PlayerHud(MinecraftPlayerStats stats)
+        {
+            GameObject canvas = new GameObject("MinecraftCanvas", typeof(RectTransform));
+            stats.minecraftCanvas = canvas.AddComponent<Canvas>();
+            GameObject health = HudChild(canvas, "HealthBar", new Vector2(-182, -268));
+            stats.heartBgImages = HudRow(health, "HeartBackground");
+            stats.heartImages = HudRow(health, "Heart");
+            stats.hungerImages = HudRow(HudChild(canvas, "HungerBar", new Vector2(182, -268)), "Food");
+            stats.hotbarSelectionRect = HudChild(canvas, "HotbarSelection", new Vector2(-320, -320)).GetComponent<RectTransform>();
+            stats.hotbarSelectionRect.sizeDelta = new Vector2(96, 96);
+            stats.heartFull = BlankSprite("heart_full");
+            stats.heartHalf = BlankSprite("heart_half");
+            stats.heartEmpty = BlankSprite("heart_container");
+            stats.foodFull = BlankSprite("food_full");
+            stats.foodHalf = BlankSprite("food_half");
+            stats.foodEmpty = BlankSprite("food_empty");
+        }
+
+        static GameObject HudChild(GameObject parent, string name, Vector2 position)
+        {
+            GameObject child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent.transform, false);
+            child.GetComponent<RectTransform>().anchoredPosition = position;
+            return child;
+        }
+
+        // Ten 32-pixel icons side by side, centred on their bar.
+        static UnityEngine.UI.Image[] HudRow(GameObject bar, string name)
+        {
+            var images = new UnityEngine.UI.Image[10];
+            for (int i = 0; i < 10; i++)
+            {
+                images[i] = HudChild(bar, name + " " + i, new Vector2(-144 + 32 * i, 0)).AddComponent<UnityEngine.UI.Image>();
+                images[i].rectTransform.sizeDelta = new Vector2(36, 36);
+            }
+            return images;
+        }
+
+        static Sprite BlankSprite(string name)
+        {
+            Texture2D texture = new Texture2D(9, 9) { name = name };
+            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, 9, 9), new Vector2(.5f, .5f), 9);
+            sprite.name = name;
+            return sprite;
         }
 
         static void EventSystem()

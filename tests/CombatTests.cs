@@ -1,0 +1,34 @@
+// Combat, effects and the HUD (issue 15): ranged weapons, armour, the elytra, wear, named potions, effect names,
+// the hearts, food and hotbar frame, the death screen, and the mouse wheel.
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class CombatTests
+{
+    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
+
+    [Fact]
+    public void HudHeartsAndFoodFollowDamageAndEatingAndTheFrameFollowsKeyAndWheel()
+    {
+        var m = ProgramHost.EnterSchool();
+        var stats = m.GetComponent<MinecraftPlayerStats>();
+        Say("/gamemode survival", "/damage @s 5", "/give @s minecraft:bread");
+        // 15 health: seven full hearts, a half, two gone.
+        Assert.Equal(7, stats.heartImages.Count(h => h.enabled && h.sprite == stats.HeartFullSprite));
+        Assert.True(stats.heartImages[7].enabled && stats.heartImages[7].sprite == stats.HeartHalfSprite);
+        Assert.False(stats.heartImages[8].enabled);
+        stats.hunger = 11;
+        ProgramHost.Input("down Mouse1", "wait 110", "up Mouse1", "wait 2");
+        // Bread gives 5: 16 food is eight full icons.
+        Assert.Equal(8, stats.hungerImages.Count(h => h.enabled && h.sprite == stats.foodFull));
+        float first = stats.hotbarSelectionRect.anchoredPosition.x;
+        ProgramHost.Input("key Alpha3", "wait 1");
+        Assert.Equal(first + 2 * 80, stats.hotbarSelectionRect.anchoredPosition.x);
+        // A notch down moves one slot right; one up from the first slot wraps to the last.
+        ProgramHost.Input("scroll -1", "wait 1");
+        Assert.Equal(first + 3 * 80, stats.hotbarSelectionRect.anchoredPosition.x);
+        ProgramHost.Input("key Alpha1", "scroll 1", "wait 1");
+        Assert.Equal(first + 8 * 80, stats.hotbarSelectionRect.anchoredPosition.x);
+    }
+}
