@@ -31,4 +31,28 @@ public class CombatTests
         ProgramHost.Input("key Alpha1", "scroll 1", "wait 1");
         Assert.Equal(first + 8 * 80, stats.hotbarSelectionRect.anchoredPosition.x);
     }
+
+    // The font's glyphs drawn this frame whose tops are at GUI row y (shadows are one unit lower): they spell text, centred on middle.
+    static void Shows(string text, float middle, float y, float size = 1)
+    {
+        int gui = MinecraftDeathScreen.GuiScale(Screen.width, Screen.height);
+        var glyphs = GUI.DrawnTextures.Where(d => d.image == MinecraftGuiFont.GetBitmapGlyph('A').texture && d.rect.y == y * gui).ToArray();
+        Assert.Equal(System.Text.RegularExpressions.Regex.Replace(text, "§.| ", "").Length, glyphs.Length);
+        Assert.Equal(Mathf.Floor(middle - MinecraftGuiFont.Width(text, size) / 2f) * gui, glyphs.Min(d => d.rect.x));
+    }
+
+    [Fact]
+    public void DeathScreenShowsItsTitleScoreAndButtonsInWords()
+    {
+        ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/kill @s");
+        ProgramHost.Input("wait 30");
+        int gui = MinecraftDeathScreen.GuiScale(Screen.width, Screen.height);
+        float width = Mathf.Ceil((float)Screen.width / gui), height = Mathf.Ceil((float)Screen.height / gui);
+        Shows("You Died!", Mathf.Floor(width / 2f), 60, 2);
+        Shows("Score: §e0§r", Mathf.Floor(width / 2f), 100);
+        Rect respawn = MinecraftDeathScreen.RespawnBounds(width, height), title = MinecraftDeathScreen.TitleBounds(width, height);
+        Shows("Respawn", respawn.center.x, respawn.y + 6);
+        Shows("Title Screen", title.center.x, title.y + 6);
+    }
 }
