@@ -54,5 +54,10 @@ public class CombatTests
         Rect respawn = MinecraftDeathScreen.RespawnBounds(width, height), title = MinecraftDeathScreen.TitleBounds(width, height);
         Shows("Respawn", respawn.center.x, respawn.y + 6);
         Shows("Title Screen", title.center.x, title.y + 6);
+        // Once the buttons take input (a second in), Respawn answers a click where it is drawn.
+        var stats = MinecraftIntegrationManager.Instance.GetComponent<MinecraftPlayerStats>();
+        ProgramHost.Input("wait 40", "click " + (int)(respawn.center.x * gui) + " " + (int)(respawn.center.y * gui), "wait 2");
+        Assert.False(stats.IsDead);
+        Assert.Equal(20, stats.health);
     }
 }
