@@ -60,4 +60,14 @@ public class CombatTests
         Assert.False(stats.IsDead);
         Assert.Equal(20, stats.health);
     }
+
+    [Fact]
+    public void PoisonShowsByNameWithItsIconInTheHarmfulRow()
+    {
+        ProgramHost.EnterSchool();
+        Assert.Contains("Applied effect Poison to Player", ProgramHost.Chat("/effect give @s minecraft:poison 10"));
+        int gui = MinecraftDeathScreen.GuiScale(Screen.width, Screen.height);
+        Rect icon = Assert.Single(GUI.DrawnTextures.Where(d => d.image.name == "poison")).rect;
+        Assert.Equal(30 * gui, icon.y);
+    }
 }
