@@ -70,4 +70,17 @@ public class CombatTests
         Rect icon = Assert.Single(GUI.DrawnTextures.Where(d => d.image.name == "poison")).rect;
         Assert.Equal(30 * gui, icon.y);
     }
+
+    [Fact]
+    public void NamedSwiftnessPotionGivesSpeedWhenDrunkAndAnUnknownOneIsRefused()
+    {
+        var m = ProgramHost.EnterSchool();
+        var inventory = m.GetComponent<MinecraftInventory>();
+        Assert.Contains("Unknown potion 'minecraft:quickness'", string.Join("\n", ProgramHost.Chat("/give @s minecraft:potion[potion_contents={potion:\"minecraft:quickness\"}]")));
+        Assert.True(inventory.GetSlot(0).IsEmpty);
+        Say("/give @s minecraft:potion[potion_contents={potion:\"minecraft:swiftness\"}]");
+        ProgramHost.Input("down Mouse1", "wait 110", "up Mouse1", "wait 2");
+        Assert.True(m.GetComponent<MinecraftPlayerEffects>().Has("speed"));
+        Assert.Equal("minecraft:glass_bottle", inventory.GetSlot(0).id);
+    }
 }
