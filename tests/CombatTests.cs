@@ -83,4 +83,33 @@ public class CombatTests
         Assert.True(m.GetComponent<MinecraftPlayerEffects>().Has("speed"));
         Assert.Equal("minecraft:glass_bottle", inventory.GetSlot(0).id);
     }
+
+    static MinecraftNpcHealth Zombie(string where = "~ ~ ~4")
+    {
+        Say("/summon minecraft:zombie " + where + " {NoAI:1b}");
+        return MinecraftNpcHealth.All.Last(n => n != null && n.EntityId == "minecraft:zombie");
+    }
+
+    static int Count(MinecraftIntegrationManager m, string id) => Enumerable.Range(0, 41).Select(m.GetComponent<MinecraftInventory>().GetSlot).Where(s => s.id == id).Sum(s => s.count);
+
+    [Fact]
+    public void DrawnAndReleasedBowShootsAnArrowThatHurtsAZombie()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:bow", "/give @s minecraft:arrow 3");
+        var zombie = Zombie();
+        ProgramHost.Input("down Mouse1", "wait 70", "up Mouse1", "wait 60");
+        Assert.True(zombie.Health < zombie.MaxHealth);
+        Assert.Equal(2, Count(m, "minecraft:arrow"));
+    }
+
+    [Fact]
+    public void BowWithoutAnArrowDoesNotDraw()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:bow");
+        ProgramHost.Input("down Mouse1", "wait 10");
+        Assert.False(m.GetComponent<MinecraftCombat>().IsUsing);
+        ProgramHost.Input("up Mouse1");
+    }
 }
