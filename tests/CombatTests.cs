@@ -112,4 +112,54 @@ public class CombatTests
         Assert.False(m.GetComponent<MinecraftCombat>().IsUsing);
         ProgramHost.Input("up Mouse1");
     }
+
+    [Fact]
+    public void HeldCrossbowLoadsAnArrowAndFiresIt()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:crossbow", "/give @s minecraft:arrow");
+        var zombie = Zombie();
+        // Held, it loads in 25 ticks; the use then ends, and the held key's repeated use fires the loaded arrow.
+        ProgramHost.Input("down Mouse1", "wait 90", "up Mouse1", "wait 30");
+        Assert.Equal(0, Count(m, "minecraft:arrow"));
+        Assert.True(zombie.Health < zombie.MaxHealth);
+        var crossbow = m.GetComponent<MinecraftInventory>().GetSlot(0);
+        Assert.False(crossbow.components.ContainsKey("minecraft:charged_projectiles"));
+        Assert.Equal(1, crossbow.damage);
+    }
+
+    [Fact]
+    public void ThrownTridentHurtsAZombie()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:trident");
+        var zombie = Zombie();
+        ProgramHost.Input("down Mouse1", "wait 40", "up Mouse1", "wait 60");
+        Assert.Equal(0, Count(m, "minecraft:trident"));
+        Assert.True(zombie.Health < zombie.MaxHealth);
+    }
+
+    [Fact]
+    public void ThrownSnowballFliesAway()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:snowball 2");
+        ProgramHost.Input("click 640 126 1", "wait 2");
+        var snowball = Object.FindObjectsOfType<MinecraftProjectile>().Single(p => p.name == "Minecraft snowball");
+        float first = Vector3.Distance(snowball.transform.position, m.transform.position);
+        ProgramHost.Input("wait 10");
+        Assert.True(Vector3.Distance(snowball.transform.position, m.transform.position) > first + 2 * m.GetComponent<MinecraftPlayerController>().unitsPerBlock);
+        Assert.Equal(1, Count(m, "minecraft:snowball"));
+    }
+
+    [Fact]
+    public void SwordLosesDurabilityWhenItHits()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:diamond_sword");
+        var zombie = Zombie("~ ~ ~2");
+        ProgramHost.Input("wait 30", "click 640 126", "wait 2");
+        Assert.True(zombie.Health < zombie.MaxHealth);
+        Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
+    }
 }
