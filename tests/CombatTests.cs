@@ -162,4 +162,36 @@ public class CombatTests
         Assert.True(zombie.Health < zombie.MaxHealth);
         Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
     }
+
+    [Fact]
+    public void IronArmourPutOnWithARightClickLowersTheDamageTaken()
+    {
+        var m = ProgramHost.EnterSchool();
+        var stats = m.GetComponent<MinecraftPlayerStats>();
+        Say("/gamemode survival", "/damage @s 4", "/give @s minecraft:iron_chestplate");
+        Assert.Equal(16, stats.health);
+        ProgramHost.Input("click 640 126 1", "wait 2");
+        Assert.Equal("minecraft:iron_chestplate", m.GetComponent<MinecraftInventory>().GetSlot(38).id);
+        Assert.Equal(6, stats.armor);
+        ProgramHost.Input("wait 30");
+        Say("/damage @s 4");
+        Assert.InRange(stats.health, 12.1f, 15.9f);
+    }
+
+    [Fact]
+    public void ElytraWornAndOpenedInAFallGlidesAndOnlyThen()
+    {
+        var m = ProgramHost.EnterSchool();
+        var physics = m.GetComponent<MinecraftPlayerController>().Simulation;
+        Say("/gamemode survival", "/give @s minecraft:elytra", "/tp @s ~ ~5 ~");
+        ProgramHost.Input("wait 6", "down Space", "wait 4", "up Space");
+        Assert.False(physics.onGround);
+        Assert.False(physics.gliding);
+        ProgramHost.Input("wait 120", "click 640 126 1", "wait 2");
+        Say("/tp @s ~ ~5 ~");
+        Assert.Equal("minecraft:elytra", m.GetComponent<MinecraftInventory>().GetSlot(38).id);
+        ProgramHost.Input("wait 6", "down Space", "wait 4", "up Space", "wait 10");
+        Assert.True(physics.gliding);
+        Assert.True(physics.velocity.HorizontalSquared > 0);
+    }
 }
