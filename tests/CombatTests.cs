@@ -13,11 +13,15 @@ public class CombatTests
     {
         var m = ProgramHost.EnterSchool();
         var stats = m.GetComponent<MinecraftPlayerStats>();
+        // In creative the bars are hidden.
+        Say("/gamemode creative");
+        Assert.DoesNotContain(stats.heartImages.Concat(stats.hungerImages), i => i.enabled);
         Say("/gamemode survival", "/damage @s 5", "/give @s minecraft:bread");
         // 15 health: seven full hearts, a half, two gone.
         Assert.Equal(7, stats.heartImages.Count(h => h.enabled && h.sprite == stats.HeartFullSprite));
         Assert.True(stats.heartImages[7].enabled && stats.heartImages[7].sprite == stats.HeartHalfSprite);
         Assert.False(stats.heartImages[8].enabled);
+        // Hungry (eating needs room), the player eats the bread.
         stats.hunger = 11;
         ProgramHost.Input("down Mouse1", "wait 110", "up Mouse1", "wait 2");
         // Bread gives 5: 16 food is eight full icons.
@@ -54,9 +58,12 @@ public class CombatTests
         Rect respawn = MinecraftDeathScreen.RespawnBounds(width, height), title = MinecraftDeathScreen.TitleBounds(width, height);
         Shows("Respawn", respawn.center.x, respawn.y + 6);
         Shows("Title Screen", title.center.x, title.y + 6);
-        // Once the buttons take input (a second in), Respawn answers a click where it is drawn.
+        // The buttons take input only a second in: Respawn answers a click where it is drawn after that, not before.
         var stats = MinecraftIntegrationManager.Instance.GetComponent<MinecraftPlayerStats>();
-        ProgramHost.Input("wait 40", "click " + (int)(respawn.center.x * gui) + " " + (int)(respawn.center.y * gui), "wait 2");
+        string click = "click " + (int)(respawn.center.x * gui) + " " + (int)(respawn.center.y * gui);
+        ProgramHost.Input(click, "wait 2");
+        Assert.True(stats.IsDead);
+        ProgramHost.Input("wait 40", click, "wait 2");
         Assert.False(stats.IsDead);
         Assert.Equal(20, stats.health);
     }
