@@ -97,12 +97,24 @@ public class GameControllerScript : MonoBehaviour
         item[0] = id;
     }
 
-    // Uses a school item from the block mode's hotbar; true when it was used up.
+    // Uses a school item from the block mode's hotbar on what the school holds; true when it was used up.
     public bool UseMinecraftSchoolItem(int id)
     {
         switch (id)
         {
             case 1:
+                // The energy bar fills the stamina to twice its most.
+                player.stamina = player.maxStamina * 2f;
+                return true;
+            case 2:
+            case 3:
+            case 8:
+                DoorScript door = FacedDoor();
+                if (door == null) return false;
+                if (id == 2) door.lockTime = 15f;
+                else if (id == 8) door.silentOpens = 4;
+                else if (door.lockTime > 0f) door.lockTime = 0f;
+                else return false;
                 return true;
             case 4:
                 GameObject spray = new GameObject("BSODA");
@@ -118,8 +130,34 @@ public class GameControllerScript : MonoBehaviour
                 clock.transform.position = player.transform.position;
                 clock.AddComponent<AlarmClockScript>().baldi = baldiScrpt;
                 return true;
+            case 9:
+                // The scissors cut the jump rope.
+                if (!player.jumpRope) return false;
+                if (player.playtime != null) player.playtime.playCool = 15f;
+                player.DeactivateJumpRope();
+                return true;
+            case 10:
+                player.ActivateBoots();
+                return true;
+            case 11:
+                // The teleporter puts the player at one of the school's wander spots.
+                AILocationSelectorScript spots = FindObjectOfType<AILocationSelectorScript>();
+                if (spots == null || spots.newLocation.Length == 0) return false;
+                Vector3 spot = spots.newLocation[Random.Range(0, spots.newLocation.Length)].position;
+                player.transform.position = new Vector3(spot.x, player.transform.position.y, spot.z);
+                return true;
         }
         return false;
+    }
+
+    // The classroom door in front of the player, within reach.
+    DoorScript FacedDoor()
+    {
+        RaycastHit hit;
+        Transform view = player.transform;
+        if (!MinecraftInteract.Raycast(new Ray(view.position + Vector3.up * player.height, view.forward), out hit)) return null;
+        DoorScript door = hit.collider.GetComponentInParent<DoorScript>();
+        return door != null && MinecraftInteract.WithinLegacyRange(view.position, door.transform.position, door.openingDistance) ? door : null;
     }
 
     public void LockMouse()

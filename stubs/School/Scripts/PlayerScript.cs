@@ -17,6 +17,10 @@ public class PlayerScript : MonoBehaviour
     // Height of the transform above the feet.
     public float height = 4f;
     public float sweepingFailsave;
+    public float stamina = 100f;
+    public float maxStamina = 100f;
+    public float staminaRate = 10f;
+    public float bootsTime;
     public float guilt;
     public string guiltType;
     public bool gameOver;
@@ -36,6 +40,8 @@ public class PlayerScript : MonoBehaviour
         if (guilt > 0f) guilt -= Time.deltaTime;
         if (sweepingFailsave > 0f) sweepingFailsave -= Time.deltaTime;
         else { sweeping = false; hugging = false; }
+        if (bootsTime > 0f) bootsTime -= Time.deltaTime;
+        else bootsActive = false;
         // The block mode moves the player with its own controller.
         if (isMinecraftMode || gameOver || Time.timeScale == 0f || cc == null) return;
         if (gc != null && gc.mouseLocked) transform.Rotate(Vector3.up * Input.GetAxis("Mouse X") * mouseSensitivity);
@@ -48,11 +54,14 @@ public class PlayerScript : MonoBehaviour
             if (input.GetActionKey(InputAction.MoveRight)) move += transform.right;
             if (input.GetActionKey(InputAction.MoveLeft)) move -= transform.right;
         }
-        bool running = InputManager.Instance.GetActionKey(InputAction.Run);
+        bool running = InputManager.Instance.GetActionKey(InputAction.Run) && stamina > 0f;
+        // Running spends stamina; walking or standing gives it back up to its most.
+        if (running && move != Vector3.zero) stamina = Mathf.Max(0f, stamina - staminaRate * Time.deltaTime);
+        else if (stamina < maxStamina) stamina = Mathf.Min(maxStamina, stamina + staminaRate * Time.deltaTime);
         if (running && move != Vector3.zero) ResetGuilt("running", 0.1f);
         Vector3 velocity = move.normalized * (running ? runSpeed : walkSpeed);
-        if (sweeping && gottaSweep != null) velocity += gottaSweep.velocity;
-        else if (hugging && firstPrize != null) velocity += firstPrize.velocity;
+        if (sweeping && gottaSweep != null && !bootsActive) velocity += gottaSweep.velocity;
+        else if (hugging && firstPrize != null && !bootsActive) velocity += firstPrize.velocity;
         cc.Move((velocity + Vector3.down * 20f) * Time.deltaTime);
     }
 
@@ -64,6 +73,13 @@ public class PlayerScript : MonoBehaviour
             guilt = amount;
             guiltType = type;
         }
+    }
+
+    // The big boots: the school's pushers can't move the player for a while.
+    public void ActivateBoots()
+    {
+        bootsActive = true;
+        bootsTime = 15f;
     }
 
     public void ActivateJumpRope()

@@ -1,0 +1,61 @@
+// The school (issue 17): its items in the block mode's hotbar, its notebooks in Story and Endless mode, Baldi's catch and the
+// principal's detention through trigger contacts, its walls, ceiling and furniture to mine and put back, natural spawns
+// out of sight, and its characters' voices.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class SchoolTests
+{
+    // The last click of the way in was at 640 126: clicking there again does not turn the view.
+    const string Use = "click 640 126 1", Attack = "click 640 126";
+
+    static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
+
+    // Runs a job, answering the errors and exceptions that it logged (the engine writes them to standard error).
+    static string[] Errors(Action job)
+    {
+        TextWriter old = Console.Error;
+        var errors = new StringWriter();
+        Console.SetError(errors);
+        try { job(); }
+        finally { Console.SetError(old); }
+        return errors.ToString().Split('\n').Where(l => l.Length > 0 && !l.StartsWith("Warning:")).ToArray();
+    }
+
+    [Fact]
+    public void PickedUpEnergyBarIsHeldWhileAttackingAndUsedFromTheHotbarRefillsStamina()
+    {
+        var m = ProgramHost.EnterSchool();
+        PlayerScript player = m.BaldiPlayer;
+        string[] errors = Errors(() =>
+        {
+            ProgramHost.Chat("/gamemode survival");
+            // Face the energy bar lying in the school, two blocks away, and take it with a right click.
+            ProgramHost.Chat("/tp @s -8.0 0 -6.0 180 0");
+            ProgramHost.Input(Use, "wait 2");
+            Assert.Equal("school:energy_bar", Slot(m, 0).id);
+            ProgramHost.Input(Attack, "wait 5", Attack, "wait 5");
+            Assert.Equal(100f, player.stamina);
+            // The click that took it can't also use it: the use comes a while later.
+            ProgramHost.Input("wait 40", Use, "wait 2");
+        });
+        Assert.Empty(errors);
+        Assert.Equal(200f, player.stamina);
+        Assert.True(Slot(m, 0).IsEmpty);
+    }
+
+    [Fact]
+    public void SchoolItemsAreGivenByNameAndOneUsedOnNothingStaysInTheHand()
+    {
+        var m = ProgramHost.EnterSchool();
+        Assert.Contains("Gave 1 [BSODA] to Player", ProgramHost.Chat("/give @s school:bsoda"));
+        ProgramHost.Chat("/gamemode survival");
+        // The scissors cut only a jump rope: with none, using them keeps them.
+        ProgramHost.Chat("/give @s school:safety_scissors");
+        ProgramHost.Input("key Alpha2", Use, "wait 2");
+        Assert.Equal("school:safety_scissors", Slot(m, 1).id);
+    }
+}
