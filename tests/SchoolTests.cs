@@ -58,4 +58,24 @@ public class SchoolTests
         ProgramHost.Input("key Alpha2", Use, "wait 2");
         Assert.Equal("school:safety_scissors", Slot(m, 1).id);
     }
+
+    [Fact]
+    public void TheCharactersVoicesFollowTheVoiceSlider()
+    {
+        var m = ProgramHost.EnterSchool();
+        GameControllerScript gc = m.GameController;
+        AudioSource[] voices = { gc.baldi.GetComponent<AudioSource>(), gc.principal.GetComponent<AudioSource>(), gc.playtimeScript.GetComponent<AudioSource>() };
+        try
+        {
+            MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Voice, 0.25f);
+            Assert.All(voices, v => Assert.Equal(0.25f, v.volume));
+            MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Ambient, 0.5f);
+            Assert.All(voices, v => Assert.Equal(0.25f, v.volume));
+        }
+        finally
+        {
+            MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Voice, 1f);
+            MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Ambient, 1f);
+        }
+    }
 }

@@ -94,6 +94,7 @@ namespace School
             baldi.wanderer = wanderer;
             baldi.wanderTarget = selector.transform;
             baldiObject.AddComponent<NavMeshAgentRay>().player = player.transform;
+            Voice(baldiObject, "bal_voice");
             baldiObject.SetActive(false);
             gc.baldi = baldiObject;
             gc.baldiScrpt = baldi;
@@ -104,7 +105,7 @@ namespace School
             principal.playerScript = ps;
             principal.wanderer = wanderer;
             principal.wanderTarget = selector.transform;
-            principal.audioDevice = principalObject.AddComponent<AudioSource>();
+            principal.audioDevice = Voice(principalObject, "pri_voice");
             gc.principal = principalObject;
 
             GameObject playtimeObject = Character("Playtime", new Vector3(60, 4, 0), true);
@@ -113,6 +114,7 @@ namespace School
             playtime.ps = ps;
             playtime.wanderer = wanderer;
             playtime.wanderTarget = selector.transform;
+            Voice(playtimeObject, "pt_voice");
             gc.playtimeScript = playtime;
             ps.playtime = playtime;
             rope.playtime = playtime;
@@ -238,6 +240,15 @@ namespace School
             sprite.AddComponent<SpriteRenderer>();
             sprite.AddComponent<Billboard>();
             return character;
+        }
+
+        // A character's voice: an audio source holding a silent clip named as the school names its characters' clips.
+        static AudioSource Voice(GameObject character, string clip)
+        {
+            AudioSource source = character.AddComponent<AudioSource>();
+            source.clip = AudioClip.Create(clip, 44100, 1, 44100, false);
+            source.playOnAwake = false;
+            return source;
         }
 
         static DoorScript ClassroomDoor(string name, Vector3 position, Transform player, BaldiScript baldi, Material material)

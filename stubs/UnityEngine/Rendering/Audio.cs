@@ -15,6 +15,9 @@ namespace UnityEngine
 
         // A silent clip of one second that stands for an audio file of the resources.
         internal static AudioClip Placeholder(string name) => new AudioClip { name = name, samples = 44100, frequency = 44100 };
+
+        // A silent clip made in code (the school stand-in's scenes give their characters' sources one).
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     // Plays from Play until Stop (or Pause); a clip does not run out.
