@@ -14,6 +14,13 @@ public class SchoolTests
 
     static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
 
+    // Stands five units before a notebook, facing it, takes it with a right click and answers the math game's three sums.
+    static void Collect(Vector3 notebook)
+    {
+        ProgramHost.Chat(FormattableString.Invariant($"/tp @s {notebook.x / 2.5f:0.0##} 0 {(notebook.z - 5f) / 2.5f:0.0##} 0 0"));
+        ProgramHost.Input(Use, "wait 2", "key Return", "key Return", "key Return", "wait 45");
+    }
+
     // Runs a job, answering the errors and exceptions that it logged (the engine writes them to standard error).
     static string[] Errors(Action job)
     {
@@ -77,5 +84,37 @@ public class SchoolTests
             MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Voice, 1f);
             MinecraftSoundOptions.SetVolume(MinecraftSoundOptions.Category.Ambient, 1f);
         }
+    }
+
+    [Fact]
+    public void StoryModeHoldsSevenNotebooksAndAllAreCollected()
+    {
+        var m = ProgramHost.EnterSchool();
+        GameControllerScript gc = m.GameController;
+        ProgramHost.Chat("/gamemode creative");
+        NotebookScript[] notebooks = UnityEngine.Object.FindObjectsOfType<NotebookScript>();
+        Assert.Equal(7, notebooks.Length);
+        foreach (NotebookScript notebook in notebooks) Collect(notebook.transform.position);
+        Assert.Equal(7, gc.notebooks);
+        Assert.True(gc.finaleMode);
+    }
+
+    [Fact]
+    public void EndlessModeFromTheMenuBuildsTheEndlessSchool()
+    {
+        // The way in of ProgramHost.EnterSchool, with Endless Mode in place of Story Mode.
+        ProgramHost.Boot();
+        ProgramHost.Input("wait 300", "click 640 666", "wait 30", "click 640 354", "wait 10", "click 877 432", "click 640 243", "wait 120");
+        GameControllerScript gc = MinecraftIntegrationManager.Instance.GameController;
+        Assert.Equal("endless", gc.mode);
+        Assert.True(gc.baldiScrpt.endless);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<NotebookScript>());
+        EndlessNotebookScript[] notebooks = UnityEngine.Object.FindObjectsOfType<EndlessNotebookScript>();
+        Assert.Equal(7, notebooks.Length);
+        ProgramHost.Chat("/gamemode creative");
+        Collect(notebooks[0].transform.position);
+        Assert.Equal(1, gc.notebooks);
+        Assert.True(gc.spoopMode);
+        Assert.False(gc.finaleMode);
     }
 }

@@ -148,14 +148,24 @@ namespace School
             crafters.cc = cc;
             crafters.playerCamera = schoolCamera.transform;
 
-            // Notebooks, an item to pick up, and doors.
-            Vector3[] notebooks = { new Vector3(0, 4, 20), new Vector3(30, 4, 40), new Vector3(-30, 4, 40) };
+            // Notebooks (in Endless mode the endless kind, which come back), an item to pick up, and doors.
+            bool endless = PlayerPrefs.GetString("CurrentMode") == "endless";
+            Vector3[] notebooks = { new Vector3(0, 4, 20), new Vector3(30, 4, 60), new Vector3(-30, 4, 60), new Vector3(80, 4, 0), new Vector3(-80, 4, 0), new Vector3(60, 4, -70), new Vector3(-60, 4, -80) };
             for (int i = 0; i < notebooks.Length; i++)
             {
                 GameObject notebook = Box("Notebook", notebooks[i], new Vector3(2, 2, 2));
-                NotebookScript script = notebook.AddComponent<NotebookScript>();
-                script.player = schoolCamera.transform;
-                script.gc = gc;
+                if (endless)
+                {
+                    EndlessNotebookScript script = notebook.AddComponent<EndlessNotebookScript>();
+                    script.player = schoolCamera.transform;
+                    script.gc = gc;
+                }
+                else
+                {
+                    NotebookScript script = notebook.AddComponent<NotebookScript>();
+                    script.player = schoolCamera.transform;
+                    script.gc = gc;
+                }
             }
             GameObject pickup = Box("Energy Bar", new Vector3(-20, 4, -20), new Vector3(2, 1, 2));
             PickupScript item = pickup.AddComponent<PickupScript>();

@@ -17,9 +17,13 @@ public class GameControllerScript : MonoBehaviour
     public GameObject hud;
     public int notebooks;
     public int maxNotebooks = 7;
+    // "story" or "endless", as the menu saved it.
+    public string mode = "story";
     public int[] item = new int[3];
     public Texture[] itemTextures = new Texture[12];
     public bool spoopMode;
+    // Story mode: every notebook is in, and the way out is open.
+    public bool finaleMode;
     public bool debugMode;
     public bool isMinecraftMode;
     public bool mouseLocked;
@@ -31,6 +35,8 @@ public class GameControllerScript : MonoBehaviour
 
     void Start()
     {
+        mode = PlayerPrefs.GetString("CurrentMode") == "endless" ? "endless" : "story";
+        if (baldiScrpt != null) baldiScrpt.endless = mode == "endless";
         if (pauseMenu != null) pauseMenu.SetActive(false);
         LockMouse();
     }
@@ -49,13 +55,14 @@ public class GameControllerScript : MonoBehaviour
         if (hud == null || !hud.activeInHierarchy) return;
         Transform count = hud.transform.Find("NotebookCount");
         if (count != null && count.gameObject.activeInHierarchy)
-            GUI.Label(new Rect(10, 10, 200, 30), notebooks + "/" + maxNotebooks + " Notebooks");
+            GUI.Label(new Rect(10, 10, 200, 30), mode == "endless" ? notebooks + " Notebooks" : notebooks + "/" + maxNotebooks + " Notebooks");
     }
 
     public void CollectNotebook()
     {
         notebooks++;
         if (spoopMode && baldiScrpt != null) baldiScrpt.GetAngry(1f);
+        if (mode == "story" && notebooks >= maxNotebooks) finaleMode = true;
     }
 
     public void ActivateLearningGame()
