@@ -21,6 +21,18 @@ public class SchoolTests
         ProgramHost.Input(Use, "wait 2", "key Return", "key Return", "key Return", "wait 45");
     }
 
+    // Takes the notebook nearest the start, which wakes Baldi and starts the chase.
+    static void StartTheChase()
+    {
+        Collect(UnityEngine.Object.FindObjectsOfType<NotebookScript>().Select(n => n.transform.position).OrderBy(p => p.magnitude).First());
+    }
+
+    static bool WaitFor(Func<bool> done, int frames)
+    {
+        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
+        return done();
+    }
+
     // Runs a job, answering the errors and exceptions that it logged (the engine writes them to standard error).
     static string[] Errors(Action job)
     {
@@ -116,5 +128,31 @@ public class SchoolTests
         Assert.Equal(1, gc.notebooks);
         Assert.True(gc.spoopMode);
         Assert.False(gc.finaleMode);
+    }
+
+    [Fact]
+    public void BaldiWokenByANotebookReachesThePlayerAndCatchesHim()
+    {
+        var m = ProgramHost.EnterSchool();
+        var stats = m.GetComponent<MinecraftPlayerStats>();
+        StartTheChase();
+        Assert.True(m.GameController.baldi.activeSelf);
+        Assert.True(WaitFor(() => stats.IsDead || stats.health < 20f, 1500));
+    }
+
+    [Fact]
+    public void HittingTheSchoolsPrincipalBeforeHisEyesGivesDetention()
+    {
+        var m = ProgramHost.EnterSchool();
+        GameControllerScript gc = m.GameController;
+        PrincipalScript principal = gc.principal.GetComponent<PrincipalScript>();
+        StartTheChase();
+        // Two blocks before the principal, facing him: one hit.
+        Vector3 at = principal.transform.position;
+        ProgramHost.Chat(FormattableString.Invariant($"/tp @s {at.x / 2.5f:0.0##} 0 {(at.z - 5f) / 2.5f:0.0##} 0 0"));
+        ProgramHost.Input(Attack, "wait 2");
+        Assert.True(m.BaldiPlayer.guilt > 0f);
+        Assert.True(WaitFor(() => m.GetComponent<MinecraftSchoolDiscipline>().PunishmentCount == 1, 600));
+        Assert.True(principal.officeDoor.lockTime > 0f);
     }
 }

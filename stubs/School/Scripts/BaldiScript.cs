@@ -36,11 +36,12 @@ public class BaldiScript : MonoBehaviour
         else if (!agent.pathPending && !agent.hasPath) Wander();
     }
 
+    // The player's body is whatever is tagged "Player" (in the block mode, its own body object).
     bool Sees(Transform target)
     {
         Vector3 direction = MinecraftNativeNpcClone.PlayerSightDirection(target, transform.position, target.position - transform.position);
         RaycastHit hit;
-        return Physics.Raycast(transform.position, direction, out hit, float.PositiveInfinity, ~0, QueryTriggerInteraction.Ignore) && hit.transform == target;
+        return Physics.Raycast(transform.position, direction, out hit, float.PositiveInfinity, ~0, QueryTriggerInteraction.Ignore) && (hit.transform == target || hit.transform.CompareTag("Player"));
     }
 
     void Wander()

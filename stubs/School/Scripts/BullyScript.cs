@@ -32,7 +32,7 @@ public class BullyScript : MonoBehaviour
 
     void OnTriggerEnter(Collider other)
     {
-        if (!active || other.transform != player) return;
+        if (!active || !other.CompareTag("Player")) return;
         // Pushing past the bully counts against him.
         spoken = true;
         guilt = 10f;

@@ -47,12 +47,13 @@ public class PrincipalScript : MonoBehaviour
         else if (!agent.pathPending && !agent.hasPath) Wander();
     }
 
+    // The player's body is whatever is tagged "Player" (in the block mode, its own body object).
     bool Sees(Transform target)
     {
         if (target == null) return false;
         Vector3 direction = MinecraftNativeNpcClone.PlayerSightDirection(target, transform.position, target.position - transform.position);
         RaycastHit hit;
-        return Physics.Raycast(transform.position, direction, out hit, float.PositiveInfinity, ~0, QueryTriggerInteraction.Ignore) && hit.transform.IsChildOf(target);
+        return Physics.Raycast(transform.position, direction, out hit, float.PositiveInfinity, ~0, QueryTriggerInteraction.Ignore) && (hit.transform.IsChildOf(target) || (target == player && hit.transform.CompareTag("Player")));
     }
 
     void Wander()
@@ -73,7 +74,7 @@ public class PrincipalScript : MonoBehaviour
 
     void OnTriggerStay(Collider other)
     {
-        if (!angry || other.transform != player) return;
+        if (!angry || !other.CompareTag("Player")) return;
         // Detention: the office door stays locked for a while.
         angry = false;
         timeSeenRuleBreak = 0f;

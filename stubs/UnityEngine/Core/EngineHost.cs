@@ -42,9 +42,9 @@ namespace UnityEngine
         internal static GameObject constructingOwner;
 
         /// <summary>Raised after the scripts' FixedUpdate in each fixed step (for the physics stand-in).</summary>
-        internal static event Action FixedStepHook;
+        internal static event Action FixedStepHook = Physics.SendTriggerMessages;
         /// <summary>Raised by Reset (for other parts of the engine stand-in that keep static state).</summary>
-        internal static event Action ResetHook;
+        internal static event Action ResetHook = Physics.ResetTriggers;
 
         public static int Frame { get; private set; }
         public static bool QuitRequested { get; internal set; }

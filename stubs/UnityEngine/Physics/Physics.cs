@@ -1,4 +1,5 @@
-// Stand-in for the game engine: Physics queries, answered against the world bounds of all enabled colliders of active objects.
+// Stand-in for the game engine: Physics queries, answered against the world bounds of all enabled colliders of active objects,
+// and the trigger messages sent after each fixed step.
 using System;
 using System.Collections.Generic;
 
@@ -89,6 +90,69 @@ namespace UnityEngine
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 yield return c;
             }
+        }
+
+        // ---------------- Trigger messages ----------------
+
+        // The pairs (lower instance id first) that touched at the last fixed step.
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        // After each fixed step, as the engine does: a trigger collider and another collider touch when their world bounds meet and one
+        // of the two has a rigidbody (on itself or a parent) or is a character controller. Both objects are sent OnTriggerEnter on the
+        // first step they touch, OnTriggerStay on each step after, and OnTriggerExit on the step they part; a collider switched off or
+        // destroyed while touching sends no exit. Colliders of the same body never touch each other.
+        internal static void SendTriggerMessages()
+        {
+            var live = new List<Collider>();
+            var bodies = new List<Collider>();
+            var triggers = new List<Collider>();
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (!c.Live) continue;
+                live.Add(c);
+                if (Body(c) != null) bodies.Add(c);
+                if (c.isTrigger) triggers.Add(c);
+            }
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider trigger in triggers)
+            {
+                Component body = Body(trigger);
+                foreach (Collider other in body != null ? live : bodies)
+                {
+                    if (other == trigger || (body != null && Body(other) == body)) continue;
+                    var pair = trigger.GetInstanceID() < other.GetInstanceID() ? (trigger, other) : (other, trigger);
+                    if (!now.Contains(pair) && trigger.bounds.Intersects(other.bounds)) now.Add(pair);
+                }
+            }
+            HashSet<(Collider, Collider)> before = touching;
+            touching = now;
+            foreach (var pair in now) Send(pair, before.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");
+            foreach (var pair in before)
+                if (!now.Contains(pair) && pair.Item1 != null && pair.Item1.Live && pair.Item2 != null && pair.Item2.Live) Send(pair, "OnTriggerExit");
+        }
+
+        internal static void ResetTriggers() => touching = new HashSet<(Collider, Collider)>();
+
+        // The rigidbody that a collider moves with, or the collider itself when it is a character controller.
+        static Component Body(Collider c)
+        {
+            if (c is CharacterController) return c;
+            return c.GetComponentInParent<Rigidbody>();
+        }
+
+        // Each collider's object, and its body's object when that is another, is told of the other collider.
+        static void Send((Collider, Collider) pair, string message)
+        {
+            Tell(pair.Item1, pair.Item2, message);
+            Tell(pair.Item2, pair.Item1, message);
+        }
+
+        static void Tell(Collider self, Collider other, string message)
+        {
+            if (self == null || other == null) return;
+            self.gameObject.SendMessage(message, other, SendMessageOptions.DontRequireReceiver);
+            Component body = Body(self);
+            if (body != null && body.gameObject != self.gameObject) body.gameObject.SendMessage(message, other, SendMessageOptions.DontRequireReceiver);
         }
 
         // A ray that starts inside the box does not hit it, as with the engine's solid shapes.
