@@ -155,4 +155,30 @@ public class SchoolTests
         Assert.True(WaitFor(() => m.GetComponent<MinecraftSchoolDiscipline>().PunishmentCount == 1, 600));
         Assert.True(principal.officeDoor.lockTime > 0f);
     }
+
+    [Fact]
+    public void AWallTileAndACeilingTileAreMinedAndPutBack()
+    {
+        var m = ProgramHost.EnterSchool();
+        var tiles = m.GetComponent<MinecraftSchoolTiles>();
+        int whole = tiles.CommandTargets().Count();
+        ProgramHost.Chat("/gamemode creative");
+        // Two blocks before an inner wall, facing it: the tile goes from both its faces.
+        ProgramHost.Chat("/tp @s -12.0 0 14.0 0 0");
+        ProgramHost.Input(Attack, "wait 5");
+        Assert.Equal(whole - 2, tiles.CommandTargets().Count());
+        // Walk onto the tile that fell, come back, and put it in its place.
+        ProgramHost.Input("down W", "wait 40", "up W", "wait 5");
+        Assert.StartsWith("school:wall_tile_", Slot(m, 0).id);
+        ProgramHost.Chat("/tp @s -12.0 0 14.0 0 0");
+        ProgramHost.Input(Use, "wait 5");
+        Assert.Equal(whole, tiles.CommandTargets().Count());
+        // Straight up, the ceiling: its tile falls at the player's feet.
+        ProgramHost.Chat("/tp @s 0 0 0 0 -90");
+        ProgramHost.Input(Attack, "wait 100");
+        Assert.Equal(whole - 1, tiles.CommandTargets().Count());
+        Assert.Contains(Enumerable.Range(0, 9), i => Slot(m, i).id.StartsWith("school:ceiling_tile_"));
+        ProgramHost.Input("key Alpha" + (1 + Enumerable.Range(0, 9).First(i => Slot(m, i).id.StartsWith("school:ceiling_tile_"))), Use, "wait 5");
+        Assert.Equal(whole, tiles.CommandTargets().Count());
+    }
 }

@@ -26,12 +26,20 @@ namespace School
             EventSystem();
             Material white = Colored("School White");
 
-            // The school: a floor and four walls, 200 units square. The floor is a flat quad mesh named "Floor", as the respawn search looks for.
-            Floor(100f);
-            Box("Wall", new Vector3(0, 10, 100.5f), new Vector3(200, 20, 1));
-            Box("Wall", new Vector3(0, 10, -100.5f), new Vector3(200, 20, 1));
-            Box("Wall", new Vector3(100.5f, 10, 0), new Vector3(1, 20, 200));
-            Box("Wall", new Vector3(-100.5f, 10, 0), new Vector3(1, 20, 200));
+            // The school: 200 units square and 10 high. Its floor, walls and ceiling are flat quad meshes named "Floor", "Wall" and
+            // "Ceiling", as the respawn search, the tiles of the block mode and its natural spawns look for.
+            Surface("Floor", new Vector3(-100, 0, -100), new Vector3(200, 0, 0), new Vector3(0, 0, 200));
+            Surface("Ceiling", new Vector3(-100, Height, -100), new Vector3(0, 0, 200), new Vector3(200, 0, 0));
+            WallFace(new Vector3(-100, 0, 100), new Vector3(100, 0, 100));
+            WallFace(new Vector3(100, 0, -100), new Vector3(-100, 0, -100));
+            WallFace(new Vector3(100, 0, 100), new Vector3(100, 0, -100));
+            WallFace(new Vector3(-100, 0, -100), new Vector3(-100, 0, 100));
+            // Two inner walls across the school, each with a 20 unit gap in the middle: the halls behind them are out of sight.
+            foreach (float z in new[] { 40f, -40f })
+            {
+                InnerWall(new Vector3(-100, 0, z), new Vector3(-10, 0, z));
+                InnerWall(new Vector3(10, 0, z), new Vector3(100, 0, z));
+            }
             GameObject entrance = Box("WallEntrance", new Vector3(0, 10, -99.5f), new Vector3(20, 20, 1));
             entrance.AddComponent<EntranceScript>();
 
@@ -218,20 +226,34 @@ namespace School
             return box;
         }
 
-        // The floor: a quad at height 0 reaching half units from the centre each way, facing up.
-        static void Floor(float half)
+        const float Height = 10f;
+
+        // A flat quad from a corner along two edges; it faces along the cross product of the second edge with the first.
+        static void Surface(string name, Vector3 corner, Vector3 u, Vector3 v)
         {
-            Mesh mesh = new Mesh { name = "Floor" };
-            mesh.vertices = new[] { new Vector3(-half, 0, -half), new Vector3(half, 0, -half), new Vector3(-half, 0, half), new Vector3(half, 0, half) };
+            Mesh mesh = new Mesh { name = name };
+            mesh.vertices = new[] { corner, corner + u, corner + v, corner + u + v };
             mesh.triangles = new[] { 0, 2, 1, 2, 3, 1 };
             mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
-            // Drawn like the school's floor, so the block mode can place on it and break it into tiles.
-            GameObject floor = new GameObject("Floor");
-            floor.AddComponent<MeshFilter>().sharedMesh = mesh;
-            floor.AddComponent<MeshRenderer>().sharedMaterial = Colored("School Floor");
-            floor.AddComponent<MeshCollider>().sharedMesh = mesh;
+            GameObject surface = new GameObject(name);
+            surface.AddComponent<MeshFilter>().sharedMesh = mesh;
+            surface.AddComponent<MeshRenderer>().sharedMaterial = Colored("School " + name);
+            surface.AddComponent<MeshCollider>().sharedMesh = mesh;
+        }
+
+        // One face of a wall standing on the floor from one point to another; seen with the first point on the left.
+        static void WallFace(Vector3 from, Vector3 to)
+        {
+            Surface("Wall", from, to - from, new Vector3(0, Height, 0));
+        }
+
+        // A wall seen from both sides: two faces back to back.
+        static void InnerWall(Vector3 from, Vector3 to)
+        {
+            WallFace(from, to);
+            WallFace(to, from);
         }
 
         // A school character: a collider (a trigger for those that walk), a nav agent if it walks, and a sprite.
