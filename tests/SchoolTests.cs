@@ -181,4 +181,20 @@ public class SchoolTests
         ProgramHost.Input("key Alpha" + (1 + Enumerable.Range(0, 9).First(i => Slot(m, i).id.StartsWith("school:ceiling_tile_"))), Use, "wait 5");
         Assert.Equal(whole, tiles.CommandTargets().Count());
     }
+
+    [Fact]
+    public void OnNormalAHostileMobSpawnsOutOfSightOnceTheChaseHasStarted()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftEntityWorld>();
+        Assert.Equal(MinecraftPlayerStats.Difficulty.Normal, m.GetComponent<MinecraftPlayerStats>().difficulty);
+        StartTheChase();
+        // In creative Baldi lets the player be, who waits where he stands.
+        ProgramHost.Chat("/gamemode creative");
+        Assert.True(WaitFor(() => world.NaturalSpawnCount > 0, 9600));
+        MinecraftEntityWorld.Actor mob = world.Actors.Single(a => a.NativeClone == null && a.definition.hostile);
+        Vector3 eye = m.transform.position + Vector3.up * 4f, toMob = mob.health.FeetPosition + Vector3.up * 2f - eye;
+        Assert.InRange(new Vector2(toMob.x, toMob.z).magnitude, 60f, 160f);
+        Assert.Contains(Physics.RaycastAll(eye, toMob, toMob.magnitude), h => h.collider.name == "Wall");
+    }
 }
