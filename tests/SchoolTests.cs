@@ -197,4 +197,23 @@ public class SchoolTests
         Assert.InRange(new Vector2(toMob.x, toMob.z).magnitude, 60f, 160f);
         Assert.Contains(Physics.RaycastAll(eye, toMob, toMob.magnitude), h => h.collider.name == "Wall");
     }
+
+    [Fact]
+    public void AStudentDeskIsMinedCarriedAndPlacedBack()
+    {
+        var m = ProgramHost.EnterSchool();
+        ProgramHost.Chat("/gamemode creative");
+        GameObject[] Desks() => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "StudentDesk").Select(t => t.gameObject).ToArray();
+        Assert.Equal(2, Desks().Length);
+        // Two blocks to the side of a desk, looking 40 degrees down onto it.
+        ProgramHost.Chat("/tp @s 6.0 0 -4.0 -90 40");
+        ProgramHost.Input(Attack, "wait 5");
+        Assert.Single(Desks());
+        // Walk onto it, come back and set it on the floor before the player.
+        ProgramHost.Input("down W", "wait 40", "up W", "wait 5");
+        Assert.Equal("school:student_desk", Slot(m, 0).id);
+        ProgramHost.Chat("/tp @s 6.0 0 -4.0 -90 40");
+        ProgramHost.Input(Use, "wait 5");
+        Assert.Equal(2, Desks().Length);
+    }
 }

@@ -175,6 +175,18 @@ namespace School
                     script.gc = gc;
                 }
             }
+            // Furniture, standing on the floor: two student desks with their chairs and the teacher's desk in a classroom, a lunch
+            // table, a locker and the two vending machines.
+            Furniture("StudentDesk", new Vector3(20, 0, -10), new Vector3(2.5f, 2.5f, 2f), white);
+            Furniture("StudentDesk", new Vector3(25, 0, -10), new Vector3(2.5f, 2.5f, 2f), white);
+            Furniture("Chair", new Vector3(20, 0, -13), new Vector3(2f, 4f, 2f), white);
+            Furniture("Chair", new Vector3(25, 0, -13), new Vector3(2f, 4f, 2f), white);
+            Furniture("Desk", new Vector3(22.5f, 0, -3), new Vector3(5f, 3f, 2.5f), white);
+            Furniture("LunchTable", new Vector3(-35, 0, -20), new Vector3(10f, 2.5f, 4f), white);
+            Furniture("Locker", new Vector3(-98, 0, 20), new Vector3(2.5f, 7f, 2f), white);
+            Furniture("BSODAMachine", new Vector3(-97, 0, -20), new Vector3(4f, 8f, 3f), white);
+            Furniture("ZestyMachine", new Vector3(-97, 0, -28), new Vector3(4f, 8f, 3f), white);
+
             GameObject pickup = Box("Energy Bar", new Vector3(-20, 4, -20), new Vector3(2, 1, 2));
             PickupScript item = pickup.AddComponent<PickupScript>();
             item.player = schoolCamera.transform;
@@ -254,6 +266,25 @@ namespace School
         {
             WallFace(from, to);
             WallFace(to, from);
+        }
+
+        // A piece of furniture: a box mesh of the given size standing on its pivot, and a box collider around it.
+        static void Furniture(string name, Vector3 position, Vector3 size, Material material)
+        {
+            Mesh mesh = new Mesh { name = name };
+            Vector3[] corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -size.x / 2 : size.x / 2, (i & 2) == 0 ? 0 : size.y, (i & 4) == 0 ? -size.z / 2 : size.z / 2);
+            mesh.vertices = corners;
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            GameObject piece = new GameObject(name);
+            piece.transform.position = position;
+            piece.AddComponent<MeshFilter>().sharedMesh = mesh;
+            piece.AddComponent<MeshRenderer>().sharedMaterial = material;
+            BoxCollider box = piece.AddComponent<BoxCollider>();
+            box.center = new Vector3(0, size.y / 2, 0);
+            box.size = size;
         }
 
         // A school character: a collider (a trigger for those that walk), a nav agent if it walks, and a sprite.
