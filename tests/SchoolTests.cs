@@ -67,7 +67,7 @@ public class SchoolTests
     }
 
     [Fact]
-    public void SchoolItemsAreGivenByNameAndOneUsedOnNothingStaysInTheHand()
+    public void SchoolItemsAreGivenByNameAndUsedOnlyOnWhatTheyServe()
     {
         var m = ProgramHost.EnterSchool();
         Assert.Contains("Gave 1 [BSODA] to Player", ProgramHost.Chat("/give @s school:bsoda"));
@@ -76,6 +76,12 @@ public class SchoolTests
         ProgramHost.Chat("/give @s school:safety_scissors");
         ProgramHost.Input("key Alpha2", Use, "wait 2");
         Assert.Equal("school:safety_scissors", Slot(m, 1).id);
+        // A quarter goes into the BSODA machine, two blocks ahead, for a BSODA.
+        ProgramHost.Chat("/give @s school:quarter");
+        ProgramHost.Chat("/tp @s -36.0 0 -8.0 90 0");
+        ProgramHost.Input("key Alpha3", Use, "wait 2");
+        Assert.True(Slot(m, 2).IsEmpty);
+        Assert.Equal(2, Enumerable.Range(0, 9).Select(i => Slot(m, i)).Where(s => s.id == "school:bsoda").Sum(s => s.count));
     }
 
     [Fact]

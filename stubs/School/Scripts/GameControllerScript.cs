@@ -128,6 +128,12 @@ public class GameControllerScript : MonoBehaviour
                 spray.transform.SetPositionAndRotation(player.transform.position, player.transform.rotation);
                 spray.AddComponent<BsodaSparyScript>();
                 return true;
+            case 5:
+                // A quarter in a vending machine: a BSODA, or an energy bar.
+                Transform machine = Faced();
+                if (machine == null || (machine.name != "BSODAMachine" && machine.name != "ZestyMachine")) return false;
+                Give(machine.name == "BSODAMachine" ? 4 : 1);
+                return true;
             case 6:
                 if (baldiScrpt == null) return false;
                 baldiScrpt.ActivateAntiHearing(30f);
@@ -157,14 +163,29 @@ public class GameControllerScript : MonoBehaviour
         return false;
     }
 
-    // The classroom door in front of the player, within reach.
-    DoorScript FacedDoor()
+    // What the player faces, within reach.
+    Transform Faced()
     {
         RaycastHit hit;
         Transform view = player.transform;
         if (!MinecraftInteract.Raycast(new Ray(view.position + Vector3.up * player.height, view.forward), out hit)) return null;
-        DoorScript door = hit.collider.GetComponentInParent<DoorScript>();
-        return door != null && MinecraftInteract.WithinLegacyRange(view.position, door.transform.position, door.openingDistance) ? door : null;
+        return MinecraftInteract.WithinLegacyRange(view.position, hit.point, 15f) ? hit.transform : null;
+    }
+
+    // The classroom door in front of the player.
+    DoorScript FacedDoor()
+    {
+        Transform faced = Faced();
+        return faced != null ? faced.GetComponentInParent<DoorScript>() : null;
+    }
+
+    // Gives a school item: into the block mode's inventory, or else into the school's item slots.
+    void Give(int id)
+    {
+        MinecraftIntegrationManager manager = MinecraftIntegrationManager.Instance;
+        MinecraftInventory inventory = manager != null && manager.isMinecraftMode ? manager.GetComponent<MinecraftInventory>() : null;
+        if (inventory != null) inventory.Add(new MinecraftItemStack(MinecraftItemRegistry.FromSchoolItem(id), 1));
+        else CollectItem(id);
     }
 
     public void LockMouse()
