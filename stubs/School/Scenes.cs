@@ -26,12 +26,20 @@ namespace School
             EventSystem();
             Material white = Colored("School White");
 
-            // The school: a floor and four walls, 200 units square. The floor is a flat quad mesh named "Floor", as the respawn search looks for.
-            Floor(100f);
-            Box("Wall", new Vector3(0, 10, 100.5f), new Vector3(200, 20, 1));
-            Box("Wall", new Vector3(0, 10, -100.5f), new Vector3(200, 20, 1));
-            Box("Wall", new Vector3(100.5f, 10, 0), new Vector3(1, 20, 200));
-            Box("Wall", new Vector3(-100.5f, 10, 0), new Vector3(1, 20, 200));
+            // The school: 200 units square and 10 high. Its floor, walls and ceiling are flat quad meshes named "Floor", "Wall" and
+            // "Ceiling", as the respawn search, the tiles of the block mode and its natural spawns look for.
+            Surface("Floor", new Vector3(-100, 0, -100), new Vector3(200, 0, 0), new Vector3(0, 0, 200));
+            Surface("Ceiling", new Vector3(-100, Height, -100), new Vector3(0, 0, 200), new Vector3(200, 0, 0));
+            WallFace(new Vector3(-100, 0, 100), new Vector3(100, 0, 100));
+            WallFace(new Vector3(100, 0, -100), new Vector3(-100, 0, -100));
+            WallFace(new Vector3(100, 0, 100), new Vector3(100, 0, -100));
+            WallFace(new Vector3(-100, 0, -100), new Vector3(-100, 0, 100));
+            // Two inner walls across the school, each with a 20 unit gap in the middle: the halls behind them are out of sight.
+            foreach (float z in new[] { 40f, -40f })
+            {
+                InnerWall(new Vector3(-100, 0, z), new Vector3(-10, 0, z));
+                InnerWall(new Vector3(10, 0, z), new Vector3(100, 0, z));
+            }
             GameObject entrance = Box("WallEntrance", new Vector3(0, 10, -99.5f), new Vector3(20, 20, 1));
             entrance.AddComponent<EntranceScript>();
 
@@ -94,6 +102,7 @@ namespace School
             baldi.wanderer = wanderer;
             baldi.wanderTarget = selector.transform;
             baldiObject.AddComponent<NavMeshAgentRay>().player = player.transform;
+            Voice(baldiObject, "bal_voice");
             baldiObject.SetActive(false);
             gc.baldi = baldiObject;
             gc.baldiScrpt = baldi;
@@ -104,7 +113,7 @@ namespace School
             principal.playerScript = ps;
             principal.wanderer = wanderer;
             principal.wanderTarget = selector.transform;
-            principal.audioDevice = principalObject.AddComponent<AudioSource>();
+            principal.audioDevice = Voice(principalObject, "pri_voice");
             gc.principal = principalObject;
 
             GameObject playtimeObject = Character("Playtime", new Vector3(60, 4, 0), true);
@@ -113,6 +122,7 @@ namespace School
             playtime.ps = ps;
             playtime.wanderer = wanderer;
             playtime.wanderTarget = selector.transform;
+            Voice(playtimeObject, "pt_voice");
             gc.playtimeScript = playtime;
             ps.playtime = playtime;
             rope.playtime = playtime;
@@ -146,15 +156,37 @@ namespace School
             crafters.cc = cc;
             crafters.playerCamera = schoolCamera.transform;
 
-            // Notebooks, an item to pick up, and doors.
-            Vector3[] notebooks = { new Vector3(0, 4, 20), new Vector3(30, 4, 40), new Vector3(-30, 4, 40) };
+            // Notebooks (in Endless mode the endless kind, which come back), an item to pick up, and doors.
+            bool endless = PlayerPrefs.GetString("CurrentMode") == "endless";
+            Vector3[] notebooks = { new Vector3(0, 4, 20), new Vector3(30, 4, 60), new Vector3(-30, 4, 60), new Vector3(80, 4, 0), new Vector3(-80, 4, 0), new Vector3(60, 4, -70), new Vector3(-60, 4, -80) };
             for (int i = 0; i < notebooks.Length; i++)
             {
                 GameObject notebook = Box("Notebook", notebooks[i], new Vector3(2, 2, 2));
-                NotebookScript script = notebook.AddComponent<NotebookScript>();
-                script.player = schoolCamera.transform;
-                script.gc = gc;
+                if (endless)
+                {
+                    EndlessNotebookScript script = notebook.AddComponent<EndlessNotebookScript>();
+                    script.player = schoolCamera.transform;
+                    script.gc = gc;
+                }
+                else
+                {
+                    NotebookScript script = notebook.AddComponent<NotebookScript>();
+                    script.player = schoolCamera.transform;
+                    script.gc = gc;
+                }
             }
+            // Furniture, standing on the floor: two student desks with their chairs and the teacher's desk in a classroom, a lunch
+            // table, a locker and the two vending machines.
+            Furniture("StudentDesk", new Vector3(20, 0, -10), new Vector3(2.5f, 2.5f, 2f), white);
+            Furniture("StudentDesk", new Vector3(25, 0, -10), new Vector3(2.5f, 2.5f, 2f), white);
+            Furniture("Chair", new Vector3(20, 0, -13), new Vector3(2f, 4f, 2f), white);
+            Furniture("Chair", new Vector3(25, 0, -13), new Vector3(2f, 4f, 2f), white);
+            Furniture("Desk", new Vector3(22.5f, 0, -3), new Vector3(5f, 3f, 2.5f), white);
+            Furniture("LunchTable", new Vector3(-35, 0, -20), new Vector3(10f, 2.5f, 4f), white);
+            Furniture("Locker", new Vector3(-98, 0, 20), new Vector3(2.5f, 7f, 2f), white);
+            Furniture("BSODAMachine", new Vector3(-97, 0, -20), new Vector3(4f, 8f, 3f), white);
+            Furniture("ZestyMachine", new Vector3(-97, 0, -28), new Vector3(4f, 8f, 3f), white);
+
             GameObject pickup = Box("Energy Bar", new Vector3(-20, 4, -20), new Vector3(2, 1, 2));
             PickupScript item = pickup.AddComponent<PickupScript>();
             item.player = schoolCamera.transform;
@@ -254,20 +286,53 @@ namespace School
             return box;
         }
 
-        // The floor: a quad at height 0 reaching half units from the centre each way, facing up.
-        static void Floor(float half)
+        const float Height = 10f;
+
+        // A flat quad from a corner along two edges; it faces along the cross product of the second edge with the first.
+        static void Surface(string name, Vector3 corner, Vector3 u, Vector3 v)
         {
-            Mesh mesh = new Mesh { name = "Floor" };
-            mesh.vertices = new[] { new Vector3(-half, 0, -half), new Vector3(half, 0, -half), new Vector3(-half, 0, half), new Vector3(half, 0, half) };
+            Mesh mesh = new Mesh { name = name };
+            mesh.vertices = new[] { corner, corner + u, corner + v, corner + u + v };
             mesh.triangles = new[] { 0, 2, 1, 2, 3, 1 };
             mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
-            // Drawn like the school's floor, so the block mode can place on it and break it into tiles.
-            GameObject floor = new GameObject("Floor");
-            floor.AddComponent<MeshFilter>().sharedMesh = mesh;
-            floor.AddComponent<MeshRenderer>().sharedMaterial = Colored("School Floor");
-            floor.AddComponent<MeshCollider>().sharedMesh = mesh;
+            GameObject surface = new GameObject(name);
+            surface.AddComponent<MeshFilter>().sharedMesh = mesh;
+            surface.AddComponent<MeshRenderer>().sharedMaterial = Colored("School " + name);
+            surface.AddComponent<MeshCollider>().sharedMesh = mesh;
+        }
+
+        // One face of a wall standing on the floor from one point to another; seen with the first point on the left.
+        static void WallFace(Vector3 from, Vector3 to)
+        {
+            Surface("Wall", from, to - from, new Vector3(0, Height, 0));
+        }
+
+        // A wall seen from both sides: two faces back to back.
+        static void InnerWall(Vector3 from, Vector3 to)
+        {
+            WallFace(from, to);
+            WallFace(to, from);
+        }
+
+        // A piece of furniture: a box mesh of the given size standing on its pivot, and a box collider around it.
+        static void Furniture(string name, Vector3 position, Vector3 size, Material material)
+        {
+            Mesh mesh = new Mesh { name = name };
+            Vector3[] corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -size.x / 2 : size.x / 2, (i & 2) == 0 ? 0 : size.y, (i & 4) == 0 ? -size.z / 2 : size.z / 2);
+            mesh.vertices = corners;
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            GameObject piece = new GameObject(name);
+            piece.transform.position = position;
+            piece.AddComponent<MeshFilter>().sharedMesh = mesh;
+            piece.AddComponent<MeshRenderer>().sharedMaterial = material;
+            BoxCollider box = piece.AddComponent<BoxCollider>();
+            box.center = new Vector3(0, size.y / 2, 0);
+            box.size = size;
         }
 
         // A school character: a collider (a trigger for those that walk), a nav agent if it walks, and a sprite.
@@ -286,6 +351,15 @@ namespace School
             sprite.AddComponent<SpriteRenderer>();
             sprite.AddComponent<Billboard>();
             return character;
+        }
+
+        // A character's voice: an audio source holding a silent clip named as the school names its characters' clips.
+        static AudioSource Voice(GameObject character, string clip)
+        {
+            AudioSource source = character.AddComponent<AudioSource>();
+            source.clip = AudioClip.Create(clip, 44100, 1, 44100, false);
+            source.playOnAwake = false;
+            return source;
         }
 
         static DoorScript ClassroomDoor(string name, Vector3 position, Transform player, BaldiScript baldi, Material material)
