@@ -188,7 +188,8 @@ public class RedstoneTests
     {
         var m = ProgramHost.EnterSchool();
         var beacons = m.GetComponent<MinecraftBeacons>();
-        Say("/tp @s ~0.5 ~ ~", "/fill ~-1 ~ ~1 ~1 ~ ~3 minecraft:" + floor, "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:beacon", "/give @s minecraft:diamond");
+        // The school's ceiling tile over the beacon would stop its beam: a command takes it away first.
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~3 ~2 ~ ~4 ~2 minecraft:air", "/fill ~-1 ~ ~1 ~1 ~ ~3 minecraft:" + floor, "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:beacon", "/give @s minecraft:diamond");
         ProgramHost.Input("wait 300", Use, "wait 2");
         Assert.True(beacons.IsOpen);
         Assert.Equal(levels, beacons.ActiveLevels);

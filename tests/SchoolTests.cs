@@ -183,6 +183,11 @@ public class SchoolTests
         ProgramHost.Chat("/tp @s 0 0 0 0 -90");
         ProgramHost.Input(Attack, "wait 100");
         Assert.Equal(whole - 1, tiles.CommandTargets().Count());
+        // The tile may come down through the hole or land on the ceiling beside it: the player flies to where it lies.
+        Vector3 tile = MinecraftDroppedItem.All.Single(d => d.stack.id.StartsWith("school:ceiling_tile_")).transform.position;
+        ProgramHost.Chat(FormattableString.Invariant($"/tp @s {tile.x / 2.5f:F2} {tile.y / 2.5f:F2} {tile.z / 2.5f:F2}"));
+        ProgramHost.Input("wait 40");
+        ProgramHost.Chat("/tp @s 0 0 0 0 -90");
         Assert.Contains(Enumerable.Range(0, 9), i => Slot(m, i).id.StartsWith("school:ceiling_tile_"));
         ProgramHost.Input("key Alpha" + (1 + Enumerable.Range(0, 9).First(i => Slot(m, i).id.StartsWith("school:ceiling_tile_"))), Use, "wait 5");
         Assert.Equal(whole, tiles.CommandTargets().Count());
