@@ -41,4 +41,61 @@ public class ContainerTests
         Assert.Equal(3, Count(m, "cooked_cod"));
         Assert.True(m.GetComponent<MinecraftExperience>().Total > 0);
     }
+
+    static MinecraftItemStack[] Contents(MinecraftIntegrationManager m, string block) =>
+        m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:" + block).GetComponent<MinecraftContainerBlock>().items;
+
+    [Fact]
+    public void ABarrelKeepsItsItemsAndABrokenShulkerBoxDropsItselfWithThem()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:stone 5", "/give @s minecraft:dirt 2");
+        var containers = Open(m, "barrel");
+        Assert.Equal(MinecraftContainers.Kind.Barrel, containers.Current);
+        containers.QuickMove(0);
+        ProgramHost.Input("key E", "wait 10", Use, "wait 2");
+        Assert.Equal(MinecraftContainers.Kind.Barrel, containers.Current);
+        Assert.Equal(5, containers.GetSlot(0).count);
+
+        ProgramHost.Input("key E", "wait 10");
+        Open(m, "shulker_box");
+        Assert.Equal(MinecraftContainers.Kind.Shulker, containers.Current);
+        containers.QuickMove(1);
+        ProgramHost.Input("key E", "wait 10");
+        Say("/gamemode survival");
+        ProgramHost.Input("down Mouse0", "wait 240", "up Mouse0", "wait 10");
+        var box = MinecraftDroppedItem.All.Single(d => d.stack.id == "minecraft:shulker_box").stack;
+        Assert.Contains("minecraft:dirt", box.components["minecraft:container"]);
+    }
+
+    [Fact]
+    public void AHopperOnAChestMovesItsItemsIntoTheChest()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:stone 5", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:chest");
+        var hopper = Open(m, "hopper");
+        Assert.Equal(MinecraftContainers.Kind.Hopper, hopper.Current);
+        hopper.QuickMove(0);
+        ProgramHost.Input("key E", "wait 150");
+        Assert.Equal(5, Contents(m, "chest").Where(s => s.id == "minecraft:stone").Sum(s => s.count));
+        Assert.All(Contents(m, "hopper"), s => Assert.True(s.IsEmpty));
+    }
+
+    [Fact]
+    public void APoweredDispenserFiresAnArrow()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:arrow 3");
+        var dispenser = Open(m, "dispenser");
+        Assert.Equal(MinecraftContainers.Kind.Dispenser, dispenser.Current);
+        dispenser.QuickMove(0);
+        ProgramHost.Input("key E", "wait 10");
+        Assert.Empty(Object.FindObjectsOfType<MinecraftProjectile>());
+        // A lever on top, flipped as a right click on it flips it.
+        Say("/fill ~ ~2 ~2 ~ ~2 ~2 minecraft:lever");
+        Assert.True(m.GetComponent<MinecraftRedstoneWorld>().TryInteract(m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:lever")));
+        for (int i = 0; i < 30 && Contents(m, "dispenser").Sum(s => s.count) == 3; i++) ProgramHost.Input("wait 1");
+        Assert.Equal(2, Contents(m, "dispenser").Sum(s => s.count));
+        Assert.Single(Object.FindObjectsOfType<MinecraftProjectile>());
+    }
 }
