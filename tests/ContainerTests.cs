@@ -98,4 +98,42 @@ public class ContainerTests
         Assert.Equal(2, Contents(m, "dispenser").Sum(s => s.count));
         Assert.Single(Object.FindObjectsOfType<MinecraftProjectile>());
     }
+
+    [Fact]
+    public void ADiscPlaysInAJukeboxAndComesBackOut()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:music_disc_13");
+        ProgramHost.Input("key Alpha2");
+        Open(m, "jukebox");
+        Assert.True(Contents(m, "jukebox")[0].IsEmpty);   // an empty hand puts nothing in
+        ProgramHost.Input("key Alpha1", "wait 10", Use, "wait 2");
+        Assert.Equal("minecraft:music_disc_13", Contents(m, "jukebox")[0].id);
+        Assert.True(Slot(m, 0).IsEmpty);
+        Assert.Contains(School.Program.ChatLines(), l => l.Contains("Now playing: 13"));
+        ProgramHost.Input("wait 10", Use, "wait 2");
+        Assert.True(Contents(m, "jukebox")[0].IsEmpty);
+        Assert.Contains(MinecraftDroppedItem.All, d => d.stack.id == "minecraft:music_disc_13");
+    }
+
+    [Fact]
+    public void ADecoratedPotAndAChiseledBookshelfTakeAndGiveBackItems()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:book 2");
+        Open(m, "chiseled_bookshelf");
+        Assert.Equal(1, Contents(m, "chiseled_bookshelf").Count(s => s.id == "minecraft:book"));
+        Assert.Equal(1, Count(m, "book"));
+        ProgramHost.Input("key Alpha2", "wait 10", Use, "wait 2");
+        Assert.Equal(2, Count(m, "book"));
+        Assert.All(Contents(m, "chiseled_bookshelf"), s => Assert.True(s.IsEmpty));
+
+        // The pot is narrower than its cell: the view turns a little to the right of the cell's edge.
+        Say("/give @s minecraft:stone 3", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:decorated_pot");
+        ProgramHost.Input("key Alpha2", "move 680 126", "click 680 126 1", "wait 10", "click 680 126 1", "wait 2");
+        Assert.Equal(2, Contents(m, "decorated_pot")[0].count);
+        ProgramHost.Input("down Mouse0", "wait 30", "up Mouse0", "wait 10");
+        Assert.Contains(MinecraftDroppedItem.All, d => d.stack.id == "minecraft:stone" && d.stack.count == 2);
+        Assert.Contains(MinecraftDroppedItem.All, d => d.stack.id == "minecraft:decorated_pot");
+    }
 }
