@@ -136,4 +136,19 @@ public class ContainerTests
         Assert.Contains(MinecraftDroppedItem.All, d => d.stack.id == "minecraft:stone" && d.stack.count == 2);
         Assert.Contains(MinecraftDroppedItem.All, d => d.stack.id == "minecraft:decorated_pot");
     }
+
+    [Fact]
+    public void AWaterBottleAndNetherWartWithBlazePowderBrewAnAwkwardPotion()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:potion", "/give @s minecraft:nether_wart", "/give @s minecraft:blaze_powder", "/give @s minecraft:dirt");
+        var stand = Open(m, "brewing_stand");
+        Assert.Equal(MinecraftContainers.Kind.Brewing, stand.Current);
+        Assert.False(stand.CanPlace(3, Slot(m, 3)));   // dirt is no reagent
+        for (int slot = 0; slot < 3; slot++) stand.QuickMove(slot);
+        Assert.Equal(new[] { "minecraft:potion", "minecraft:nether_wart", "minecraft:blaze_powder" }, new[] { 0, 3, 4 }.Select(i => stand.GetSlot(i).id));
+        ProgramHost.Input("wait 1230");
+        Assert.Equal("minecraft:awkward", MinecraftProjectile.PotionId(stand.GetSlot(0)));
+        Assert.True(stand.GetSlot(3).IsEmpty);
+    }
 }
