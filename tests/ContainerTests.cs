@@ -151,4 +151,22 @@ public class ContainerTests
         Assert.Equal("minecraft:awkward", MinecraftProjectile.PotionId(stand.GetSlot(0)));
         Assert.True(stand.GetSlot(3).IsEmpty);
     }
+
+    [Fact]
+    public void AStonecutterTurnsStoneIntoEachOfItsResultsAndListsNothingForDirt()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:dirt", "/give @s minecraft:stone 3", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:stonecutter");
+        ProgramHost.Input(Use, "wait 2");
+        var cutter = m.GetComponent<MinecraftWorkstations>();
+        Assert.Equal(MinecraftWorkstations.Kind.Stonecutter, cutter.Current);
+        cutter.SwapInput(0, 0);
+        Assert.Empty(cutter.StonecutterRecipes);
+        cutter.SwapInput(0, 0);
+        cutter.QuickMovePlayer(1);
+        Assert.Equal(3, cutter.StonecutterRecipes.Count);
+        for (int i = 0; i < 3; i++) { Assert.True(cutter.SelectStonecutterRecipe(i)); Assert.True(cutter.TakeToSlot(2 + i)); }
+        Assert.Equal(new[] { "stone_slab2", "stone_stairs1", "stone_bricks1" }, new[] { 2, 3, 4 }.Select(i => Slot(m, i).id.Substring(10) + Slot(m, i).count));
+        Assert.True(cutter.GetSlot(0).IsEmpty);
+    }
 }
