@@ -12,6 +12,7 @@ public class ContainerTests
     static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
     static int Count(MinecraftIntegrationManager m, string id) =>
         Enumerable.Range(0, 36).Select(i => Slot(m, i)).Where(s => s.id == "minecraft:" + id).Sum(s => s.count);
+    static MinecraftItemStack Find(MinecraftIntegrationManager m, string id) => Enumerable.Range(0, 36).Select(i => Slot(m, i)).Single(s => s.id == "minecraft:" + id);
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
     /// <summary>Fills the block in one up and two ahead and opens it with a right click.</summary>
@@ -168,5 +169,76 @@ public class ContainerTests
         for (int i = 0; i < 3; i++) { Assert.True(cutter.SelectStonecutterRecipe(i)); Assert.True(cutter.TakeToSlot(2 + i)); }
         Assert.Equal(new[] { "stone_slab2", "stone_stairs1", "stone_bricks1" }, new[] { 2, 3, 4 }.Select(i => Slot(m, i).id.Substring(10) + Slot(m, i).count));
         Assert.True(cutter.GetSlot(0).IsEmpty);
+    }
+
+    [Fact]
+    public void AnAnvilRenamesASwordForALevelAndRepairsADamagedPickaxeWithPlanks()
+    {
+        var m = ProgramHost.EnterSchool();
+        var experience = m.GetComponent<MinecraftExperience>();
+        Say("/gamemode survival", "/experience add @s 5 levels", "/give @s minecraft:wooden_sword", "/give @s minecraft:wooden_pickaxe[damage=40]", "/give @s minecraft:oak_planks 2");
+        Say("/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:anvil");
+        ProgramHost.Input(Use, "wait 2");
+        var anvil = m.GetComponent<MinecraftWorkstations>();
+        Assert.Equal(MinecraftWorkstations.Kind.Anvil, anvil.Current);
+        anvil.QuickMovePlayer(0);
+        anvil.SetName("Blade");
+        Assert.Equal(1, anvil.AnvilResult.cost);
+        Assert.True(anvil.Take(true));
+        Assert.Equal("Blade", Find(m, "wooden_sword").DisplayName);
+        Assert.Equal(4, experience.Level);
+
+        anvil.QuickMovePlayer(1); anvil.QuickMovePlayer(2);
+        Assert.False(anvil.AnvilResult.stack.IsEmpty);
+        Assert.True(anvil.Take(true));
+        Assert.True(Find(m, "wooden_pickaxe").damage < 40);
+        Assert.True(experience.Level < 4);
+    }
+
+    [Fact]
+    public void AnAnvilRefusesARepairWithTheWrongMaterialAndATakeWithoutLevels()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:wooden_pickaxe[damage=40]", "/give @s minecraft:dirt 2", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:anvil");
+        ProgramHost.Input(Use, "wait 2");
+        var anvil = m.GetComponent<MinecraftWorkstations>();
+        anvil.QuickMovePlayer(0); anvil.QuickMovePlayer(1);
+        Assert.True(anvil.AnvilResult.stack.IsEmpty);
+        anvil.QuickMoveInput(1);
+        anvil.SetName("Pick");
+        Assert.False(anvil.AnvilResult.stack.IsEmpty);
+        Assert.False(anvil.Take(true));
+        Assert.Equal(40, anvil.GetSlot(0).damage);
+    }
+
+    [Fact]
+    public void AnEnchantingTableWithLapisAndLevelsEnchantsASword()
+    {
+        var m = ProgramHost.EnterSchool();
+        var experience = m.GetComponent<MinecraftExperience>();
+        Say("/gamemode survival", "/experience add @s 10 levels", "/give @s minecraft:wooden_sword", "/give @s minecraft:lapis_lazuli 3", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:enchanting_table");
+        ProgramHost.Input(Use, "wait 2");
+        var table = m.GetComponent<MinecraftWorkstations>();
+        Assert.Equal(MinecraftWorkstations.Kind.EnchantingTable, table.Current);
+        table.QuickMovePlayer(0); table.QuickMovePlayer(1);
+        Assert.True(table.EnchantingOffers[0].cost > 0);
+        Assert.True(table.EnchantOption(0));
+        Assert.Equal(9, experience.Level);
+        Assert.Equal(2, table.GetSlot(1).count);
+        ProgramHost.Input("key E", "wait 2");
+        Assert.NotEmpty(Slot(m, 0).enchantments);
+    }
+
+    [Fact]
+    public void EnchantCommandEnchantsTheHeldSwordAndRefusesWhatCannotTakeIt()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:diamond_sword");
+        Assert.Contains("Applied enchantment", ProgramHost.Chat("/enchant @s minecraft:sharpness 2")[0]);
+        Assert.Equal(2, Slot(m, 0).GetEnchantment("sharpness"));
+        Assert.Contains("cannot support", ProgramHost.Chat("/enchant @s minecraft:efficiency")[0]);
+        Assert.Contains("higher than the maximum", ProgramHost.Chat("/enchant @s minecraft:sharpness 6")[0]);
+        Assert.Contains("cannot support", ProgramHost.Chat("/enchant @s minecraft:smite")[0]);
+        Assert.Single(Slot(m, 0).enchantments);
     }
 }
