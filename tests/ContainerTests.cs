@@ -241,4 +241,21 @@ public class ContainerTests
         Assert.Contains("cannot support", ProgramHost.Chat("/enchant @s minecraft:smite")[0]);
         Assert.Single(Slot(m, 0).enchantments);
     }
+
+    [Fact]
+    public void ALoomPutsAPatternOnABannerAndTakesNoDirt()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:dirt", "/give @s minecraft:white_banner", "/give @s minecraft:red_dye", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:loom");
+        ProgramHost.Input(Use, "wait 2");
+        var loom = m.GetComponent<MinecraftWorkstations>();
+        Assert.Equal(MinecraftWorkstations.Kind.Loom, loom.Current);
+        loom.QuickMovePlayer(0);
+        Assert.All(loom.Inputs, s => Assert.True(s.IsEmpty));
+        loom.QuickMovePlayer(1); loom.QuickMovePlayer(2);
+        Assert.True(loom.SelectLoomPattern(0));
+        Assert.True(loom.Take(true));
+        Assert.Equal("[{pattern:\"minecraft:stripe_bottom\",color:\"red\"}]", Find(m, "white_banner").components["minecraft:banner_patterns"]);
+        Assert.Equal(0, Count(m, "red_dye"));
+    }
 }
