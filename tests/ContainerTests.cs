@@ -13,6 +13,8 @@ public class ContainerTests
     static int Count(MinecraftIntegrationManager m, string id) =>
         Enumerable.Range(0, 36).Select(i => Slot(m, i)).Where(s => s.id == "minecraft:" + id).Sum(s => s.count);
     static MinecraftItemStack Find(MinecraftIntegrationManager m, string id) => Enumerable.Range(0, 36).Select(i => Slot(m, i)).Single(s => s.id == "minecraft:" + id);
+    static MinecraftItemStack[] Contents(MinecraftIntegrationManager m, string block) =>
+        m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:" + block).GetComponent<MinecraftContainerBlock>().items;
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
     /// <summary>Fills the block in one up and two ahead and opens it with a right click.</summary>
@@ -43,30 +45,35 @@ public class ContainerTests
         Assert.True(m.GetComponent<MinecraftExperience>().Total > 0);
     }
 
-    static MinecraftItemStack[] Contents(MinecraftIntegrationManager m, string block) =>
-        m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:" + block).GetComponent<MinecraftContainerBlock>().items;
-
     [Fact]
-    public void ABarrelKeepsItsItemsAndABrokenShulkerBoxDropsItselfWithThem()
+    public void ABarrelKeepsItsItems()
     {
         var m = ProgramHost.EnterSchool();
-        Say("/give @s minecraft:stone 5", "/give @s minecraft:dirt 2");
-        var containers = Open(m, "barrel");
-        Assert.Equal(MinecraftContainers.Kind.Barrel, containers.Current);
-        containers.QuickMove(0);
+        Say("/give @s minecraft:stone 5");
+        var barrel = Open(m, "barrel");
+        Assert.Equal(MinecraftContainers.Kind.Barrel, barrel.Current);
+        barrel.QuickMove(0);
         ProgramHost.Input("key E", "wait 10", Use, "wait 2");
-        Assert.Equal(MinecraftContainers.Kind.Barrel, containers.Current);
-        Assert.Equal(5, containers.GetSlot(0).count);
+        Assert.Equal(MinecraftContainers.Kind.Barrel, barrel.Current);
+        Assert.Equal(5, barrel.GetSlot(0).count);
+        Assert.Equal(0, Count(m, "stone"));
+    }
 
-        ProgramHost.Input("key E", "wait 10");
-        Open(m, "shulker_box");
-        Assert.Equal(MinecraftContainers.Kind.Shulker, containers.Current);
-        containers.QuickMove(1);
+    [Fact]
+    public void ABrokenShulkerBoxDropsItselfWithItsContents()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:dirt 2");
+        var box = Open(m, "shulker_box");
+        Assert.Equal(MinecraftContainers.Kind.Shulker, box.Current);
+        box.QuickMove(0);
         ProgramHost.Input("key E", "wait 10");
         Say("/gamemode survival");
         ProgramHost.Input("down Mouse0", "wait 240", "up Mouse0", "wait 10");
-        var box = MinecraftDroppedItem.All.Single(d => d.stack.id == "minecraft:shulker_box").stack;
-        Assert.Contains("minecraft:dirt", box.components["minecraft:container"]);
+        var drop = MinecraftDroppedItem.All.Single().stack;
+        Assert.Equal("minecraft:shulker_box", drop.id);
+        var inside = MinecraftContainerContents.Parse(drop.components["minecraft:container"], 27)[0];
+        Assert.Equal(("minecraft:dirt", 2), (inside.id, inside.count));
     }
 
     [Fact]
