@@ -125,7 +125,7 @@ public class ContainerTests
     }
 
     [Fact]
-    public void ADecoratedPotAndAChiseledBookshelfTakeAndGiveBackItems()
+    public void ADecoratedPotAShelfAndAChiseledBookshelfTakeAndGiveBackItems()
     {
         var m = ProgramHost.EnterSchool();
         Say("/gamemode survival", "/give @s minecraft:book 2");
@@ -135,6 +135,13 @@ public class ContainerTests
         ProgramHost.Input("key Alpha2", "wait 10", Use, "wait 2");
         Assert.Equal(2, Count(m, "book"));
         Assert.All(Contents(m, "chiseled_bookshelf"), s => Assert.True(s.IsEmpty));
+
+        // A shelf swaps the held item with the one it shows.
+        ProgramHost.Input("key Alpha1");
+        Open(m, "oak_shelf");
+        Assert.Equal(1, Contents(m, "oak_shelf").Count(s => s.id == "minecraft:book"));
+        ProgramHost.Input("wait 10", Use, "wait 2");
+        Assert.Equal(2, Count(m, "book"));
 
         // The pot is narrower than its cell: the view turns a little to the right of the cell's edge.
         Say("/give @s minecraft:stone 3", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:decorated_pot");
