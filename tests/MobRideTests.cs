@@ -1,0 +1,36 @@
+// Mobs and rides (issue 16): loot, spawn eggs, animal care, trading, leads, bosses, paintings, frames, crystals, cushions, boats, minecarts, horses.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using SchoolMinecraft;
+using Xunit;
+
+public class MobRideTests
+{
+    // The last click of the way in was at 640 126: clicking there again does not turn the view; 640 285 looks about 32 degrees down.
+    const string Use = "click 640 126 1", Attack = "click 640 126", LookDown = "move 640 285", UseDown = "click 640 285 1";
+
+    static MinecraftNpcHealth Newest(string id) => MinecraftNpcHealth.All.Last(n => n != null && n.EntityId == id);
+    static IEnumerable<MinecraftNpcHealth> Living(string id) => MinecraftNpcHealth.All.Where(n => n != null && n.EntityId == id && !n.IsDead);
+    static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
+    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
+
+    static bool WaitFor(System.Func<bool> done, int frames)
+    {
+        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
+        return done();
+    }
+
+    [Fact]
+    public void AKilledZombiesRottenFleshIsHeldAndThePlayerStillAttacks()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/summon minecraft:zombie", "/summon minecraft:zombie", "/summon minecraft:zombie", "/kill @e[type=minecraft:zombie]");
+        Assert.True(WaitFor(() => Slot(m, 0).id == "minecraft:rotten_flesh", 200));
+        ProgramHost.Input("wait 60");
+        Say("/summon minecraft:zombie ~ ~ ~2");
+        var zombie = Newest("minecraft:zombie");
+        ProgramHost.Input(Attack, "wait 5");
+        Assert.True(zombie.Health < zombie.MaxHealth);
+    }
+}
