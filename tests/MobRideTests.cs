@@ -33,4 +33,25 @@ public class MobRideTests
         ProgramHost.Input(Attack, "wait 5");
         Assert.True(zombie.Health < zombie.MaxHealth);
     }
+
+    [Theory]
+    [InlineData("zombie")]
+    [InlineData("cow")]
+    public void ASpawnEggPlacesItsMobOnTheFloor(string mob)
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:" + mob + "_spawn_egg");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Assert.Single(Living("minecraft:" + mob));
+    }
+
+    [Fact]
+    public void ASpawnEggUsedWithNothingInReachIsKeptAndPlacesNothing()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode survival", "/give @s minecraft:cow_spawn_egg");
+        ProgramHost.Input(Use, "wait 5");
+        Assert.Empty(Living("minecraft:cow"));
+        Assert.Equal(1, Slot(m, 0).count);
+    }
 }
