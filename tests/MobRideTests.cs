@@ -54,4 +54,36 @@ public class MobRideTests
         Assert.Empty(Living("minecraft:cow"));
         Assert.Equal(1, Slot(m, 0).count);
     }
+
+    [Fact]
+    public void TwoCowsFedWheatBreedACalf()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftEntityWorld>();
+        Say("/give @s minecraft:wheat 2", "/summon minecraft:cow ~ ~ ~2");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Say("/summon minecraft:cow ~ ~ ~1");
+        ProgramHost.Input(UseDown, "wait 5");
+        Assert.True(WaitFor(() => Living("minecraft:cow").Any(c => world.FindActor(c).IsBaby), 600));
+    }
+
+    [Fact]
+    public void BonesTameAWolf()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/summon minecraft:wolf ~ ~ ~2", "/give @s minecraft:bone 64");
+        var wolf = Newest("minecraft:wolf");
+        ProgramHost.Input(LookDown);
+        for (int i = 0; i < 20 && wolf.MaxHealth < 40; i++) ProgramHost.Input(UseDown, "wait 2");
+        Assert.Equal(40, wolf.MaxHealth);
+    }
+
+    [Fact]
+    public void ANamedNameTagNamesAMob()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/summon minecraft:cow ~ ~ ~2", "/give @s minecraft:name_tag[custom_name=\"Daisy\"]");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Assert.Equal("Daisy", Newest("minecraft:cow").CustomName);
+    }
 }
