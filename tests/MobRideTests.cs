@@ -86,4 +86,30 @@ public class MobRideTests
         ProgramHost.Input(LookDown, UseDown, "wait 5");
         Assert.Equal("Daisy", Newest("minecraft:cow").CustomName);
     }
+
+    [Fact]
+    public void AFarmerVillagerTradesAnEmeraldForWheat()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/summon minecraft:villager ~ ~ ~2 {VillagerData:{profession:\"minecraft:farmer\"}}", "/give @s minecraft:wheat 20");
+        ProgramHost.Input(Use, "wait 5");
+        var menu = m.GetComponent<MinecraftPassiveMobMenu>();
+        Assert.True(menu.IsOpen);
+        int offer = Enumerable.Range(0, 2).First(i => { menu.SelectOffer(i); return menu.Payment(0).id == "minecraft:wheat"; });
+        menu.Trade(offer, false);
+        Assert.Equal("minecraft:emerald", m.GetComponent<MinecraftInventory>().carried.id);
+        Assert.True(menu.Payment(0).IsEmpty);
+    }
+
+    [Fact]
+    public void TheWanderingTraderOffersItsWares()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/summon minecraft:wandering_trader ~ ~ ~2", "/give @s minecraft:emerald 5");
+        ProgramHost.Input(Use, "wait 5");
+        var menu = m.GetComponent<MinecraftPassiveMobMenu>();
+        Assert.True(menu.IsOpen);
+        menu.SelectOffer(0);
+        Assert.False(menu.Output.IsEmpty);
+    }
 }
