@@ -112,4 +112,17 @@ public class MobRideTests
         menu.SelectOffer(0);
         Assert.False(menu.Output.IsEmpty);
     }
+
+    [Fact]
+    public void ALeadTiesACowThatThePlayerPullsAlong()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/summon minecraft:cow ~ ~ ~2", "/give @s minecraft:lead");
+        var cow = Newest("minecraft:cow");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Assert.True(MinecraftLeads.IsLeashed(cow));
+        float start = cow.FeetPosition.z;
+        ProgramHost.Input("down S", "wait 240", "up S", "wait 20");
+        Assert.True(cow.FeetPosition.z < start - 2 * 2.5f);
+    }
 }
