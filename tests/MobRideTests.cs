@@ -125,4 +125,21 @@ public class MobRideTests
         ProgramHost.Input("down S", "wait 240", "up S", "wait 20");
         Assert.True(cow.FeetPosition.z < start - 2 * 2.5f);
     }
+
+    [Fact]
+    public void ASummonedWitherShowsItsBossBarAndLogsNoError()
+    {
+        var m = ProgramHost.EnterSchool();
+        var errors = new List<string>();
+        Application.LogCallback log = (text, trace, type) => { if (type != LogType.Log && type != LogType.Warning) errors.Add(text); };
+        Application.logMessageReceived += log;
+        try
+        {
+            Say("/summon minecraft:wither ~ ~ ~6");
+            ProgramHost.Input("wait 30");
+            Assert.Contains(GUI.DrawnTextures, d => d.image != null && d.image.name == "boss_purple_progress");
+            Assert.Empty(errors);
+        }
+        finally { Application.logMessageReceived -= log; }
+    }
 }
