@@ -142,4 +142,23 @@ public class MobRideTests
         }
         finally { Application.logMessageReceived -= log; }
     }
+
+    [Fact]
+    public void APaintingHangsOnAWall()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:stone", "/give @s minecraft:painting");
+        ProgramHost.Input(Use, "wait 5");
+        Assert.Equal(1, GameObject.Find("Minecraft paintings").transform.childCount);
+    }
+
+    [Fact]
+    public void AnItemFrameHungOnAWallShowsTheItemPutInIt()
+    {
+        var m = ProgramHost.EnterSchool();
+        // From the middle of a cell, the frame in the middle of the wall's face is in the line of sight.
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:stone", "/give @s minecraft:item_frame", "/give @s minecraft:stone");
+        ProgramHost.Input(Use, "wait 5", "key Alpha2", Use, "wait 5");
+        Assert.NotNull(GameObject.Find("Item Frame").transform.Find("Framed Stone"));
+    }
 }
