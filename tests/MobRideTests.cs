@@ -161,4 +161,19 @@ public class MobRideTests
         ProgramHost.Input(Use, "wait 5", "key Alpha2", Use, "wait 5");
         Assert.NotNull(GameObject.Find("Item Frame").transform.Find("Framed Stone"));
     }
+
+    [Fact]
+    public void AnEndCrystalPlacedOnObsidianExplodesWhenHit()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/gamemode creative", "/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:obsidian", "/summon minecraft:cow ~2 ~ ~2", "/give @s minecraft:end_crystal");
+        var cow = Newest("minecraft:cow");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        var crystal = GameObject.Find("End Crystal");
+        Assert.NotNull(crystal);
+        ProgramHost.Input("move 640 126", Attack, "wait 5");
+        Assert.True(crystal == null);
+        // The blast hurts the cow beside it.
+        Assert.True(cow.Health < cow.MaxHealth);
+    }
 }
