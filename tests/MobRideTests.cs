@@ -176,4 +176,15 @@ public class MobRideTests
         // The blast hurts the cow beside it.
         Assert.True(cow.Health < cow.MaxHealth);
     }
+
+    [Fact]
+    public void ACushionPlacedOnTheFloorIsSatOn()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/give @s minecraft:red_cushion");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Assert.True(Slot(m, 0).IsEmpty);
+        ProgramHost.Input(UseDown, "wait 5");
+        Assert.True(m.GetComponent<MinecraftCushions>().IsRiding);
+    }
 }
