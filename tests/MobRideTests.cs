@@ -187,4 +187,19 @@ public class MobRideTests
         ProgramHost.Input(UseDown, "wait 5");
         Assert.True(m.GetComponent<MinecraftCushions>().IsRiding);
     }
+
+    [Fact]
+    public void ABoatPlacedOnWaterIsRidden()
+    {
+        var m = ProgramHost.EnterSchool();
+        var boats = m.GetComponent<MinecraftBoats>();
+        Say("/tp @s ~0.5 ~ ~", "/fill ~-1 ~ ~1 ~1 ~ ~4 minecraft:water", "/give @s minecraft:oak_boat");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        var boat = Assert.Single(boats.Boats);
+        ProgramHost.Input(UseDown, "wait 5");
+        Assert.True(boats.IsRiding);
+        var start = boat.position;
+        ProgramHost.Input("down W", "wait 30", "up W");
+        Assert.True(boat.position.z > start.z);
+    }
 }
