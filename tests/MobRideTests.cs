@@ -202,4 +202,19 @@ public class MobRideTests
         ProgramHost.Input("down W", "wait 30", "up W");
         Assert.True(boat.position.z > start.z);
     }
+
+    [Fact]
+    public void AMinecartPlacedOnRailsRunsAlongThem()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~ ~1 ~ ~ ~9 minecraft:rail", "/give @s minecraft:minecart");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        var cart = Object.FindObjectsOfType<MinecraftMinecart>().Single().Data;
+        var start = cart.position;
+        // Riding it, the player's forward key slowly sets it rolling down the track.
+        ProgramHost.Input(UseDown, "wait 5", "down W", "wait 240", "up W");
+        Assert.True(m.GetComponent<MinecraftRails>().IsRiding);
+        Assert.True(cart.position.z > start.z + 1.5);
+        Assert.Equal(start.x, cart.position.x, 3);
+    }
 }
