@@ -217,4 +217,37 @@ public class MobRideTests
         Assert.True(cart.position.z > start.z + 1.5);
         Assert.Equal(start.x, cart.position.x, 3);
     }
+
+    [Fact]
+    public void ASaddledTameHorseIsRiddenAndSteered()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftEntityWorld>();
+        Say("/summon minecraft:horse ~ ~ ~2 {Tame:1b}", "/give @s minecraft:saddle");
+        var horse = Newest("minecraft:horse");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Assert.True(world.FindActor(horse).mountSaddle);
+        ProgramHost.Input(UseDown, "wait 5");
+        Assert.True(world.IsRidingAnimal);
+        var start = horse.FeetPosition;
+        ProgramHost.Input("down W", "wait 60", "up W", "wait 20");
+        Assert.True(horse.FeetPosition.z > start.z + 2.5f);
+        // Turned to the right, the horse goes off along +x.
+        start = horse.FeetPosition;
+        ProgramHost.Input("move 900 285", "wait 5", "down W", "wait 60", "up W", "wait 20");
+        Assert.True(horse.FeetPosition.x > start.x + 2.5f);
+    }
+
+    [Fact]
+    public void ASaddleOnAnUntamedHorseIsKeptAndNotPutOn()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftEntityWorld>();
+        Say("/summon minecraft:horse ~ ~ ~2", "/give @s minecraft:saddle");
+        var horse = Newest("minecraft:horse");
+        ProgramHost.Input(LookDown, UseDown, "wait 5");
+        Assert.False(world.FindActor(horse).mountSaddle);
+        Assert.Equal("minecraft:saddle", Slot(m, 0).id);
+        Assert.False(world.IsRidingAnimal);
+    }
 }
