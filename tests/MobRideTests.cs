@@ -25,6 +25,7 @@ public class MobRideTests
     public void AKilledZombiesRottenFleshIsHeldAndThePlayerStillAttacks()
     {
         var m = ProgramHost.EnterSchool();
+        // Killed where the player stands, the zombies drop their flesh at its feet.
         Say("/summon minecraft:zombie", "/summon minecraft:zombie", "/summon minecraft:zombie", "/kill @e[type=minecraft:zombie]");
         Assert.True(WaitFor(() => Slot(m, 0).id == "minecraft:rotten_flesh", 200));
         ProgramHost.Input("wait 60");
@@ -166,6 +167,7 @@ public class MobRideTests
     public void AnEndCrystalPlacedOnObsidianExplodesWhenHit()
     {
         var m = ProgramHost.EnterSchool();
+        // In creative the blast does not kill the player.
         Say("/gamemode creative", "/tp @s ~0.5 ~ ~", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:obsidian", "/summon minecraft:cow ~2 ~ ~2", "/give @s minecraft:end_crystal");
         var cow = Newest("minecraft:cow");
         ProgramHost.Input(LookDown, UseDown, "wait 5");
