@@ -36,9 +36,13 @@ public class ContainerTests
         furnace.QuickMove(0); furnace.QuickMove(1);
         Assert.Equal("minecraft:cod", furnace.GetSlot(0).id);
         Assert.Equal("minecraft:coal", furnace.GetSlot(1).id);
-        ProgramHost.Input("wait 1850");
-        Assert.Equal(3, furnace.GetSlot(2).count);
-        Assert.Equal("minecraft:cooked_cod", furnace.GetSlot(2).id);
+        // Closed, it cooks on; the school's Gotta Sweep may carry the player off meanwhile, so he comes back to it.
+        Vector3 start = m.transform.position;
+        ProgramHost.Input("key E", "wait 1850");
+        Assert.Equal(3, Contents(m, "furnace")[2].count);
+        Assert.Equal("minecraft:cooked_cod", Contents(m, "furnace")[2].id);
+        ProgramHost.Chat(System.FormattableString.Invariant($"/tp @s {start.x / 2.5f:F2} {start.y / 2.5f:F2} {start.z / 2.5f:F2}"));
+        ProgramHost.Input(Use, "wait 2");
         furnace.QuickMove(41 + 2);
         ProgramHost.Input("wait 120");
         Assert.Equal(3, Count(m, "cooked_cod"));
@@ -100,7 +104,7 @@ public class ContainerTests
         ProgramHost.Input("key E", "wait 10");
         Assert.Empty(Object.FindObjectsOfType<MinecraftProjectile>());
         // A lever on top, flipped as a right click on it flips it.
-        Say("/fill ~ ~2 ~2 ~ ~2 ~2 minecraft:lever");
+        Say("/fill ~ ~2 ~2 ~ ~2 ~2 minecraft:lever[face=floor]");
         Assert.True(m.GetComponent<MinecraftRedstoneWorld>().TryInteract(m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:lever")));
         for (int i = 0; i < 30 && Contents(m, "dispenser").Sum(s => s.count) == 3; i++) ProgramHost.Input("wait 1");
         Assert.Equal(2, Contents(m, "dispenser").Sum(s => s.count));
