@@ -13,12 +13,6 @@ public class BlockWorldTests
 
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
-    static bool WaitFor(System.Func<bool> done, int frames)
-    {
-        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
-        return done();
-    }
-
     [Fact]
     public void FencesWallsAndPanesSideBySideJoin()
     {
@@ -113,7 +107,7 @@ public class BlockWorldTests
         ProgramHost.Input(LookAtTop, UseTop, "wait 2");
         Assert.Equal("minecraft:fire", world.BlockAt(new Vector3Int(0, 1, 2))?.blockId);
         Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).damage);
-        Assert.True(WaitFor(() => world.BlockAt(new Vector3Int(0, 0, 2)) == null, 2000));
+        Assert.True(ProgramHost.WaitFor(() => world.BlockAt(new Vector3Int(0, 0, 2)) == null, 2000));
     }
 
     [Fact]
@@ -162,7 +156,7 @@ public class BlockWorldTests
         Assert.InRange(int.Parse(world.BlockAt(crop).state["age"]), 2, 5);
         // Time: with the random ticks sped up, the crop grows to its last age.
         Say("/gamerule random_tick_speed 1000");
-        Assert.True(WaitFor(() => world.BlockAt(crop).state["age"] == "7", 1200));
+        Assert.True(ProgramHost.WaitFor(() => world.BlockAt(crop).state["age"] == "7", 1200));
     }
 
     [Fact]

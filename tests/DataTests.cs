@@ -11,22 +11,11 @@ public class DataTests
 {
     static string Resource(string file) => Path.ChangeExtension(Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Resources"), file), null).Replace('\\', '/');
 
-    // Runs a job, answering the errors and exceptions that it logged (the engine writes them to standard error, warnings too).
-    static string[] Errors(Action job)
-    {
-        TextWriter old = Console.Error;
-        var errors = new StringWriter();
-        Console.SetError(errors);
-        try { job(); }
-        finally { Console.SetError(old); }
-        return errors.ToString().Split('\n').Where(l => l.Length > 0 && !l.StartsWith("Warning:")).ToArray();
-    }
-
     [Fact]
     public void EveryShippedFileLoadsThroughTheClassThatReadsIt()
     {
         MinecraftIntegrationManager manager = null;
-        Assert.Empty(Errors(() => manager = ProgramHost.EnterSchool()));
+        Assert.Empty(ProgramHost.Errors(() => manager = ProgramHost.EnterSchool()));
         Assert.Equal(1.5f, MinecraftBlockCatalog.Get("minecraft:stone").hardness);
         Assert.True(MinecraftBlockModels.HasGeometry("minecraft:stone"));
         Assert.Equal("minecraft:stone", Assert.Single(MinecraftBlockLoot.GetDrops("minecraft:stone", new MinecraftItemStack("minecraft:wooden_pickaxe", 1))).id);
@@ -76,7 +65,7 @@ public class DataTests
         MinecraftIntegrationManager manager = ProgramHost.EnterSchool();
         var inventory = manager.GetComponent<MinecraftInventory>();
         var world = manager.GetComponent<MinecraftBlockWorld>();
-        string[] errors = Errors(() =>
+        string[] errors = ProgramHost.Errors(() =>
         {
             ProgramHost.Chat("/give @s minecraft:stone 1");
             ProgramHost.Chat("/give @s " + tool);
@@ -87,7 +76,7 @@ public class DataTests
         var cell = new Vector3Int(0, 0, 1);
         Assert.Equal("minecraft:stone", world.BlockAt(cell).blockId);
         Assert.Equal(0, Count(inventory, "minecraft:stone"));
-        errors = Errors(() =>
+        errors = ProgramHost.Errors(() =>
         {
             ProgramHost.Input("key Alpha2", "down Mouse0");
             for (int frame = 0; frame < 600 && world.BlockAt(cell) != null; frame++) ProgramHost.Input("wait 1");
@@ -104,7 +93,7 @@ public class DataTests
     public void HeldDiamondSwordShowsItsNameInTheFontsGlyphs()
     {
         MinecraftIntegrationManager manager = ProgramHost.EnterSchool();
-        Assert.Empty(Errors(() => ProgramHost.Chat("/give @s minecraft:diamond_sword")));
+        Assert.Empty(ProgramHost.Errors(() => ProgramHost.Chat("/give @s minecraft:diamond_sword")));
         Assert.Equal("Diamond Sword", manager.GetComponent<MinecraftSelectedItemName>().CurrentName);
         // Above the survival hotbar, 59 GUI units up from the bottom, with its shadow: two glyphs a letter.
         int scale = MinecraftDeathScreen.GuiScale(Screen.width, Screen.height);
@@ -119,7 +108,7 @@ public class DataTests
     {
         MinecraftIntegrationManager manager = ProgramHost.EnterSchool();
         var stats = manager.GetComponent<MinecraftPlayerStats>();
-        string[] errors = Errors(() =>
+        string[] errors = ProgramHost.Errors(() =>
         {
             ProgramHost.Chat("/damage @s 5 " + type);
             Assert.Equal(15f, stats.health);
@@ -135,7 +124,7 @@ public class DataTests
     public void SummonedZombieHasItsModel()
     {
         MinecraftIntegrationManager manager = ProgramHost.EnterSchool();
-        Assert.Empty(Errors(() => Assert.Contains("Summoned new Zombie", ProgramHost.Chat("/summon minecraft:zombie ~ ~ ~5"))));
+        Assert.Empty(ProgramHost.Errors(() => Assert.Contains("Summoned new Zombie", ProgramHost.Chat("/summon minecraft:zombie ~ ~ ~5"))));
         var zombie = manager.GetComponent<MinecraftEntityWorld>().Actors.Single(a => a.definition.id == "minecraft:zombie");
         Assert.Contains(zombie.pose.GetComponentsInChildren<MeshFilter>(), f => f.sharedMesh != null && f.sharedMesh.vertexCount > 0);
     }

@@ -15,19 +15,13 @@ public class MobRideTests
     static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
     static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
-    static bool WaitFor(System.Func<bool> done, int frames)
-    {
-        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
-        return done();
-    }
-
     [Fact]
     public void AKilledZombiesRottenFleshIsHeldAndThePlayerStillAttacks()
     {
         var m = ProgramHost.EnterSchool();
         // Killed where the player stands, the zombies drop their flesh at its feet.
         Say("/summon minecraft:zombie", "/summon minecraft:zombie", "/summon minecraft:zombie", "/kill @e[type=minecraft:zombie]");
-        Assert.True(WaitFor(() => Slot(m, 0).id == "minecraft:rotten_flesh", 200));
+        Assert.True(ProgramHost.WaitFor(() => Slot(m, 0).id == "minecraft:rotten_flesh", 200));
         ProgramHost.Input("wait 60");
         Say("/summon minecraft:zombie ~ ~ ~2");
         var zombie = Newest("minecraft:zombie");
@@ -65,7 +59,7 @@ public class MobRideTests
         ProgramHost.Input(LookDown, UseDown, "wait 5");
         Say("/summon minecraft:cow ~ ~ ~1");
         ProgramHost.Input(UseDown, "wait 5");
-        Assert.True(WaitFor(() => Living("minecraft:cow").Any(c => world.FindActor(c).IsBaby), 600));
+        Assert.True(ProgramHost.WaitFor(() => Living("minecraft:cow").Any(c => world.FindActor(c).IsBaby), 600));
     }
 
     [Fact]

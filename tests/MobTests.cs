@@ -29,12 +29,6 @@ public class MobTests
         return (m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:bee_nest"), bee);
     }
 
-    static bool WaitFor(System.Func<bool> done, int frames)
-    {
-        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
-        return done();
-    }
-
     [Fact]
     public void ZombieWalksToASurvivalPlayerHurtsItAndDiesToASword()
     {
@@ -44,7 +38,7 @@ public class MobTests
         Say("/gamemode survival", "/summon minecraft:zombie ~ ~ ~3");
         var zombie = Newest("minecraft:zombie");
         float start = Vector3.Distance(zombie.FeetPosition, m.transform.position);
-        Assert.True(WaitFor(() => stats.health < 20, 600));
+        Assert.True(ProgramHost.WaitFor(() => stats.health < 20, 600));
         Assert.True(Vector3.Distance(zombie.FeetPosition, m.transform.position) < start);
         Say("/give @s minecraft:diamond_sword");
         for (int i = 0; i < 1200 && !zombie.IsDead; i++)
@@ -82,8 +76,8 @@ public class MobTests
     {
         var m = ProgramHost.EnterSchool();
         var (nest, bee) = NestWithBee(m);
-        Assert.True(WaitFor(() => !bee.health.gameObject.activeSelf, 600));
-        Assert.True(WaitFor(() => bee.health.gameObject.activeSelf, 3 * 2400 + 300));
+        Assert.True(ProgramHost.WaitFor(() => !bee.health.gameObject.activeSelf, 600));
+        Assert.True(ProgramHost.WaitFor(() => bee.health.gameObject.activeSelf, 3 * 2400 + 300));
         Assert.Equal("1", nest.state["honey_level"]);
     }
 
@@ -107,7 +101,7 @@ public class MobTests
     {
         var m = ProgramHost.EnterSchool();
         var (nest, bee) = NestWithBee(m);
-        Assert.True(WaitFor(() => !bee.health.gameObject.activeSelf, 600));
+        Assert.True(ProgramHost.WaitFor(() => !bee.health.gameObject.activeSelf, 600));
         m.GetComponent<MinecraftBlockWorld>().UpdatePlacedState(nest, new Dictionary<string, string>(nest.state) { ["honey_level"] = honey.ToString() }, true);
         Say("/give @s minecraft:" + tool);
         ProgramHost.Input(Use, "wait 10");
@@ -124,7 +118,7 @@ public class MobTests
     {
         var m = ProgramHost.EnterSchool();
         var (nest, bee) = NestWithBee(m);
-        Assert.True(WaitFor(() => !bee.health.gameObject.activeSelf, 600));
+        Assert.True(ProgramHost.WaitFor(() => !bee.health.gameObject.activeSelf, 600));
         Say("/give @s minecraft:wooden_axe");
         if (silkTouch) Slot(m, 0).enchantments["minecraft:silk_touch"] = 1;
         ProgramHost.Input("down Mouse0", "wait 60", "up Mouse0", "wait 5");

@@ -38,4 +38,22 @@ public static class ProgramHost
         Input("key T", "wait 2", "type " + text, "key Return", "wait 2");
         return School.Program.ChatLines().Skip(before).ToArray();
     }
+
+    /// <summary>Lets frames pass, twenty at a time, until done answers true or the frames are up; answers done.</summary>
+    public static bool WaitFor(System.Func<bool> done, int frames)
+    {
+        for (int i = 0; i < frames && !done(); i += 20) Input("wait 20");
+        return done();
+    }
+
+    /// <summary>Runs a job, answering the errors and exceptions that it logged (the engine writes them to standard error, warnings too).</summary>
+    public static string[] Errors(System.Action job)
+    {
+        System.IO.TextWriter old = System.Console.Error;
+        var errors = new System.IO.StringWriter();
+        System.Console.SetError(errors);
+        try { job(); }
+        finally { System.Console.SetError(old); }
+        return errors.ToString().Split('\n').Where(l => l.Length > 0 && !l.StartsWith("Warning:")).ToArray();
+    }
 }

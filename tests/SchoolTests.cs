@@ -27,29 +27,12 @@ public class SchoolTests
         Collect(UnityEngine.Object.FindObjectsOfType<NotebookScript>().Select(n => n.transform.position).OrderBy(p => p.magnitude).First());
     }
 
-    static bool WaitFor(Func<bool> done, int frames)
-    {
-        for (int i = 0; i < frames && !done(); i += 20) ProgramHost.Input("wait 20");
-        return done();
-    }
-
-    // Runs a job, answering the errors and exceptions that it logged (the engine writes them to standard error).
-    static string[] Errors(Action job)
-    {
-        TextWriter old = Console.Error;
-        var errors = new StringWriter();
-        Console.SetError(errors);
-        try { job(); }
-        finally { Console.SetError(old); }
-        return errors.ToString().Split('\n').Where(l => l.Length > 0 && !l.StartsWith("Warning:")).ToArray();
-    }
-
     [Fact]
     public void PickedUpEnergyBarIsHeldWhileAttackingAndUsedFromTheHotbarRefillsStamina()
     {
         var m = ProgramHost.EnterSchool();
         PlayerScript player = m.BaldiPlayer;
-        string[] errors = Errors(() =>
+        string[] errors = ProgramHost.Errors(() =>
         {
             ProgramHost.Chat("/gamemode survival");
             // Face the energy bar lying in the school, two blocks away, and take it with a right click.
@@ -143,7 +126,7 @@ public class SchoolTests
         var stats = m.GetComponent<MinecraftPlayerStats>();
         StartTheChase();
         Assert.True(m.GameController.baldi.activeSelf);
-        Assert.True(WaitFor(() => stats.IsDead || stats.health < 20f, 1500));
+        Assert.True(ProgramHost.WaitFor(() => stats.IsDead || stats.health < 20f, 1500));
     }
 
     [Fact]
@@ -158,7 +141,7 @@ public class SchoolTests
         ProgramHost.Chat(FormattableString.Invariant($"/tp @s {at.x / 2.5f:0.0##} 0 {(at.z - 5f) / 2.5f:0.0##} 0 0"));
         ProgramHost.Input(Attack, "wait 2");
         Assert.True(m.BaldiPlayer.guilt > 0f);
-        Assert.True(WaitFor(() => m.GetComponent<MinecraftSchoolDiscipline>().PunishmentCount == 1, 600));
+        Assert.True(ProgramHost.WaitFor(() => m.GetComponent<MinecraftSchoolDiscipline>().PunishmentCount == 1, 600));
         Assert.True(principal.officeDoor.lockTime > 0f);
     }
 
@@ -202,7 +185,7 @@ public class SchoolTests
         StartTheChase();
         // In creative Baldi lets the player be, who waits where he stands.
         ProgramHost.Chat("/gamemode creative");
-        Assert.True(WaitFor(() => world.NaturalSpawnCount > 0, 9600));
+        Assert.True(ProgramHost.WaitFor(() => world.NaturalSpawnCount > 0, 9600));
         MinecraftEntityWorld.Actor mob = world.Actors.Single(a => a.NativeClone == null && a.definition.hostile);
         Vector3 eye = m.transform.position + Vector3.up * 4f, toMob = mob.health.FeetPosition + Vector3.up * 2f - eye;
         Assert.InRange(new Vector2(toMob.x, toMob.z).magnitude, 60f, 160f);
