@@ -4,14 +4,13 @@ using System.Linq;
 using SchoolMinecraft;
 using UnityEngine;
 using Xunit;
+using static ProgramHost;
 
 public class BlockWorldTests
 {
     // The last click of the way in was at 640 126: 640 285 looks about 32 degrees down, at the floor two cells ahead (or the
     // side of a block standing there); 640 200 looks about 14 degrees down, at the top of that block.
     const string LookDown = "move 640 285", UseDown = "click 640 285 1", LookAtTop = "move 640 200", UseTop = "click 640 200 1";
-
-    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
     [Fact]
     public void FencesWallsAndPanesSideBySideJoin()

@@ -3,11 +3,10 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static ProgramHost;
 
 public class CombatTests
 {
-    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
-
     [Fact]
     public void HudHeartsAndFoodFollowDamageAndEatingAndTheFrameFollowsKeyAndWheel()
     {

@@ -3,19 +3,18 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static ProgramHost;
 
 public class ContainerTests
 {
     // The way in ends looking at 640 126: a block set one up and two ahead is in the line of sight.
     const string Use = "click 640 126 1";
 
-    static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
     static int Count(MinecraftIntegrationManager m, string id) =>
         Enumerable.Range(0, 36).Select(i => Slot(m, i)).Where(s => s.id == "minecraft:" + id).Sum(s => s.count);
     static MinecraftItemStack Find(MinecraftIntegrationManager m, string id) => Enumerable.Range(0, 36).Select(i => Slot(m, i)).Single(s => s.id == "minecraft:" + id);
     static MinecraftItemStack[] Contents(MinecraftIntegrationManager m, string block) =>
         m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:" + block).GetComponent<MinecraftContainerBlock>().items;
-    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
     /// <summary>Fills the block in one up and two ahead and opens it with a right click.</summary>
     static MinecraftContainers Open(MinecraftIntegrationManager m, string block)

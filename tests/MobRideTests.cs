@@ -4,16 +4,12 @@ using System.Linq;
 using UnityEngine;
 using SchoolMinecraft;
 using Xunit;
+using static ProgramHost;
 
 public class MobRideTests
 {
     // The last click of the way in was at 640 126: clicking there again does not turn the view; 640 285 looks about 32 degrees down.
     const string Use = "click 640 126 1", Attack = "click 640 126", LookDown = "move 640 285", UseDown = "click 640 285 1";
-
-    static MinecraftNpcHealth Newest(string id) => MinecraftNpcHealth.All.Last(n => n != null && n.EntityId == id);
-    static IEnumerable<MinecraftNpcHealth> Living(string id) => MinecraftNpcHealth.All.Where(n => n != null && n.EntityId == id && !n.IsDead);
-    static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
-    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
     [Fact]
     public void AKilledZombiesRottenFleshIsHeldAndThePlayerStillAttacks()

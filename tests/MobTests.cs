@@ -4,20 +4,16 @@ using System.Linq;
 using UnityEngine;
 using SchoolMinecraft;
 using Xunit;
+using static ProgramHost;
 
 public class MobTests
 {
     // The last click of the way in was at 640 126: clicking there again does not turn the view; 640 285 looks about 32 degrees down.
     const string Use = "click 640 126 1", Attack = "click 640 126", LookDown = "move 640 285", UseDown = "click 640 285 1";
 
-    static MinecraftNpcHealth Newest(string id) => MinecraftNpcHealth.All.Last(n => n != null && n.EntityId == id);
-    static IEnumerable<MinecraftNpcHealth> Living(string id) => MinecraftNpcHealth.All.Where(n => n != null && n.EntityId == id && !n.IsDead);
-    static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
     // What lies on the floor and what the player holds in the hotbar.
     static List<MinecraftItemStack> Items(MinecraftIntegrationManager m) => MinecraftDroppedItem.All.Select(d => d.stack).Concat(Enumerable.Range(0, 9).Select(i => Slot(m, i))).Where(s => !s.IsEmpty).ToList();
     static string Data(MinecraftItemStack s) => string.Join(";", s.components.OrderBy(c => c.Key).Select(c => c.Key + "=" + c.Value));
-
-    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
 
     // A bee nest one block up, two ahead (in the line of sight), and a bee carrying nectar beside it.
     static (MinecraftPlacedBlock nest, MinecraftEntityWorld.Actor bee) NestWithBee(MinecraftIntegrationManager m)

@@ -56,4 +56,14 @@ public static class ProgramHost
         finally { System.Console.SetError(old); }
         return errors.ToString().Split('\n').Where(l => l.Length > 0 && !l.StartsWith("Warning:")).ToArray();
     }
+
+    /// <summary>Types each command into the chat in turn.</summary>
+    public static void Say(params string[] commands) { foreach (string command in commands) Chat(command); }
+
+    /// <summary>The player's inventory slot.</summary>
+    public static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
+
+    /// <summary>The mob of that id summoned last, and those of that id still alive.</summary>
+    public static MinecraftNpcHealth Newest(string id) => MinecraftNpcHealth.All.Last(n => n != null && n.EntityId == id);
+    public static System.Collections.Generic.IEnumerable<MinecraftNpcHealth> Living(string id) => MinecraftNpcHealth.All.Where(n => n != null && n.EntityId == id && !n.IsDead);
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using SchoolMinecraft;
 using Xunit;
+using static ProgramHost;
 
 public class RedstoneTests
 {
@@ -17,7 +18,6 @@ public class RedstoneTests
     // The beacon screen, 230×219 at GUI scale 3 from 295,31: the first hotbar slot, the payment slot, Speed and Done.
     const string BeaconHotbar0 = "click 427 640", BeaconPayment = "click 727 385", BeaconSpeed = "click 487 130", BeaconDone = "click 820 385";
 
-    static void Say(params string[] commands) { foreach (string command in commands) ProgramHost.Chat(command); }
     static MinecraftPlacedBlock At(MinecraftIntegrationManager m, string id) =>
         m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:" + id);
     static string State(MinecraftIntegrationManager m, string id, string key) => At(m, id).state[key];

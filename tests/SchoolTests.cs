@@ -6,13 +6,12 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static ProgramHost;
 
 public class SchoolTests
 {
     // The last click of the way in was at 640 126: clicking there again does not turn the view.
     const string Use = "click 640 126 1", Attack = "click 640 126";
-
-    static MinecraftItemStack Slot(MinecraftIntegrationManager m, int slot) => m.GetComponent<MinecraftInventory>().GetSlot(slot);
 
     // Stands five units before a notebook, facing it, takes it with a right click and answers the math game's three sums.
     static void Collect(Vector3 notebook)

@@ -103,23 +103,25 @@ namespace UnityEngine
         // destroyed while touching sends no exit. Colliders of the same body never touch each other.
         internal static void SendTriggerMessages()
         {
-            var live = new List<Collider>();
+            // Each live collider with its body (null when it has none), looked up once a step.
+            var live = new Dictionary<Collider, Component>();
             var bodies = new List<Collider>();
             var triggers = new List<Collider>();
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 if (!c.Live) continue;
-                live.Add(c);
-                if (Body(c) != null) bodies.Add(c);
+                Component b = Body(c);
+                live.Add(c, b);
+                if (b != null) bodies.Add(c);
                 if (c.isTrigger) triggers.Add(c);
             }
             var now = new HashSet<(Collider, Collider)>();
             foreach (Collider trigger in triggers)
             {
-                Component body = Body(trigger);
-                foreach (Collider other in body != null ? live : bodies)
+                Component body = live[trigger];
+                foreach (Collider other in body != null ? (IEnumerable<Collider>)live.Keys : bodies)
                 {
-                    if (other == trigger || (body != null && Body(other) == body)) continue;
+                    if (other == trigger || (body != null && live[other] == body)) continue;
                     var pair = trigger.GetInstanceID() < other.GetInstanceID() ? (trigger, other) : (other, trigger);
                     if (!now.Contains(pair) && trigger.bounds.Intersects(other.bounds)) now.Add(pair);
                 }

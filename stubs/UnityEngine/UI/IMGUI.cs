@@ -90,8 +90,7 @@ namespace UnityEngine
 
         static Rect ToScreen(Rect position)
         {
-            Vector3 min = matrix.MultiplyPoint3x4(new Vector3(position.xMin + groupOffset.x, position.yMin + groupOffset.y, 0f));
-            Vector3 max = matrix.MultiplyPoint3x4(new Vector3(position.xMax + groupOffset.x, position.yMax + groupOffset.y, 0f));
+            Vector2 min = ToScreenPoint(position.min), max = ToScreenPoint(position.max);
             return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
         }
 
