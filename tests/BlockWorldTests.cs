@@ -1,5 +1,6 @@
 // Blocks and the world (issue 12): fences, walls and panes join, gravel falls, lava flows, fire burns, TNT explodes,
-// crops grow, and blocks and the menu play their sounds, each from the start in the school in the block mode.
+// crops grow, and blocks and the menu play their sounds, each from the start in the school in the block mode; blocks build
+// their faces, a small block lets the crosshair pass beside it, and tools mine the blocks that their tags name (issue 21).
 using System.Linq;
 using SchoolMinecraft;
 using UnityEngine;
@@ -171,5 +172,50 @@ public class BlockWorldTests
         ProgramHost.Input(UseTop, "wait 20");
         Assert.Equal("minecraft:farmland", Assert.Single(world.PlacedBlocks).blockId);
         Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).count);
+    }
+    [Fact]
+    public void EachBlockBuildsItsFacesAndALeverOnTheFloorLetsTheCrosshairPassToTheStoneBehind()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        bool Built() => world.BlockAt(new Vector3Int(0, 0, 2)).GetComponentInChildren<MeshFilter>().sharedMesh?.vertexCount > 0;
+        // A door and a bed placed from the hand on the floor two cells ahead, then each other block laid there in turn.
+        Say("/give @s minecraft:oak_door", "/give @s minecraft:red_bed");
+        ProgramHost.Input(LookDown, UseDown, "wait 20");
+        Assert.True(Built());
+        Say("/fill ~ ~ ~2 ~ ~1 ~2 minecraft:air");
+        ProgramHost.Input("key Alpha2", UseDown, "wait 20");
+        Assert.True(Built());
+        foreach (string id in new[] { "beacon", "bell", "chain_command_block", "command_block", "dried_ghast", "iron_block", "lever[face=floor]", "note_block",
+            "oak_fence_gate", "oak_sign", "piston", "redstone_wire", "redstone_lamp", "repeater", "repeating_command_block", "sculk_sensor", "sculk_shrieker" })
+        {
+            Say("/fill ~ ~ ~2 ~ ~ ~3 minecraft:air", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:" + id);
+            Assert.True(Built(), id);
+        }
+        // Looking level again, then about 16 degrees down: over the lever's handle, at the side of the stone one cell further on.
+        Say("/fill ~ ~ ~3 ~ ~ ~3 minecraft:stone");
+        ProgramHost.Input("move 640 126", "move 640 204", "wait 2");
+        Assert.Equal("minecraft:stone", world.FindTarget()?.itemId);
+    }
+
+    [Fact]
+    public void APickaxeMinesIronAndAnAxeADoorFasterThanTheHandAndIronBrokenByHandDropsNothing()
+    {
+        var m = ProgramHost.EnterSchool();
+        var world = m.GetComponent<MinecraftBlockWorld>();
+        // Held for a while on its block, one up and two ahead in the line of sight, each tool gets further than the hand (an empty slot).
+        float Mined(string slot) { ProgramHost.Input(slot, "down Mouse0", "wait 20"); float progress = world.MiningProgress; ProgramHost.Input("up Mouse0", "wait 2"); return progress; }
+        Say("/gamemode survival", "/give @s minecraft:wooden_pickaxe", "/give @s minecraft:wooden_axe", "/give @s minecraft:oak_door", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:iron_block");
+        Assert.True(Mined("key Alpha1") > Mined("key Alpha4"));
+        // A door placed from the hand on the floor two cells ahead: its upper half is in the line of sight.
+        Say("/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:air");
+        ProgramHost.Input("key Alpha3", LookDown, UseDown, "wait 20", "move 640 126", "wait 2");
+        Assert.True(Mined("key Alpha2") > Mined("key Alpha4"));
+        // The iron block broken by hand, with haste so that it goes in a few seconds, drops nothing.
+        Say("/fill ~ ~ ~2 ~ ~1 ~2 minecraft:air", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:iron_block", "/effect give @s minecraft:haste 60 44");
+        ProgramHost.Input("key Alpha4", "down Mouse0");
+        Assert.True(ProgramHost.WaitFor(() => world.PlacedCount == 0, 600));
+        ProgramHost.Input("up Mouse0", "wait 60");
+        Assert.Empty(MinecraftDroppedItem.All);
     }
 }

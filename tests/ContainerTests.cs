@@ -80,7 +80,7 @@ public class ContainerTests
     }
 
     [Fact]
-    public void AHopperOnAChestMovesItsItemsIntoTheChest()
+    public void AHopperOnAChestMovesItsItemsIntoTheChestWhichStillOpens()
     {
         var m = ProgramHost.EnterSchool();
         Say("/give @s minecraft:stone 5", "/fill ~ ~ ~2 ~ ~ ~2 minecraft:chest");
@@ -90,6 +90,10 @@ public class ContainerTests
         ProgramHost.Input("key E", "wait 150");
         Assert.Equal(5, Contents(m, "chest").Where(s => s.id == "minecraft:stone").Sum(s => s.count));
         Assert.All(Contents(m, "hopper"), s => Assert.True(s.IsEmpty));
+        // The hopper on it does not keep the chest shut: a right click on the chest opens it on the stone.
+        Assert.True(hopper.TryInteract(m.GetComponent<MinecraftBlockWorld>().PlacedBlocks.Single(b => b.blockId == "minecraft:chest")));
+        Assert.Equal(MinecraftContainers.Kind.Chest, hopper.Current);
+        Assert.Equal(5, Enumerable.Range(0, 27).Select(hopper.GetSlot).Where(s => s.id == "minecraft:stone").Sum(s => s.count));
     }
 
     [Fact]
