@@ -69,6 +69,8 @@ public class DataTests
         {
             ProgramHost.Chat("/give @s minecraft:stone 1");
             ProgramHost.Chat("/give @s " + tool);
+            // 1st Prize, wandering by, would carry the player off from the stone before a stick breaks it.
+            ProgramHost.Chat("/kill @e[type=school:first_prize]");
             // Look 45 degrees down (225 pixels at the default sensitivity) onto the floor two blocks ahead, and use the stone.
             ProgramHost.Input("move 640 126", "move 640 351", "wait 2", "click 640 351 1", "wait 2");
         });

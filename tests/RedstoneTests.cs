@@ -159,6 +159,16 @@ public class RedstoneTests
     }
 
     [Fact]
+    public void SignPlacedOnTheFloorTakesTypedTextOnItsFirstLine()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/give @s minecraft:oak_sign");
+        // The right click that places it reaches the editor where the locked pointer stands, at the screen's centre, on no line.
+        ProgramHost.Input(UseDown, "wait 5", "type Hello", SignDone, "wait 2");
+        Assert.Equal("Hello", MinecraftSigns.ReadFace(At(m, "oak_sign"), true).lines[0]);
+    }
+
+    [Fact]
     public void OpeningAChestActivatesASculkSensorAndTheShriekerBesideItShrieks()
     {
         var m = ProgramHost.EnterSchool();

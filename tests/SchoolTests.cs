@@ -1,6 +1,6 @@
 // The school (issue 17): its items in the block mode's hotbar, its notebooks in Story and Endless mode, Baldi's catch and the
 // principal's detention through trigger contacts, its walls, ceiling and furniture to mine and put back, natural spawns
-// out of sight, and its characters' voices.
+// out of sight, and its characters' voices and its ambience.
 using System;
 using System.IO;
 using System.Linq;
@@ -87,6 +87,19 @@ public class SchoolTests
     }
 
     [Fact]
+    public void TheAmbienceFollowsTheAmbientSliderAndResetSettingsBringsItBack()
+    {
+        ProgramHost.EnterSchool();
+        AudioSource ambience = UnityEngine.Object.FindObjectOfType<AmbienceScript>().audioDevice;
+        // The pause menu's Options..., Music & Sounds..., and a click in the middle of the Ambient / Environment slider.
+        ProgramHost.Input("key Escape", "wait 5", "click 640 330", "wait 5", "click 877 258", "wait 5", "click 859 420", "wait 5");
+        Assert.Equal(0.5f, ambience.volume, 3);
+        // Done, Reset Settings..., Reset.
+        ProgramHost.Input("click 640 669", "wait 5", "click 877 126", "wait 5", "click 403 390", "wait 5");
+        Assert.Equal(1f, ambience.volume);
+    }
+
+    [Fact]
     public void StoryModeHoldsSevenNotebooksAndAllAreCollected()
     {
         var m = ProgramHost.EnterSchool();
@@ -123,6 +136,8 @@ public class SchoolTests
     {
         var m = ProgramHost.EnterSchool();
         var stats = m.GetComponent<MinecraftPlayerStats>();
+        // 1st Prize, wandering by, would carry the player off before Baldi comes.
+        Say("/kill @e[type=school:first_prize]");
         StartTheChase();
         Assert.True(m.GameController.baldi.activeSelf);
         Assert.True(ProgramHost.WaitFor(() => stats.IsDead || stats.health < 20f, 1500));

@@ -84,6 +84,9 @@ namespace School
             GameObject selector = new GameObject("AI_LocationSelector");
             AILocationSelectorScript wanderer = selector.AddComponent<AILocationSelectorScript>();
             wanderer.ambience = selector.AddComponent<AmbienceScript>();
+            // The school's ambience plays through its own audio source, from one silent clip.
+            wanderer.ambience.audioDevice = selector.AddComponent<AudioSource>();
+            wanderer.ambience.sounds = new[] { AudioClip.Create("ambience", 44100, 1, 44100, false) };
             Vector3[] spots = { new Vector3(60, 4, 60), new Vector3(-60, 4, 60), new Vector3(60, 4, -60), new Vector3(-60, 4, -60), new Vector3(0, 4, 80) };
             wanderer.newLocation = new Transform[spots.Length];
             for (int i = 0; i < spots.Length; i++)

@@ -71,7 +71,7 @@ namespace UnityEngine
         static float Axis(KeyCode a, KeyCode b) => held.Contains(a) || held.Contains(b) ? 1f : 0f;
 
         /// <summary>The pointer in GUI space (top-left origin).</summary>
-        internal static Vector2 GuiMousePosition => new Vector2(position.x, Screen.height - position.y);
+        internal static Vector2 GuiMousePosition => GuiPosition(position);
 
         internal static void FeedKey(KeyCode key, bool pressed)
         {
@@ -103,7 +103,8 @@ namespace UnityEngine
                 pendingGui.Add(new Event(EventType.KeyDown) { character = c, modifiers = Modifiers(), screenPosition = GuiPosition(pendingPosition) });
         }
 
-        static Vector2 GuiPosition(Vector2 p) => new Vector2(p.x, Screen.height - p.y);
+        // A locked pointer stands at the screen's centre, and the engine's GUI events carry that place; the axes still move.
+        static Vector2 GuiPosition(Vector2 p) => Cursor.lockState == CursorLockMode.Locked ? new Vector2(Screen.width / 2f, Screen.height / 2f) : new Vector2(p.x, Screen.height - p.y);
 
         static EventModifiers Modifiers()
         {
