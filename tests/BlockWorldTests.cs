@@ -173,6 +173,7 @@ public class BlockWorldTests
         Assert.Equal("minecraft:farmland", Assert.Single(world.PlacedBlocks).blockId);
         Assert.Equal(1, m.GetComponent<MinecraftInventory>().GetSlot(0).count);
     }
+
     [Fact]
     public void EachBlockBuildsItsFacesAndALeverOnTheFloorLetsTheCrosshairPassToTheStoneBehind()
     {
