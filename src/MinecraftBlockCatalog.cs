@@ -114,6 +114,7 @@ public static class MinecraftBlockCatalog
         if (thinWall) materialSignature = "WhiteBrickWall";
         string signature = kind + ":" + materialSignature + ":" + (material != null && material.mainTexture != null ? material.mainTexture.name : "none");
         if (material != null && material.HasProperty("_Color")) signature += ":" + ColorUtility.ToHtmlStringRGBA(material.color);
+        if (thinWall) signature += ":thin";
         string id;
         // A repeated signature reuses the earlier id, but only while its stored material still has
         // a texture. Otherwise a new registration replaces it under the same hash id.
