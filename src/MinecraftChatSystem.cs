@@ -322,7 +322,7 @@ public class MinecraftChatSystem : MonoBehaviour
         if (isChatOpen && e.type == EventType.ScrollWheel)
         {
             if (SuggestionsVisible) NavigateSuggestions((int)Mathf.Sign(e.delta.y));
-            else scroll = Mathf.Max(0, scroll + (int)Mathf.Sign(e.delta.y) * (e.shift ? 1 : 7));
+            else scroll = Mathf.Max(0, scroll - (int)Mathf.Sign(e.delta.y) * (e.shift ? 1 : 7));
             e.Use();
         }
         DrawMessages(Mathf.Min(320, width - 4), height - 40, isChatOpen ? 20 : 10);
@@ -471,7 +471,7 @@ public class MinecraftChatSystem : MonoBehaviour
             if (Event.current.type == EventType.MouseDown && row.Contains(Event.current.mousePosition))
             {
                 // A visible row is an exact target; use the same completion as Tab.
-                completionInput = input; completionSuggestions = suggestions; suggestionIndex = index; tabCycles = false;
+                completionInput = completionInput ?? input; completionSuggestions = suggestions; suggestionIndex = index; tabCycles = false;
                 Complete(); Event.current.Use();
             }
         }
