@@ -819,7 +819,7 @@ public sealed class MinecraftCommandDispatcher
     /// </summary>
     MinecraftCommandResult Teleport(MinecraftCommandReader r)
     {
-        var entities = Self();
+        List<MinecraftCommandTarget> entities = null;
         Vector3 destination;
         MinecraftCommandTarget explicitDestination = null;
         if (!CoordinateToken(r.Peek))
@@ -834,6 +834,7 @@ public sealed class MinecraftCommandDispatcher
             }
             else entities = selected;
         }
+        if (entities == null) entities = Self();
         if (explicitDestination != null) destination = explicitDestination.FeetPosition;
         else if (!CoordinateToken(r.Peek))
         {
@@ -2564,7 +2565,7 @@ public sealed class MinecraftCommandDispatcher
             case "difficulty": if (r.Has) OneOf(r, "peaceful", "easy", "normal", "hard"); break;
             case "gamerule":
                 string gameRule = SyntaxId(r, id => id.StartsWith("minecraft:") && MinecraftCommandRules.Keys.Contains(id.Substring(10)), "game_rule");
-                if (r.Has) { if (MinecraftCommandRules.IsInteger(gameRule)) r.Int(gameRule.EndsWith("max_command_sequence_length", StringComparison.Ordinal) ? 0 : 1, int.MaxValue); else r.Bool(); }
+                if (r.Has) { if (MinecraftCommandRules.IsInteger(gameRule)) r.Int(gameRule == "minecraft:max_block_modifications" ? 1 : 0, int.MaxValue); else r.Bool(); }
                 break;
             case "tag":
                 SyntaxTarget(r); string tagMode = r.Peek; OneOf(r, "add", "remove", "list"); if (tagMode != "list") r.String();
