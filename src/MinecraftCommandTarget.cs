@@ -220,7 +220,7 @@ public sealed class MinecraftCommandTarget
                     query = query.Where(t => t.IsPlayer && ((Mode(t.player) == raw) != invert)); break;
                 case "x_rotation":
                 case "y_rotation":
-                    double low, high; Range(raw, out low, out high);
+                    double low, high; Range(raw, out low, out high, true);
                     query = query.Where(t =>
                     {
                         // Yaw is negated before wrapping to the range -180 to 180.
@@ -296,12 +296,12 @@ public sealed class MinecraftCommandTarget
     /// Parses "a", "a..", "..b" or "a..b"; a single value gives min equal to max, e.g. "3" gives
     /// 3..3, and an open side becomes infinite.
     /// </summary>
-    static void Range(string value, out double min, out double max)
+    static void Range(string value, out double min, out double max, bool wrap = false)
     {
         int split = value.IndexOf("..", StringComparison.Ordinal);
         if (split < 0) { min = max = Number(value); return; }
         min = split == 0 ? double.NegativeInfinity : Number(value.Substring(0, split));
         max = split + 2 == value.Length ? double.PositiveInfinity : Number(value.Substring(split + 2));
-        if (min > max) throw new MinecraftCommandException("Min cannot be bigger than max", -1);
+        if (!wrap && min > max) throw new MinecraftCommandException("Min cannot be bigger than max", -1);
     }
 }
