@@ -705,8 +705,8 @@ public sealed class MinecraftContainers : MonoBehaviour
     private void InitializePot(MinecraftContainerBlock data, MinecraftItemStack source, bool first, bool applying) {
         if (applying || first) {
             // An item without decoration data places a plain brick-faced pot. A freshly registered
-            // pot with no item parses "{}".
-            string raw = "{}"; bool legacy = applying && !source.components.TryGetValue("minecraft:pot_decorations", out raw);
+            // pot with no item parses its stored decorations, or "{}" when it has none.
+            string raw = State(data.Block, "minecraft:pot_decorations", "{}"); bool legacy = applying && !source.components.TryGetValue("minecraft:pot_decorations", out raw);
             string value = MinecraftPotDecorations.Encode(legacy ? MinecraftPotDecorations.Parse("{back:'minecraft:brick',left:'minecraft:brick',right:'minecraft:brick',front:'minecraft:brick'}") : MinecraftPotDecorations.Parse(raw));
             if (State(data.Block, "minecraft:pot_decorations", "") != value) { var state = new Dictionary<string, string>(data.Block.state) { ["minecraft:pot_decorations"] = value }; world.UpdatePlacedState(data.Block, state, false); }
         }
