@@ -232,7 +232,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
             var go = Summon("minecraft:chicken", motor.ToWorld(feet.Value), false, variant);
             // This lookup assumes Summon registered a new actor whose health sits on the returned
             // object. First throws if none matches.
-            SetBaby(actors.First(a => a.health.gameObject == go), true);
+            SetBaby(actors.First(a => a.health != null && a.health.gameObject == go), true);
             hatched++;
         }
         return hatched;
