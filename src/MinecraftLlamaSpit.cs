@@ -96,6 +96,7 @@ public sealed class MinecraftLlamaSpit : MonoBehaviour
         else if (painting != null && owner) paintings.DamagePainting(painting, false, true);
         else if (target && owner) target.DamageByType(1, from, "spit", false, owner);
         else if (playerTarget && owner) { MinecraftDeathMessageContext.Record("minecraft:spit", owner.DisplayName, "Llama Spit"); stats.DamageByType(1, "spit", from, true, 0, false, false); }
+        if (!deflects && (crystal != null || frame != null || painting != null || target || playerTarget)) { Destroy(gameObject); return false; }
         // Terrain stops the spit before it moves, so the last rendered step ends at the previous
         // position.
         if (terrain) { MinecraftSculk.Emit(2, terrainHit.point, false, false, owner); Destroy(gameObject); return false; }
