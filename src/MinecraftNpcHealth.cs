@@ -1099,7 +1099,7 @@ public class MinecraftNpcHealth : MonoBehaviour
                 if (interval == 0 || (effect.ticks == -1 ? effectTick : effect.ticks) % interval == 0)
                 {
                     if (pair.Key == "regeneration") Heal(1f);
-                    else if (pair.Key != "poison" || Health > 1f) Damage(1f, transform.position, true, playerSource: true);
+                    else if (pair.Key != "poison" || Health > 1f) Damage(1f, transform.position, true, playerSource: false);
                 }
             }
             DecrementEffect(effect);
