@@ -49,7 +49,7 @@ public sealed class MinecraftPaintings : MonoBehaviour
     /// as an overlap. Floors, ceilings, other live paintings and item frames on the same face all
     /// reject the spot.
     /// </summary>
-    bool Survives(Variant v,Vector3Int cell,Vector3Int face,Painting self=null){if(v==null||motor.World==null||face.y!=0)return false;var box=Box(v,cell,face);DBox candidate=new DBox(motor.ToBlocks(box.min),motor.ToBlocks(box.max)),test=candidate.Deflate(0.001001);shapes.Clear();motor.World.GetBlockShapes(test,shapes);foreach(var shape in shapes)if(test.Intersects(shape))return false;foreach(var other in paintings)if(other!=self&&!other.removed&&other.bounds.Intersects(box))return false;var others=GetComponent<MinecraftItemFrames>();if(others!=null&&others.IntersectsHanging(box,face))return false;
+    bool Survives(Variant v,Vector3Int cell,Vector3Int face,Painting self=null){if(v==null||motor.World==null||face.y!=0)return false;var box=Box(v,cell,face);DBox candidate=new DBox(motor.ToBlocks(box.min),motor.ToBlocks(box.max)),test=candidate.Deflate(0.001001);shapes.Clear();motor.World.GetBlockShapes(test,shapes);foreach(var shape in shapes)if(test.Intersects(shape))return false;var inner=box;inner.Expand(-0.002002f*motor.unitsPerBlock);foreach(var other in paintings)if(other!=self&&!other.removed&&other.bounds.Intersects(inner))return false;var others=GetComponent<MinecraftItemFrames>();if(others!=null&&others.IntersectsHanging(inner,face))return false;
         // Each covered tile is checked separately against the block behind it. Solid sources,
         // repeaters and comparators hold the painting; an empty cell falls back to the decoration
         // support test, and one failing tile breaks the whole placement.
