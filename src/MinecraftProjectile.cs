@@ -681,7 +681,7 @@ public class MinecraftProjectile : MonoBehaviour
             else
             {
                 // Immediate splash on every creature and the player near the impact.
-                foreach (MinecraftNpcHealth npc in MinecraftNpcHealth.All)
+                foreach (MinecraftNpcHealth npc in MinecraftNpcHealth.All.ToArray())
                 {
                     if (npc == null || !npc.IsAvailable) continue;
                     float factor = SplashFactor(point, npc.HitBounds);
