@@ -208,7 +208,7 @@ public sealed class MinecraftVideoRuntime : MonoBehaviour
                 QualitySettings.shadowDistance = Mathf.Min(160, MinecraftVideoOptions.RenderDistance * 16 * 2.5f);
             }
             if (graphicsChanged) ApplyScene();
-            RefreshActors();
+            RefreshActors(); nextCull = 0;
         }
         // Distance hiding runs every 0.2 seconds of unscaled time rather than every frame, and
         // still runs when paused.
