@@ -357,7 +357,7 @@ public sealed class MinecraftWorkstations : MonoBehaviour
         MinecraftEnchanting.Offer offer = enchantingOffers[index]; MinecraftItemStack target = Inputs[0]; int lapis = index + 1;
         // The levels deducted equal index + 1 (1 to 3). offer.cost is only the minimum level
         // checked in CanEnchantOption.
-        LastPaidLevels = 0; experience.AddLevels(-lapis); LastPaidLevels = lapis;
+        LastPaidLevels = 0; if (!manager.isCreative) { experience.AddLevels(-lapis); LastPaidLevels = lapis; }
         if (!manager.isCreative) { Inputs[1].count -= lapis; if (Inputs[1].IsEmpty) Inputs[1] = new MinecraftItemStack(); }
         if (target.id == "minecraft:book")
         {
@@ -480,7 +480,7 @@ public sealed class MinecraftWorkstations : MonoBehaviour
             any = true;
             // The take sound plays at most once per world tick, so a quick-move loop producing
             // several banners plays it once.
-            long tick = manager.minecraftController.WorldTickCount;
+            long tick = manager.minecraftController != null ? manager.minecraftController.WorldTickCount : Time.frameCount;
             if (lastLoomSound != tick)
             {
                 lastLoomSound = tick;
