@@ -139,7 +139,7 @@ public sealed partial class MinecraftEntityWorld : MonoBehaviour
         // The new actor is looked up by its body GameObject, because Summon returns only the
         // GameObject. First throws if Summon did not register an actor. The egg is consumed only
         // outside creative mode.
-        var go=Summon(parent.definition.id,parent.health.FeetPosition,false,parent.chickenVariant);SetBaby(actors.First(a=>a.health.gameObject==go),true);if(!manager.isCreative)inventory.Remove(slot,1);motor.TriggerSwing();return true;
+        var go=Summon(parent.definition.id,parent.health.FeetPosition,false,parent.chickenVariant);SetBaby(actors.First(a=>a.health!=null&&a.health.gameObject==go),true);if(!manager.isCreative)inventory.Remove(slot,1);motor.TriggerSwing();return true;
     }
     public DVec? FindResizedFeet(DVec feet,Vector2 oldSize,Vector2 newSize)
     {
