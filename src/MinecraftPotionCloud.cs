@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class MinecraftPotionCloud : MonoBehaviour
@@ -69,7 +70,7 @@ public class MinecraftPotionCloud : MonoBehaviour
         if (ticks % 5 != 0) return true;
 
         float unit = owner.GetComponent<MinecraftPlayerController>().unitsPerBlock;
-        foreach (MinecraftNpcHealth health in MinecraftNpcHealth.All)
+        foreach (MinecraftNpcHealth health in MinecraftNpcHealth.All.ToArray())
         {
             if (health == null || !health.IsAvailable) continue;
             // Each creature is hit at most once per 20 ticks.
