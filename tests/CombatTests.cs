@@ -78,6 +78,16 @@ public class CombatTests
     }
 
     [Fact]
+    public void PoisonDoesNotHurtAnInvulnerableMobWhileThePlayerIsInCreative()
+    {
+        ProgramHost.EnterSchool();
+        Say("/gamemode creative", "/summon minecraft:pig ~ ~ ~2 {Invulnerable:1b}", "/effect give @e[type=minecraft:pig] minecraft:poison 10 1");
+        var pig = Newest("minecraft:pig");
+        ProgramHost.Input("wait 60");
+        Assert.Equal(pig.MaxHealth, pig.Health);
+    }
+
+    [Fact]
     public void NamedSwiftnessPotionGivesSpeedWhenDrunkAndAnUnknownOneIsRefused()
     {
         var m = ProgramHost.EnterSchool();

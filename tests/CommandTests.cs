@@ -31,6 +31,23 @@ public class CommandTests
     }
 
     [Fact]
+    public void GameRuleSetsAnIntegerRuleToZero()
+    {
+        ProgramHost.EnterSchool();
+        Assert.Contains("Gamerule random_tick_speed is now set to: 0", ProgramHost.Chat("/gamerule random_tick_speed 0"));
+        Assert.Equal(0, MinecraftCommandRules.GetInt("random_tick_speed"));
+    }
+
+    [Fact]
+    public void ARotationRangeWithItsLowAboveItsHighWrapsAround()
+    {
+        ProgramHost.EnterSchool();
+        ProgramHost.Chat("/tp @s ~ ~ ~ 180 0");
+        Assert.Contains("[Player] hi", ProgramHost.Chat("/execute as @s[y_rotation=170..-170] run say hi"));
+        Assert.DoesNotContain("[Player] hi", ProgramHost.Chat("/execute as @s[y_rotation=-170..170] run say hi"));
+    }
+
+    [Fact]
     public void EffectGivesTheEffectAtItsLevel()
     {
         var manager = ProgramHost.EnterSchool();

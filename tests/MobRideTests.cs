@@ -144,6 +144,18 @@ public class MobRideTests
     }
 
     [Fact]
+    public void TwoPaintingsHangSideBySide()
+    {
+        var m = ProgramHost.EnterSchool();
+        // From the middle of a cell, then of the next one, each painting goes on its own cell of the wall.
+        Say("/tp @s ~0.5 ~ ~", "/fill ~ ~1 ~2 ~1 ~1 ~2 minecraft:stone", "/give @s minecraft:painting[painting/variant=\"minecraft:kebab\"] 2");
+        ProgramHost.Input(Use, "wait 5");
+        Say("/tp @s ~1 ~ ~");
+        ProgramHost.Input(Use, "wait 5");
+        Assert.Equal(2, GameObject.Find("Minecraft paintings").transform.childCount);
+    }
+
+    [Fact]
     public void AnItemFrameHungOnAWallShowsTheItemPutInIt()
     {
         var m = ProgramHost.EnterSchool();

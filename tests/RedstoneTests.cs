@@ -225,4 +225,15 @@ public class RedstoneTests
         var inventory = m.GetComponent<MinecraftInventory>();
         Assert.Equal(diamonds, Enumerable.Range(0, 36).Select(inventory.GetSlot).Where(s => s.id == "minecraft:diamond").Sum(s => s.count));
     }
+
+    [Fact]
+    public void AlwaysActiveCommandBlockTeleportsTheNearestPlayer()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/gamemode creative", "/fill ~ ~1 ~2 ~ ~1 ~2 minecraft:command_block");
+        Vector3 block = MinecraftBlockWorld.CellOrigin(At(m, "command_block").cell);
+        ProgramHost.Input(Use, "wait 2", "type /tp @p ~ ~-1 ~-3", CommandAlwaysActive, CommandDone, "wait 10");
+        float unit = m.minecraftController.unitsPerBlock;
+        Assert.Equal(block.z - 2.5f * unit, m.transform.position.z, 0.1f);
+    }
 }
