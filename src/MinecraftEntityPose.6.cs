@@ -396,7 +396,7 @@ public sealed partial class MinecraftEntityPose : MonoBehaviour {
                 if (mesh == null || mesh.vertexCount == 0) {
                     string model = MinecraftHeldItemView.ModelFor(item, null, 0f);
                     var texture = MinecraftItemTintTextures.Texture(item, model) ?? MinecraftItemModels.Texture(model) ??
-                        (object)MinecraftItemRegistry.WorldSprite(item) as Texture2D;
+                        MinecraftItemRegistry.WorldSprite(item) as Texture2D;
                     // When no texture is found, the old visual is hidden and the key is left
                     // unchanged, so the lookup runs again next call.
                     if (texture == null) {

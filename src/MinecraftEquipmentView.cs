@@ -272,7 +272,7 @@ public sealed class MinecraftEquipmentView : MonoBehaviour
         // the world sprite.
         Texture2D texture = stack.IsEmpty || geometry != null ? null : shield ? MinecraftItemTintTextures.ShieldTexture(stack)
             : trident ? MinecraftSpecialItemModels.TridentTexture
-            : MinecraftItemTintTextures.Texture(stack, modelId) ?? MinecraftItemModels.Texture(modelId) ?? (object)MinecraftItemRegistry.WorldSprite(stack) as Texture2D;
+            : MinecraftItemTintTextures.Texture(stack, modelId) ?? MinecraftItemModels.Texture(modelId) ?? MinecraftItemRegistry.WorldSprite(stack) as Texture2D;
         item.enabled = visible && (texture != null || geometry != null);
         if (!item.enabled) return;
         // The posed mesh is cached per hand, model and block key, because the left-hand pose
