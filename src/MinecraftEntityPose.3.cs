@@ -262,7 +262,7 @@ public sealed partial class MinecraftEntityPose : MonoBehaviour
         // crossbow, spear and attack arm poses.
         BeginSourcePose(Kind);
         // The fraction of the current tick between the last update and this frame. For example,
-        // age 10.4 with a.age 10 gives 0.4.
+        // age 10.4 with a.age 11 gives 0.4, as callers pass a.age - 1 plus the fraction.
         float between = Mathf.Clamp01(age - (a.age - 1));
         // Steps the walk phase back by the part of the tick not yet reached, so the limbs move
         // smoothly between ticks.

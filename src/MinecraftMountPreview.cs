@@ -59,7 +59,8 @@ public sealed class MinecraftMountPreview : System.IDisposable
             link.clone.SetPropertyBlock(properties);
         }
 
-        // Source pitch is degrees(-atan(y/40))*20 and authored yaw is 180.
+        // Pitch is -atan(y/40) * 20 degrees, the radians taken as degrees as in the inventory
+        // preview, and authored yaw is 180.
         model.localPosition = Vector3.zero;
         model.localRotation = Quaternion.Euler(
             -Mathf.Atan(look.y / 40f) * 20f,
