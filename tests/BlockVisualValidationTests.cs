@@ -1,4 +1,4 @@
-// The block visual validation (issue 18): MinecraftBlockVisualValidation.Run as the start's `-executeMethod` runs it after boot.
+// The block visual validation: MinecraftBlockVisualValidation.Run as the start's `-executeMethod` runs it after boot.
 using System;
 using System.IO;
 using Xunit;

@@ -1,6 +1,6 @@
-// Blocks and the world (issue 12): fences, walls and panes join, gravel falls, lava flows, fire burns, TNT explodes,
+// Blocks and the world: fences, walls and panes join, gravel falls, lava flows, fire burns, TNT explodes,
 // crops grow, and blocks and the menu play their sounds, each from the start in the school in the block mode; blocks build
-// their faces, a small block lets the crosshair pass beside it, and tools mine the blocks that their tags name (issue 21).
+// their faces, a small block lets the crosshair pass beside it, and tools mine the blocks that their tags name.
 using System.Linq;
 using SchoolMinecraft;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Combat, effects and the HUD (issue 15): ranged weapons, armour, the elytra, wear, named potions, effect names,
+// Combat, effects and the HUD: ranged weapons, armour, the elytra, wear, named potions, effect names,
 // the hearts, food and hotbar frame, the death screen, and the mouse wheel.
 using System.Linq;
 using UnityEngine;

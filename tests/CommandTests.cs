@@ -1,4 +1,4 @@
-// Typed commands (issue 3): each command family through the chat as a user types it, the errors with their <--[HERE] marker, Tab completion, and the reader's tokens and error cursors.
+// Typed commands: each command family through the chat as a user types it, the errors with their <--[HERE] marker, Tab completion, and the reader's tokens and error cursors.
 using System.Linq;
 using UnityEngine;
 using Xunit;

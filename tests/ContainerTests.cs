@@ -1,4 +1,4 @@
-// Containers and workstations (issue 14): each block placed in the school, used as a user would (a right click on it, the
+// Containers and workstations: each block placed in the school, used as a user would (a right click on it, the
 // container screen's shift-clicks, the workstation screens' public actions), then the refusals that the jobs rest on.
 using System.Linq;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Crafting (issue 4): the inventory's 2×2 grid and a placed crafting table's 3×3 grid, driven by clicks as a user would, then
+// Crafting: the inventory's 2×2 grid and a placed crafting table's 3×3 grid, driven by clicks as a user would, then
 // the matching rules of the recipes, taking the result, and Insert.
 using System.Linq;
 using System.Reflection;

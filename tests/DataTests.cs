@@ -1,4 +1,4 @@
-// The data files under src/Resources (issue 8): each loads through the class that reads it, and the block mode's jobs run
+// The data files under src/Resources: each loads through the class that reads it, and the block mode's jobs run
 // on them from the start, in the school in the block mode, with no load logging an error or throwing.
 using System;
 using System.IO;

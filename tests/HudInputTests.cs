@@ -1,4 +1,4 @@
-// The gameplay overlay and the school mode's controls (issue 6): MinecraftHud draws an active effect through
+// The gameplay overlay and the school mode's controls: MinecraftHud draws an active effect through
 // MinecraftEffectDisplay each frame, and the interact key reaches MinecraftInteract through InputManager.
 using System.Linq;
 using UnityEngine;

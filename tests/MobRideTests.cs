@@ -1,4 +1,4 @@
-// Mobs and rides (issue 16): loot, spawn eggs, animal care, trading, leads, bosses, paintings, frames, crystals, cushions, boats, minecarts, horses.
+// Mobs and rides: loot, spawn eggs, animal care, trading, leads, bosses, paintings, frames, crystals, cushions, boats, minecarts, horses.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Mobs (issue 5): summoned mobs fight, lay and hatch eggs, live in bee nests, go into buckets and barter.
+// Mobs: summoned mobs fight, lay and hatch eggs, live in bee nests, go into buckets and barter.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

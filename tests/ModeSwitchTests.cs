@@ -1,4 +1,4 @@
-// Switching between the school's own mode and the block mode (issue 9): each mode keeps its own state.
+// Switching between the school's own mode and the block mode: each mode keeps its own state.
 using System.Linq;
 using UnityEngine;
 using Xunit;

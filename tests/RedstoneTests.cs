@@ -1,4 +1,4 @@
-// Redstone and the blocks around it (issue 13): a lamp powered down a line of redstone, pistons, doors, beds, signs, bells,
+// Redstone and the blocks around it: a lamp powered down a line of redstone, pistons, doors, beds, signs, bells,
 // note blocks, goat horns, sculk, dried ghasts, the debug stick, beacons and command blocks, each from blocks laid with
 // /fill or placed from the hand and used with the start's clicks and typed text.
 using System.Linq;

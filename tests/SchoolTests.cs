@@ -1,4 +1,4 @@
-// The school (issue 17): its items in the block mode's hotbar, its notebooks in Story and Endless mode, Baldi's catch and the
+// The school: its items in the block mode's hotbar, its notebooks in Story and Endless mode, Baldi's catch and the
 // principal's detention through trigger contacts, its walls, ceiling and furniture to mine and put back, natural spawns
 // out of sight, and its characters' voices and its ambience.
 using System;

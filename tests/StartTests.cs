@@ -1,4 +1,4 @@
-// The start (issue 7): from "MainMenu" through the menu into the school in the block mode, and a typed command.
+// The start: from "MainMenu" through the menu into the school in the block mode, and a typed command.
 using System.Linq;
 using UnityEngine;
 using Xunit;
