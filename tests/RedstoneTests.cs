@@ -169,6 +169,19 @@ public class RedstoneTests
     }
 
     [Fact]
+    public void ShiftClickOnAShorterLineStartsNoSelectionFromTheLongerLine()
+    {
+        var m = ProgramHost.EnterSchool();
+        Say("/tp @s ~0.5 ~ ~", "/give @s minecraft:oak_sign");
+        // The caret ends the first line; a shift-click on the empty second line (GUI y 80 to 90) moves it there.
+        string[] errors = ProgramHost.Errors(() => ProgramHost.Input(UseDown, "wait 5", "click 640 225", "type Hello world",
+            "down LeftShift", "click 640 255", "up LeftShift", "wait 2", "type X", SignDone, "wait 2"));
+        Assert.Empty(errors);
+        var lines = MinecraftSigns.ReadFace(At(m, "oak_sign"), true).lines;
+        Assert.Equal(new[] { "Hello world", "X" }, lines.Take(2));
+    }
+
+    [Fact]
     public void OpeningAChestActivatesASculkSensorAndTheShriekerBesideItShrieks()
     {
         var m = ProgramHost.EnterSchool();
